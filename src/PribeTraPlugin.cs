@@ -1,0 +1,27 @@
+/*
+ * Entry point that creates one file host for the plugin's folder and one Harmony instance, then
+ * passes them to each feature's Apply or Register in turn.
+ */
+using BepInEx;
+using HarmonyLib;
+using UnityEngine;
+
+namespace Solrenia.FieldArtillery;
+
+[BepInPlugin(Id, "PribeTra", "0.1.5")]
+public sealed class PribeTraPlugin : BaseUnityPlugin
+{
+    internal const string Id = "com.quabebex.pribetra";
+    void Awake()
+    {
+        var host = new FolderHost(Logger, System.IO.Path.GetDirectoryName(Info.Location));
+        var harmony = new Harmony(Id);
+        SurtlingBackpack.Apply(harmony, Config);
+        SurtlingTools.Apply(Id, host);
+        HandheldFlamethrower.Apply(harmony, host);
+        Solrenia.FieldArtillery.Guns.Apply(harmony);
+        Solrenia.FieldArtillery.Gun.Apply(harmony);
+        CarriageControls.Apply(Id);
+        MountedFlame.Register(host, new System.Collections.Generic.Dictionary<string, Color>(), Plugin.StandardCarriage());
+    }
+}
