@@ -14,7 +14,9 @@ public sealed class PribeTraPlugin : BaseUnityPlugin
     internal const string Id = "com.quabebex.pribetra";
     void Awake()
     {
+        // Assets are read relative to the folder holding the plugin assembly.
         var host = new FolderHost(Logger, System.IO.Path.GetDirectoryName(Info.Location));
+        // All patches share one Harmony instance keyed by the plugin Id.
         var harmony = new Harmony(Id);
         SurtlingBackpack.Apply(harmony, Config);
         SurtlingTools.Apply(Id, host);
@@ -23,5 +25,12 @@ public sealed class PribeTraPlugin : BaseUnityPlugin
         Solrenia.FieldArtillery.Gun.Apply(harmony);
         CarriageControls.Apply(Id);
         MountedFlame.Register(host, new System.Collections.Generic.Dictionary<string, Color>(), Plugin.StandardCarriage());
+        var tints = new System.Collections.Generic.Dictionary<string, Color>();
+        IronCannon.Register(host, tints, Piece.PieceCategory.Crafting);
+        LateArsenal.Register(host, tints, Piece.PieceCategory.Crafting);
+        ElementalAmmo.Register(host);
+        BallistaBolts.Register(host);
+        ArtilleryFirebombs.Apply(harmony, host);
+        HandheldArsenal.Apply(Id, host);
     }
 }
