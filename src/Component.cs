@@ -9,15 +9,16 @@ using System.Collections.Generic;
 using System.Reflection.Emit;
 using HarmonyLib;
 using UnityEngine;
-using Solrenia.GunWorks;
-using Guns = Solrenia.GunWorks.Guns;
-using Solrenia.LoreCraft;
 
 namespace Solrenia.FieldArtillery;
 
 internal sealed class MountedGun
 {
     public string Prefab, Keys, Name, Description, Icon, Station;
+    /// <summary>
+    /// This is a function, so the cost string is produced when it is read rather than fixed
+    /// when the gun is defined.
+    /// </summary>
     public Func<string> Cost;
     public Piece.PieceCategory Category;
     public Action<GunBuilder> Build;
@@ -47,7 +48,7 @@ internal sealed class FireSpec { public Func<float> RoundsPerMinute; public floa
 /// Damage is a function, so its value is read when called rather than fixed when the definition is
 /// built.
 /// </summary>
-internal sealed class RoundSpec { public Func<float> Damage; public bool Blunt; public (float, float, float) Splash; public float Speed, Gravity = 9.8f, TracerLength = 2f, TracerWidth = 0.03f; public float PushForce; public Color Glow = new(0.85f, .58f, .27f); }
+internal sealed class RoundSpec { public Func<float> Damage; public bool Blunt; public (float Damage, float Radius, float Push) Splash; public float Speed, Gravity = 9.8f, TracerLength = 2f, TracerWidth = 0.03f; public float PushForce; public Color Glow = new(0.85f, .58f, .27f); }
 /// <summary>
 /// The default thresholds rise in order: 300, 600, 800.
 /// </summary>

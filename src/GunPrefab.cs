@@ -38,7 +38,7 @@ internal static class GunPrefab
         // A coal flame replaces the per-shot text rather than adding to it, but splash text is
         // still appended below.
         if (spec.CoalFlame) ballistics = $"\n{round.Damage():0.#} base fire damage per pulse in a {spec.Fire.Range:0} m cone.";
-        if (round.Splash.Radius > 0) ballistics += $" Up to {round.Splash.Max:0.#} blunt splash within {round.Splash.Radius:0.#} m.";
+        if (round.Splash.Radius > 0) ballistics += $" Up to {round.Splash.Damage:0.#} blunt splash within {round.Splash.Radius:0.#} m.";
         piece.m_description = spec.Description + (spec.Carriage != null ? "\nTow from the rear handle." : "") + ballistics + "\n\n" + AmmoText.MountedDescription(spec);
         piece.m_icon = Files.PrefabIcon(host, spec.Prefab, Files.Icon(host, spec.Icon)); piece.m_category = spec.Category; piece.m_usage = Piece.UsageTagFlags.Crafter;
         piece.m_canBeRemoved = true; piece.m_placeEffect = forge.GetComponent<Piece>().m_placeEffect;

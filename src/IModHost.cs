@@ -13,5 +13,5 @@ internal interface IModHost
     ManualLogSource Log { get; }
     byte[] ReadAsset(string path);
     bool HasAsset(string path);
-    void AddPrefabs(ZNetScene scene, IEnumerable<GameObject> prefabs);
+    void AddPrefabs(ZNetScene scene, params IEnumerable<GameObject> prefabs);
 }

@@ -12,9 +12,6 @@ using System.IO;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
-using Solrenia.GunWorks;
-using Solrenia.LoreCraft;
-using Guns = Solrenia.GunWorks.Guns;
 
 namespace Solrenia.FieldArtillery;
 

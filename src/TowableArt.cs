@@ -226,60 +226,6 @@ internal static class TowableArt
     }
 }
 /// <summary>
-/// Trigger handle that relays hover text and interaction to the Vagon in its parents. Interaction
-/// is refused while the button is held and wherever PrivateArea.CheckAccess fails.
-/// </summary>
-public sealed class GroundedHitch : MonoBehaviour, Hoverable, Interactable
-{
-    Vagon wagon;
-    /// <summary>
-    /// Needs a Vagon among its parents; the wagon is looked up once, here.
-    /// </summary>
-    void Awake() => wagon = GetComponentInParent<Vagon>();
-    public string GetHoverName() => wagon.GetHoverName();
-    public string GetHoverText() => wagon.GetHoverText();
-    public float GetHoverOffset() => wagon.GetHoverOffset();
-    public bool Interact(Humanoid user, bool hold, bool alt) => !hold
-        && PrivateArea.CheckAccess(transform.position) && wagon.Interact(user, hold, alt);
-    /// <summary>
-    /// Items cannot be used on the handle.
-    /// </summary>
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-
-    /// <summary>
-    /// Places the handle at the attach point's x and z, raised to y = 0.98 + 0.22 = 1.2, with a 1.0
-    /// × 0.88 × 0.76 trigger box.
-    /// </summary>
-    internal static void AddHandle(Vagon wagon)
-    {
-        var root = wagon.transform;
-        var height = wagon.m_attachPoint.localPosition;
-        height.y = 0.98f;
-        var handle = WagonModel.Child(root, "Raised tow handle", Vector3.zero);
-        var control = handle.gameObject.AddComponent<GroundedHitch>();
-        // The collider must exist first, because ConfigureControl returns without doing anything
-        // when there is no BoxCollider.
-        handle.gameObject.AddComponent<BoxCollider>();
-        ConfigureControl(control, root, height + Vector3.up * 0.22f, new(1.0f, 0.88f, 0.76f));
-    }
-    /// <summary>
-    /// Reparents the control to root with identity rotation and unit scale so the box size is in
-    /// root's local units, then centers the box and makes it a trigger.
-    /// </summary>
-    internal static void ConfigureControl(Component control, Transform root, Vector3 center, Vector3 size)
-    {
-        var dimensions = !control ? null : control.GetComponent<BoxCollider>();
-        if (!dimensions) return;
-        control.transform.SetParent(root, false);
-        control.transform.localPosition = center;
-        control.transform.localRotation = Quaternion.identity;
-        control.transform.localScale = Vector3.one;
-        dimensions.center = Vector3.zero;
-        dimensions.size = size;
-        dimensions.isTrigger = true;
-    }
-}
-/// <summary>
 /// Cross sections along z, each turned into a 16-point ring; Build joins consecutive rings with
 /// quads and closes both ends with triangle fans.
 /// </summary>

@@ -156,3 +156,9 @@ namespace BepInEx.Configuration
         }
     }
 }
+
+namespace BepInEx.Bootstrap
+{
+    // The loader's bootstrap namespace; the mod only imports it.
+    public static class Chainloader { }
+}
