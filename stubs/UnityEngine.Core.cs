@@ -263,15 +263,17 @@ namespace UnityEngine
         private bool activeSelfFlag = true;
 
         public GameObject() : this("New Game Object") { }
-        public GameObject(string name) : this(name, true) { }
-        public GameObject(string name, params Type[] components) : this(name, true)
+        public GameObject(string name) : this(name, (Type)null) { }
+        public GameObject(string name, params Type[] components) : this(name, components.FirstOrDefault(t => typeof(Transform).IsAssignableFrom(t)))
         {
             foreach (Type t in components) AddComponent(t);
         }
-        private GameObject(string name, bool _)
+        private GameObject(string name, Type transformType)
         {
             this.name = name;
-            trans = new Transform { owner = this };
+            // A RectTransform, when asked for, takes the place of the plain transform.
+            trans = transformType == null ? new Transform() : (Transform)Activator.CreateInstance(transformType, true);
+            trans.owner = this;
             components.Add(trans);
         }
 
@@ -328,7 +330,7 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
-            if (type == typeof(Transform)) return trans;
+            if (typeof(Transform).IsAssignableFrom(type) && type.IsInstanceOfType(trans)) return trans;
             var c = (Component)Activator.CreateInstance(type, true);
             c.owner = this;
             components.Add(c);
@@ -366,7 +368,7 @@ namespace UnityEngine
 
         internal static GameObject CloneTree(GameObject source, Dictionary<object, object> map)
         {
-            var copy = new GameObject(source.name, true) { layer = source.layer, tag = source.tag, hideFlags = source.hideFlags, isStatic = source.isStatic };
+            var copy = new GameObject(source.name, source.trans.GetType()) { layer = source.layer, tag = source.tag, hideFlags = source.hideFlags, isStatic = source.isStatic };
             copy.activeSelfFlag = source.activeSelfFlag;
             map[source] = copy;
             map[source.trans] = copy.trans;
@@ -413,7 +415,7 @@ namespace UnityEngine
         private Quaternion localRot = Quaternion.identity;
         private Vector3 localScl = Vector3.one;
 
-        internal void CopyLocal(Transform t) { localPos = t.localPos; localRot = t.localRot; localScl = t.localScl; }
+        internal virtual void CopyLocal(Transform t) { localPos = t.localPos; localRot = t.localRot; localScl = t.localScl; }
 
         public Transform parent { get => parentT; set => SetParent(value, true); }
         public Transform root { get { Transform t = this; while (t.parentT != null) t = t.parentT; return t; } }
