@@ -490,6 +490,7 @@ namespace UnityEngine
         public string functionName, stringParameter;
         public float floatParameter;
         public int intParameter;
+        public Object objectReferenceParameter;
     }
 }
 
