@@ -42,6 +42,8 @@ sealed class Gun : MonoBehaviour, IDoodadController
     internal bool LoadingBlocked => modules != null && modules.Any(module => !(module is BoltDraw) && module.Busy);
     internal float DrawTimeLeft => boltDraw?.SecondsLeft ?? 0;
     internal int Rounds => IsValid() ? view.GetZDO().GetInt(ammoKey) : 0;
+    // The element hash of the rounds in the feed (0 for plain rounds), so loads do not mix elements.
+    internal int LoadedAmmoElement { get => IsValid() ? view.GetZDO().GetInt(ammoKey + "_element") : 0; set { if (IsValid()) view.GetZDO().Set(ammoKey + "_element", value); } }
     internal long User => IsValid() ? view.GetZDO().GetLong(userKey) : 0;
     internal bool Firing => IsValid() && view.GetZDO().GetBool(firingKey);
     internal string LoadShowRpc { get; private set; }
@@ -195,7 +197,7 @@ sealed class Gun : MonoBehaviour, IDoodadController
         view.InvokeRPC(sender, grantRpc, allowed);
     }
 
-    void OnGrant(long sender, bool allowed)
+    internal void OnGrant(long sender, bool allowed)
     {
         var player = requestedBy;
         requestedBy = null;

@@ -17,6 +17,9 @@ sealed class GunBuilder(IModHost host, MountedGun gun, Transform root, Material 
 
     internal Transform Point(Transform parent, string name, Vector3 position) => WagonModel.Child(parent, name, position);
 
+    internal Transform Part(Transform parent, string modelName) => Part(parent, modelName, Vector3.zero, Quaternion.identity);
+    internal Transform Part(Transform parent, string modelName, Vector3 position) => Part(parent, modelName, position, Quaternion.identity);
+
     // A visible mesh part with one finish per material slot.
     internal Transform Part(Transform parent, string modelName, Vector3 position, Quaternion rotation)
     {
@@ -39,6 +42,8 @@ sealed class GunBuilder(IModHost host, MountedGun gun, Transform root, Material 
         finishes.Add(name, material);
         return material;
     }
+
+    internal GameObject Solid(Transform parent, Vector3 center, Vector3 size) => Solid(parent, center, size, Quaternion.identity);
 
     internal GameObject Solid(Transform parent, Vector3 center, Vector3 size, Quaternion rotation)
     {

@@ -627,7 +627,7 @@ internal static class HandheldArsenal {
   /// </summary>
   static void ApplyShotAmmunition(ItemDrop.ItemData ___m_weapon, bool __result, ref ItemDrop.ItemData ___m_ammoItem) {
     if (!__result || FindWeapon(___m_weapon) is not { } spec) return;
-    if (HandheldTrollHunter.UsesHeavyBolts(spec.Id)) { HandheldTrollHunter.ConfigureShot(spec.Id, ref ___m_ammoItem); return; }
+    if (HandheldTrollHunter.UsesHeavyBolts(spec.Id)) { HandheldTrollHunter.ConfigureShot(ref ___m_ammoItem); return; }
     ___m_weapon.m_customData.TryGetValue(LoadedElement, out var dropped);
     if (spec.Ammo == Magazine) {
       // The fire flag takes precedence over any recorded element. Volley crossbows get the

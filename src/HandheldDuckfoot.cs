@@ -56,7 +56,7 @@ internal static class HandheldDuckfoot
     /// Barrel 4: x = 0.076 + sin 36° × 0.305 ≈ 0.255 and z = -0.031 + cos 36° × 0.305 ≈ 0.216.
     /// </summary>
     private static Vector3 BarrelTip(int barrel) =>
-        new((barrel - CenterBarrel) * BarrelSpacing, 0.033f, -0.031f)
+        new Vector3((barrel - CenterBarrel) * BarrelSpacing, 0.033f, -0.031f)
         + Quaternion.Euler(0, BarrelAngle(barrel), 0) * (Vector3.forward * MuzzleLength);
 
     private static void BeginBurst(ItemDrop.ItemData ___m_weapon, out int __state)

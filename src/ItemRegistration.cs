@@ -38,7 +38,7 @@ internal static class ItemRegistration
     /// ingredient in the database; otherwise nothing is added.
     /// </summary>
     internal static void RegisterRecipe(ObjectDB db, GameObject item, string station, IEnumerable<(string Item, int Amount)> cost,
-        List<GameObject> pieces, int minStationLevel = 1)
+        List<GameObject> pieces, int minStationLevel = 1, int amount = 1)
     {
         var crafting = pieces?.Find(piece => piece != null && piece.name == station)?.GetComponent<CraftingStation>();
         var requirements = cost.Select(part => new Piece.Requirement
@@ -51,7 +51,7 @@ internal static class ItemRegistration
             recipe = ScriptableObject.CreateInstance<Recipe>(); recipe.name = name;
             db.m_recipes.Add(recipe);
         }
-        recipe.m_item = item.GetComponent<ItemDrop>(); recipe.m_amount = 1; recipe.m_enabled = true;
+        recipe.m_item = item.GetComponent<ItemDrop>(); recipe.m_amount = amount; recipe.m_enabled = true;
         recipe.m_craftingStation = crafting; recipe.m_minStationLevel = minStationLevel; recipe.m_resources = requirements;
     }
 

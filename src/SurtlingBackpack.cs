@@ -996,4 +996,109 @@ namespace Solrenia.FieldArtillery {
         private const float Padding = 12f;
         private const float Outside = 9f;
     }
+
+    sealed class EngineFuelStatus : StatusEffect
+    {
+        internal string Caption;
+        public override string GetIconText() => Caption;
+    }
+
+    internal static class SurtlingBackpackArt
+    {
+        internal static void Build(ObjectDB db, GameObject item, Transform body, Transform back)
+        {
+            // Donor visuals are hidden, and donor attach points are renamed and deactivated so
+            // their "attach_" prefix no longer matches. Only the new anchor below keeps it.
+            foreach (Renderer renderer in item.GetComponentsInChildren<Renderer>(true)) renderer.enabled = false;
+            foreach (Transform child in item.transform)
+                if (child.name.StartsWith("attach_", StringComparison.Ordinal))
+                {
+                    child.name = "Donor " + child.name;
+                    child.gameObject.SetActive(false);
+                }
+            Assemble(db, WagonModel.Child(item.transform, "Engine pack on ground", Vector3.zero), null);
+
+            Transform anchor = WagonModel.Child(item.transform, "attach_" + back.name, Vector3.zero);
+            Transform worn = WagonModel.Child(anchor, "Worn Surtling engine pack", Vector3.zero);
+            SurtlingPackEngine power = anchor.gameObject.AddComponent<SurtlingPackEngine>();
+            // The mount sits 0.26 behind the body and 0.09 below the back bone. It is stored in
+            // the space of the back bone's parent, or the bone itself if it has none.
+            Vector3 worldMount = body.position - body.forward * 0.26f; worldMount.y = back.position.y - 0.09f;
+            Transform anchorSpace = back.parent ? back.parent : back;
+            power.Configure(worn, anchorSpace.InverseTransformPoint(worldMount), Quaternion.Inverse(anchorSpace.rotation) * body.rotation);
+            Assemble(db, worn, power);
+            // The worn model stays inactive on the prefab, leaving only the ground model showing.
+            anchor.gameObject.SetActive(false);
+        }
+
+        static void Assemble(ObjectDB db, Transform root, SurtlingPackEngine power)
+        {
+            WagonModel part = new(db, root);
+            part.Box("leather", 0f, 0.275f, 0.13f, 0.38f, 0.49f, 0.085f);
+            part.Box("leather", 0f, 0.108f, 0.023f, 0.405f, 0.157f, 0.273f);
+            part.Box("dark", 0f, 0.045f, 0.021f, 0.398f, 0.031f, 0.257f);
+            // Side runs -1 then 1, mirroring each strap and buckle across the centre.
+            for (int side = -1; side <= 1; side += 2)
+            {
+                float lateral = side * 0.145f, back = side * 0.204f;
+                part.Box("leather", back, 0.224f, 0.066f, 0.128f, 0.203f, 0.149f, new Vector3(0f, 0f, side * -7f));
+                part.Box("leather", back, 0.314f, 0.054f, 0.147f, 0.063f, 0.162f, new Vector3(7f, 0f, side * -7f));
+                part.Box("dark", back, 0.253f, -0.018f, 0.028f, 0.103f, 0.024f);
+                part.Box("aged_bronze", back, 0.239f, -0.034f, 0.036f, 0.032f, 0.018f);
+                part.Beam("leather", new Vector3(lateral, 0.370f, 0.168f), new Vector3(lateral, 0.550f, 0.201f), 0.058f, 0.027f);
+                part.Beam("leather", new Vector3(lateral, 0.550f, 0.201f), new Vector3(lateral, 0.619f, 0.327f), 0.058f, 0.027f);
+                part.Beam("leather", new Vector3(lateral, 0.619f, 0.327f), new Vector3(lateral, 0.490f, 0.431f), 0.058f, 0.027f);
+                part.Beam("leather", new Vector3(lateral, 0.490f, 0.431f), new Vector3(lateral, 0.220f, 0.338f), 0.058f, 0.027f);
+                part.Box("aged_bronze", lateral, 0.405f, 0.411f, 0.057f, 0.046f, 0.019f);
+            }
+            part.Commit();
+            SurtlingFurnace.Fit(root, new Vector3(0f, 0.108f, -0.052f), 0.4f, null, power, true, null);
+        }
+    }
+
+    /// <summary>Warms the supplied forge mouth only while its backpack is actively worn.</summary>
+    internal sealed class SurtlingPackEngine : MonoBehaviour, IFurnacePower
+    {
+        [SerializeField] Transform pack;
+        [SerializeField] Vector3 mountPosition;
+        [SerializeField] Quaternion mountRotation;
+        ZNetView wearer;
+        Transform torso;
+
+        internal void Configure(Transform wornPack, Vector3 position, Quaternion rotation)
+        {
+            pack = wornPack;
+            mountPosition = position;
+            mountRotation = rotation;
+        }
+
+        void Start()
+        {
+            // On a ground copy there is no Player parent, so the pack is never repositioned and
+            // never burns.
+            wearer = GetComponentInParent<Player>()?.GetComponent<ZNetView>();
+            Transform anchor = transform.parent;
+            torso = anchor && anchor.parent ? anchor.parent : anchor;
+        }
+
+        /// <summary>
+        /// This runs after animation, so the model is pinned to the torso at the configured offset
+        /// every frame.
+        /// </summary>
+        void LateUpdate()
+        {
+            if (!wearer || !pack || !torso) return;
+            pack.SetPositionAndRotation(torso.TransformPoint(mountPosition), torso.rotation * mountRotation);
+        }
+
+        /// <summary>
+        /// Burning and lit states come from the wearer's synced ZDO, so other clients see the same
+        /// state.
+        /// </summary>
+        public bool IsBurning => wearer && wearer.IsValid() && wearer.GetZDO().GetInt("solrenia.fieldartillery.harvest.motor") != 0;
+        public bool Occupied => wearer && wearer.IsValid();
+        public bool HasFuel => Occupied && wearer.GetZDO().GetBool("solrenia.fieldartillery.surtling.pack.lit");
+        public bool Marine => false;
+        public float EngineLoad => 0.4f;
+    }
 }

@@ -237,7 +237,7 @@ namespace Solrenia.FieldArtillery
                 {
                     // A tap is used up by exactly one pulse.
                     state.TapUntil = 0f; state.NextWork = now + .19f;
-                    bool hasCoal = pack != null && (SurtlingBackpack.Fuel(pack) > 0 || SurtlingBackpack.FuelStack(cargo) != null || ReadFuel(equipped) > 0);
+                    bool hasCoal = pack != null && (SurtlingBackpack.Fuel(pack, PulsesPerCoal) > 0 || SurtlingBackpack.FuelStack(cargo) != null || ReadFuel(equipped) > 0);
                     // With no target, the motor spins as long as any fuel exists, and nothing is
                     // spent. Only a strike spends a pulse.
                     if (hasCoal && (!target || SpendFuel(equipped, pack, cargo)))
@@ -260,7 +260,7 @@ namespace Solrenia.FieldArtillery
             var view = ___m_nview.GetZDO();
             // Written only on change, so the ZDO is not re-sent every frame.
             if (view.GetInt(MotorKey) != motorHash) view.Set(MotorKey, motorHash);
-            bool packFuel = cargo != null && !__instance.IsDead() && SurtlingBackpack.HasFuel(pack, cargo);
+            bool packFuel = cargo != null && !__instance.IsDead() && SurtlingBackpack.HasFuel(pack, cargo, PulsesPerCoal);
             if (view.GetBool(PackFuelKey) != packFuel) view.Set(PackFuelKey, packFuel);
             // Collection runs every 0.16 s even with no tool out, and it still runs when no pack
             // is worn.
@@ -277,7 +277,7 @@ namespace Solrenia.FieldArtillery
         {
             // Fuel comes from pack pulses first, then from any remainder stored on the tool, and
             // last from one Coal out of the cargo.
-            int pulses = SurtlingBackpack.Fuel(pack);
+            int pulses = SurtlingBackpack.Fuel(pack, PulsesPerCoal);
             if (pulses == 0)
             {
                 pulses = ReadFuel(tool);
@@ -300,7 +300,7 @@ namespace Solrenia.FieldArtillery
         {
             if (!crafting && !appending && EquippedTool(item) != null && Player.m_localPlayer is { } player &&
                 SurtlingBackpack.Equipped(player) is { } pack)
-                __result += $"\nEngine fuel <color=orange>{SurtlingBackpack.FuelStack(SurtlingBackpack.Contents(pack))?.m_stack ?? 0} Coal</color> · {SurtlingBackpack.Fuel(pack)} work pulses";
+                __result += $"\nEngine fuel <color=orange>{SurtlingBackpack.FuelStack(SurtlingBackpack.Contents(pack))?.m_stack ?? 0} Coal</color> · {SurtlingBackpack.Fuel(pack, PulsesPerCoal)} work pulses";
         }
 
         /// <summary>

@@ -106,7 +106,7 @@ internal static class TowableArt
             var materials = renderer.sharedMaterials;
             // Works on a mesh copy so the shared asset's UVs are untouched; submesh s pairs with
             // material s.
-            var mesh = Object.Instantiate(source);
+            var mesh = UnityEngine.Object.Instantiate(source);
             var uvs = mesh.uv;
             for (var s = 0; s < materials.Length; s++)
             {

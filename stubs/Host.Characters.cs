@@ -42,6 +42,7 @@ public class HitData
     public Skills.SkillType m_skill;
     public ZDOID m_attacker = ZDOID.None;
     public string m_statusEffect;
+    public int m_statusEffectHash;
     public void SetAttacker(Character attacker) => m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;
     public Character GetAttacker() => Character.s_characters.FirstOrDefault(c => c.GetZDOID() == m_attacker);
     public float GetTotalDamage() => m_damage.GetTotalDamage();
@@ -81,7 +82,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public Vector3 GetEyePoint() => transform.position + Vector3.up * 1.6f;
     public Vector3 GetLookDir() => transform.forward;
     public virtual Vector3 GetAimDir(Vector3 fromPoint) => transform.forward;
-    public Transform GetVisual() => transform;
+    public GameObject GetVisual() => gameObject;
+    public bool CanMove() => !IsDead();
     public bool IsStaggering() => false;
     public bool InDodge() => false;
     public bool IsBlocking() => false;
@@ -198,6 +200,11 @@ public class Player : Humanoid
 
     public void SetWeaponLoaded(ItemDrop.ItemData weapon) => m_weaponLoaded = weapon;
     public void ResetLoadedWeapon() => m_weaponLoaded = null;
+    public bool GetActionProgress(out string name, out float progress, out MinorActionData data)
+    {
+        data = m_actionQueue.FirstOrDefault(); name = data?.m_progressText; progress = data == null || data.m_duration <= 0f ? 0f : data.m_time / data.m_duration;
+        return data != null;
+    }
     public bool IsReloadActionQueued() => m_actionQueue.Any(a => a.m_type == MinorActionData.ActionType.Reload);
     public void RemoveEquipAction(ItemDrop.ItemData item) => m_actionQueue.RemoveAll(a => a.m_item == item);
     public void QueueReloadAction()
@@ -207,7 +214,7 @@ public class Player : Humanoid
         m_actionQueue.Add(new MinorActionData { m_type = MinorActionData.ActionType.Reload, m_item = weapon, m_duration = weapon.m_shared.m_attack.m_reloadTime, m_animation = weapon.m_shared.m_attack.m_reloadAnimation });
     }
     // Runs the queued minor actions: a reload whose time has passed loads the weapon.
-    private void UpdateActionQueue(float dt)
+    public void UpdateActionQueue(float dt)
     {
         if (m_actionQueue.Count == 0) { m_actionAnimation = null; return; }
         var action = m_actionQueue[0];
@@ -227,7 +234,7 @@ public class Player : Humanoid
         if (attack && !InMinorAction()) StartAttack(null, false);
     }
     public bool TakeInput() => true;
-    private void Update()
+    public void Update()
     {
         UpdateWeaponLoading(GetCurrentWeapon(), Time.deltaTime);
         UpdateActionQueue(Time.deltaTime);
@@ -264,5 +271,6 @@ public class BaseAI : MonoBehaviour
 
 public class AnimationEffect : MonoBehaviour
 {
+    public Transform m_effectRoot;
     public void Effect(AnimationEvent e) { }
 }

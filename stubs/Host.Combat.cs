@@ -12,7 +12,7 @@ public class Attack
     public AttackType m_attackType = AttackType.Horizontal;
     public string m_attackAnimation = "", m_reloadAnimation = "";
     public GameObject m_attackProjectile;
-    public float m_attackStamina, m_burstInterval, m_damageMultiplier = 1f, m_projectileAccuracy = 10f, m_projectileVel = 10f, m_projectileVelMin = 2f;
+    public float m_attackStamina, m_attackHitNoise, m_projectileAccuracyMin, m_burstInterval, m_damageMultiplier = 1f, m_projectileAccuracy = 10f, m_projectileVel = 10f, m_projectileVelMin = 2f;
     public float m_recoilPushback, m_reloadTime = 2f, m_staggerMultiplier = 1f;
     public int m_projectiles = 1, m_projectileBursts = 1;
     public bool m_perBurstResourceUsage, m_requiresReload, m_skillAccuracy;
@@ -59,7 +59,7 @@ public class Attack
         return true;
     }
 
-    private void ProjectileAttackTriggered()
+    public void ProjectileAttackTriggered()
     {
         if (m_requiresReload && m_character is Player player) player.ResetLoadedWeapon();
         m_projectileBurstsFired = 0;
@@ -96,7 +96,8 @@ public class Projectile : MonoBehaviour
     public float m_ttl = 4f, m_gravity, m_aoe, m_hitNoise;
     public bool m_hideOnHit, m_onlySpawnedProjectilesDealDamage, m_respawnItemOnHit, m_stayAfterHitDynamic, m_stayAfterHitStatic;
     public EffectList m_hitEffects = new EffectList(), m_hitWaterEffects = new EffectList();
-    public GameObject m_spawnOnHit, m_spawnOnTtl, m_visual;
+    public GameObject m_spawnOnHit, m_visual;
+    public bool m_spawnOnTtl;
     private Character m_owner;
     private Vector3 m_vel;
     private HitData m_originalHitData;
@@ -131,7 +132,7 @@ public class Projectile : MonoBehaviour
         m_ttl -= dt;
         if (m_ttl <= 0f)
         {
-            if (m_spawnOnTtl != null) Spawn(m_spawnOnTtl, transform.position);
+            if (m_spawnOnTtl && m_spawnOnHit != null) Spawn(m_spawnOnHit, transform.position);
             Destroy(gameObject);
         }
     }
@@ -164,8 +165,9 @@ public class Aoe : MonoBehaviour
     public HitData.DamageTypes m_damage, m_damagePerLevel;
     public float m_radius = 4f, m_ttl = 4f, m_hitInterval = 1f, m_activationDelay, m_attackForce, m_backstabBonus = 4f, m_groundLavaValue = -1f;
     public int m_maxTargetsFromCenter;
-    public bool m_useAttackSettings = true, m_useCollider, m_hitOwner, m_hitFriendly = true, m_hitProps = true, m_hitTerrain = true, m_hitAfterTtl, m_ignorePVP, m_canRaiseSkill;
-    public StatusEffect m_statusEffect;
+    public Collider m_useCollider;
+    public string m_statusEffect = "";
+    public bool m_useAttackSettings = true, m_hitOwner, m_hitFriendly = true, m_hitProps = true, m_hitTerrain = true, m_hitAfterTtl, m_ignorePVP, m_canRaiseSkill;
     public EffectList m_initiateEffect = new EffectList();
     public GameObject m_spawnOnHitTerrain;
     private Character m_owner;
@@ -186,7 +188,7 @@ public class Aoe : MonoBehaviour
         foreach (var collider in Physics.OverlapSphere(transform.position, m_radius, -1, QueryTriggerInteraction.UseGlobal)) OnHit(collider, collider.ClosestPoint(transform.position));
     }
 
-    private bool OnHit(Collider collider, Vector3 hitPoint)
+    public bool OnHit(Collider collider, Vector3 hitPoint)
     {
         var target = Projectile.FindHitObject(collider).GetComponent<IDestructible>();
         if (target == null) return false;

@@ -10,9 +10,10 @@ using UnityEngine.UI;
 public class UIGroupHandler : MonoBehaviour
 {
     public bool m_active;
+    public bool IsActive => m_active;
 }
 
-public class InventoryElement
+public class InventoryElement : MonoBehaviour
 {
     public GameObject m_go;
     public Vector2i m_pos;
@@ -43,7 +44,13 @@ public class InventoryGrid : MonoBehaviour
     {
         m_inventory = inventory;
         int needed = inventory.GetWidth() * inventory.GetHeight();
-        while (m_elements.Count < needed) m_elements.Add(new InventoryElement { m_pos = new Vector2i(m_elements.Count % inventory.GetWidth(), m_elements.Count / inventory.GetWidth()) });
+        while (m_elements.Count < needed)
+        {
+            var element = new GameObject("element").AddComponent<InventoryElement>();
+            element.transform.SetParent(m_gridRoot != null ? m_gridRoot : transform, false);
+            element.m_pos = new Vector2i(m_elements.Count % inventory.GetWidth(), m_elements.Count / inventory.GetWidth());
+            m_elements.Add(element);
+        }
         foreach (var element in m_elements) element.m_used = inventory.GetItemAt(element.m_pos.x, element.m_pos.y) != null;
     }
     private InventoryElement GetElement(int x, int y, int width) => m_elements.FirstOrDefault(e => e.m_pos.x == x && e.m_pos.y == y);

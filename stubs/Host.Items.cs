@@ -19,6 +19,9 @@ public class ItemDrop : MonoBehaviour
         s_instances.Add(this);
     }
     private void OnDestroy() => s_instances.Remove(this);
+    public void Load() { }
+    public void RequestOwn() => GetComponent<ZNetView>()?.ClaimOwnership();
+    public void SetStack(int stack) => m_itemData.m_stack = stack;
 
     [Serializable]
     public class ItemData
@@ -43,7 +46,8 @@ public class ItemDrop : MonoBehaviour
             copy.m_customData = new Dictionary<string, string>(m_customData);
             return copy;
         }
-        public float GetWeight() => m_shared.m_weight * m_stack;
+        public float GetWeight(int worldLevel = -1) => m_shared.m_weight * m_stack;
+        public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
         public float GetNonStackedWeight() => m_shared.m_weight;
         public bool IsWeapon() => m_shared.m_itemType is ItemType.OneHandedWeapon or ItemType.Bow or ItemType.TwoHandedWeapon or ItemType.TwoHandedWeaponLeft or ItemType.Torch;
         public bool IsEquipable() => IsWeapon() || m_shared.m_itemType is ItemType.Shield or ItemType.Utility or ItemType.Tool or ItemType.Ammo or ItemType.Shoulder;
@@ -110,7 +114,10 @@ public class Inventory
     public bool HaveItem(string name, bool matchWorldLevel = true) => m_inventory.Any(i => i.m_shared.m_name == name);
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) =>
         m_inventory.Where(i => (name == null || i.m_shared.m_name == name) && (quality < 0 || i.m_quality == quality)).Sum(i => i.m_stack);
-    public bool IsTeleportable() => m_inventory.All(i => i.m_shared.m_teleportable);
+    public int FindFreeStackSpace(string name, float worldLevel) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_shared.m_maxStackSize - i.m_stack);
+    public void MoveAll(Inventory fromInventory) { foreach (var item in fromInventory.GetAllItems().ToList()) MoveItemToThis(fromInventory, item); }
+    public bool StackAll(Inventory fromInventory, bool message = false) { foreach (var item in fromInventory.GetAllItems().Where(i => HaveItem(i.m_shared.m_name)).ToList()) MoveItemToThis(fromInventory, item); return true; }
+    public bool IsTeleportable(bool allowAllItems = false) => allowAllItems || m_inventory.All(i => i.m_shared.m_teleportable);
 
     private Vector2i? FreeSlot()
     {
@@ -234,7 +241,7 @@ public class Inventory
 public class Piece : MonoBehaviour
 {
     public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture, Max, All = 100 }
-    [Flags] public enum UsageTagFlags { None = 0, Crafter = 1, Builder = 2 }
+    [Flags] public enum UsageTagFlags { None = 0, Crafter = 1, Builder = 2, IsSiegeEmplacement = 4 }
     [Serializable]
     public class Requirement
     {
@@ -251,6 +258,8 @@ public class Piece : MonoBehaviour
     public Requirement[] m_resources = new Requirement[0];
     public bool m_canBeRemoved = true;
     public EffectList m_placeEffect = new EffectList();
+    public long m_creator;
+    public long GetCreator() => m_creator;
 }
 
 public class PieceTable : MonoBehaviour
@@ -281,6 +290,11 @@ public class Recipe : ScriptableObject
 public class Container : MonoBehaviour
 {
     public string m_name = "Container";
+    public Sprite m_bkg;
+    public bool m_checkGuardStone;
+    public GameObject m_open, m_closed;
+    public EffectList m_openEffects = new EffectList(), m_closeEffects = new EffectList();
+    public ZNetView m_rootObjectOverride;
     public int m_width = 3, m_height = 2;
     private Inventory m_inventory;
     private ZNetView m_nview;
@@ -335,8 +349,10 @@ public class Skills
 
 public class StatusEffect : ScriptableObject
 {
-    public string m_name = "";
+    public string m_name = "", m_tooltip = "";
+    public Sprite m_icon;
     public int NameHash() => name.GetStableHashCode();
+    public virtual string GetIconText() => "";
 }
 
 [Serializable]

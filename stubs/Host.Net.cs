@@ -60,6 +60,8 @@ public class ZDO
     public void Set(string name, ZDOID value) => values[name.GetStableHashCode()] = value;
     public void Set(string name, byte[] value) => values[name.GetStableHashCode()] = value;
     public void Set(int hash, int value) => values[hash] = value;
+    public void Set(string name, int value, bool okForNotOwner) => Set(name, value);
+    public void Set(int hash, int value, bool okForNotOwner) => Set(hash, value);
     public void Set(int hash, float value) => values[hash] = value;
     public void Set(int hash, long value) => values[hash] = value;
     public void Set(int hash, bool value) => values[hash] = value;
@@ -161,6 +163,7 @@ public class ZPackage
     public byte[] GetArray() => stream.ToArray();
     public string GetBase64() => Convert.ToBase64String(GetArray());
     public void SetPos(int pos) => stream.Position = pos;
+    public int GetPos() => (int)stream.Position;
     public void Write(int v) => writer.Write(v);
     public void Write(uint v) => writer.Write(v);
     public void Write(long v) => writer.Write(v);
@@ -194,7 +197,7 @@ public class ZSFX : MonoBehaviour
 {
     public AudioClip[] m_audioClips = new AudioClip[0];
     public float m_minPitch = 1f, m_maxPitch = 1f, m_minVol = 1f, m_maxVol = 1f;
-    public int m_maxConcurrentSources;
+    public int m_maxConcurrentSources, m_hash;
     public void Play() { var source = GetComponent<AudioSource>(); if (source != null && m_audioClips.Length > 0) { source.clip = m_audioClips[0]; source.Play(); } }
     public void Stop() => GetComponent<AudioSource>()?.Stop();
 }
@@ -267,4 +270,39 @@ public class Minimap : MonoBehaviour
 public class ClutterSystem : MonoBehaviour
 {
     public static ClutterSystem instance;
+    public void ResetGrass(Vector3 center, float radius) { }
+}
+
+public class TextViewer : MonoBehaviour
+{
+    public static TextViewer instance;
+    public bool IsVisible() => false;
+}
+
+public class ZoneSystem : MonoBehaviour
+{
+    public static ZoneSystem instance;
+    public float m_waterLevel = 30f;
+}
+
+public static class Location
+{
+    public static bool IsInsideNoBuildLocation(Vector3 point) => false;
+}
+
+public class TimedDestruction : MonoBehaviour
+{
+    public float m_timeout = 1f;
+    public bool m_triggerOnAwake, m_forceTakeOwnershipAndDestroy;
+    private void Awake() { if (m_triggerOnAwake) Destroy(gameObject, m_timeout); }
+}
+
+public class VisEquipment : MonoBehaviour
+{
+    public Transform m_backTool;
+}
+
+public class WeaponLoadState : MonoBehaviour
+{
+    public GameObject m_loaded, m_unloaded;
 }

@@ -6,7 +6,7 @@ using System.Linq;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
-public static class StableHash
+public static class StringExtensionMethods
 {
     // A deterministic string hash (the same on every run and machine).
     public static int GetStableHashCode(this string text)
@@ -35,7 +35,7 @@ public class ZNetScene : MonoBehaviour
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
     private Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
-    private void Awake()
+    public void Awake()
     {
         instance = this;
         foreach (GameObject prefab in m_prefabs) if (prefab != null) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
@@ -52,7 +52,7 @@ public class ObjectDB : MonoBehaviour
     public List<Recipe> m_recipes = new List<Recipe>();
     public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
     private Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
-    private void Awake()
+    public void Awake()
     {
         instance = this;
         UpdateItemHashes();

@@ -67,6 +67,8 @@ public class WearNTear : MonoBehaviour, IDestructible
 
 public class Smelter : MonoBehaviour
 {
+    [Serializable] public class ItemConversion { public ItemDrop m_from, m_to; }
+    public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public int m_fuelPerProduct = 2;
     public float m_secPerProduct = 30f;
 }
@@ -102,7 +104,7 @@ public class TreeBase : MonoBehaviour, IDestructible
     public DropTable m_dropWhenDestroyed = new DropTable();
     public GameObject m_spawnOnDamage, m_logPrefab;
     private ZNetView m_nview;
-    private void Awake()
+    public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_nview?.Register<HitData>("RPC_Damage", RPC_Damage);
@@ -178,6 +180,7 @@ public class Heightmap : MonoBehaviour
         return Mathf.Abs(d.x) <= half + radius && Mathf.Abs(d.z) <= half + radius;
     }
     public Texture2D GetPaintMask() => m_paintMask;
+    public void Poke(float delay, bool fast) => Regenerate();
     public Color GetPaintMask(int x, int y) => m_paintMask.GetPixel(x, y);
     public float GetHeight(int x, int z) => transform.position.y;
     public bool GetWorldHeight(Vector3 worldPos, out float height) { height = transform.position.y; return Covers(worldPos, 0f); }
@@ -219,7 +222,7 @@ public class TerrainComp : MonoBehaviour
     private Heightmap m_hmap;
     internal Color[] PaintMask => m_paintMask;
     internal bool[] ModifiedPaint => m_modifiedPaint;
-    private void Awake() => s_instances.Add(this);
+    public void Awake() => s_instances.Add(this);
     private void OnDestroy() => s_instances.Remove(this);
     internal void Initialize(Heightmap map)
     {

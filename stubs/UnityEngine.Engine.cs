@@ -31,6 +31,20 @@ namespace UnityEngine
         public static Rendering.GraphicsDeviceType graphicsDeviceType { get; set; } = Rendering.GraphicsDeviceType.Null;
     }
 
+    public enum RenderTextureFormat { ARGB32, Default }
+    // A render target holds the texture last blitted into it; nothing is drawn.
+    public sealed class RenderTexture : Texture
+    {
+        public static RenderTexture active { get; set; }
+        internal Texture source;
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => new RenderTexture { width = width, height = height };
+        public static void ReleaseTemporary(RenderTexture temp) { }
+    }
+    public static class Graphics
+    {
+        public static void Blit(Texture source, RenderTexture dest) => dest.source = source;
+        public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) => dest.source = source;
+    }
     public static class Application
     {
         public static bool isBatchMode => true;
@@ -203,6 +217,7 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) => props[name] = value;
         public void SetTexture(int id, Texture value) => props["#" + id] = value;
         public Texture GetTexture(string name) => props.TryGetValue(name, out object v) ? v as Texture : null;
+        public void SetOverrideTag(string tag, string value) => props["tag:" + tag] = value;
         public void EnableKeyword(string k) => keywords.Add(k);
         public void DisableKeyword(string k) => keywords.Remove(k);
         public bool IsKeywordEnabled(string k) => keywords.Contains(k);
@@ -242,6 +257,7 @@ namespace UnityEngine
         public void SetPixels(Color[] c) { Readable(); pixels = c.Select(p => (Color32)p).ToArray(); }
         public Color32[] GetPixels32() { Readable(); return (Color32[])pixels.Clone(); }
         public void SetPixels32(Color32[] c) { Readable(); pixels = (Color32[])c.Clone(); }
+        public void ReadPixels(Rect source, int destX, int destY) { Readable(); if (RenderTexture.active?.source is Texture2D t) for (int y = 0; y < (int)source.height && y + destY < height; y++) for (int x = 0; x < (int)source.width && x + destX < width; x++) pixels[(y + destY) * width + x + destX] = t.pixels[Mathf.Min(y, t.height - 1) * t.width + Mathf.Min(x, t.width - 1)]; }
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
@@ -293,13 +309,14 @@ namespace UnityEngine
     public sealed class GradientAlphaKey { public float alpha, time; public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; } }
     public sealed class Gradient
     {
-        public GradientColorKey[] colorKeys { get; private set; } = new GradientColorKey[0];
-        public GradientAlphaKey[] alphaKeys { get; private set; } = new GradientAlphaKey[0];
+        public GradientColorKey[] colorKeys { get; set; } = new GradientColorKey[0];
+        public GradientAlphaKey[] alphaKeys { get; set; } = new GradientAlphaKey[0];
         public void SetKeys(GradientColorKey[] colors, GradientAlphaKey[] alphas) { colorKeys = colors; alphaKeys = alphas; }
     }
     public struct Keyframe { public float time, value; public Keyframe(float time, float value) { this.time = time; this.value = value; } }
     public sealed class AnimationCurve
     {
+        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
         public Keyframe[] keys;
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
         public float Evaluate(float t)
@@ -319,8 +336,10 @@ namespace UnityEngine
     public enum ParticleSystemCollisionType { Planes, World }
     public enum ParticleSystemCollisionQuality { High, Medium, Low }
 
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
     public sealed class ParticleSystem : Component
     {
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { isPlaying = false; if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) Clear(); }
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
         internal T Get<T>(string key, T fallback = default) => values.TryGetValue(key, out object v) ? (T)v : fallback;
         internal void Set(string key, object value) => values[key] = value;
@@ -498,6 +517,7 @@ namespace UnityEngine.Rendering
 {
     public enum GraphicsDeviceType { Null = 4, Direct3D11 = 2, OpenGLCore = 17, Vulkan = 21 }
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
 }
 
 namespace UnityEngine.Audio
