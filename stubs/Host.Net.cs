@@ -106,6 +106,7 @@ public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     private double time;
+    private void Awake() => instance = this;
     public double GetTimeSeconds() => Time.timeAsDouble + time;
     public DateTime GetTime() => new DateTime(2000, 1, 1).AddSeconds(GetTimeSeconds());
     public bool IsServer() => true;
@@ -239,6 +240,7 @@ public class MessageHud : MonoBehaviour
 {
     public enum MessageType { TopLeft = 1, Center }
     public static MessageHud instance;
+    private void Awake() => instance = this;
     public readonly List<string> m_shown = new List<string>();
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null) => m_shown.Add(text);
 }
@@ -282,6 +284,7 @@ public class TextViewer : MonoBehaviour
 public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
+    private void Awake() => instance = this;
     public float m_waterLevel = 30f;
 }
 
