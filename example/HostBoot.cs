@@ -121,7 +121,7 @@ namespace FieldArtillery.Example
                 yield return vfx;
             }
 
-            var cart = Prefab("Cart", typeof(ZNetView), typeof(Rigidbody));
+            var cart = Prefab("Cart", typeof(ZNetView), typeof(Rigidbody), typeof(Piece), typeof(WearNTear));
             Look(cart, "Planks5c_low");
             cart.GetComponent<MeshRenderer>().sharedMaterial.mainTexture.name = "Planks5c_low";
             var wheels = new List<Rigidbody>();
@@ -216,6 +216,11 @@ namespace FieldArtillery.Example
                 var model = new GameObject("model");
                 model.transform.SetParent(attach.transform, false);
                 Look(model, "bolts");
+                var loaded = new GameObject("loaded bolt");
+                loaded.transform.SetParent(attach.transform, false);
+                Look(loaded, "bolts_d");
+                attach.GetComponent<WeaponLoadState>().m_loaded = loaded;
+                attach.GetComponent<WeaponLoadState>().m_unloaded = model;
                 var shared = crossbow.GetComponent<ItemDrop>().m_itemData.m_shared;
                 shared.m_damages = new HitData.DamageTypes { m_pierce = 100f };
                 shared.m_skillType = Skills.SkillType.Crossbows;

@@ -62,9 +62,10 @@ internal static class Files
         return Meshes[name] = (mesh, slots.ToArray());
     }
 
-    /// <summary>Reads a RIFF WAVE file of 16-bit PCM samples into a clip named after the file.</summary>
+    /// <summary>Reads a RIFF WAVE file of 16-bit PCM samples into a clip named after the file; no name, no clip.</summary>
     internal static AudioClip Sound(IModHost host, string name)
     {
+        if (name == null) return null;
         if (Sounds.TryGetValue(name, out var cached)) return cached;
         var data = host.ReadAsset("sounds/" + name + ".wav");
         int channels = 1, frequency = 44100, position = 12;

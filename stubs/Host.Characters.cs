@@ -174,6 +174,8 @@ public class Player : Humanoid
     private long m_playerID;
     private IDoodadController m_doodadController;
     private GameObject m_attached;
+    private Transform m_attachPoint;
+    private Vector3 m_detachOffset;
     // Every message shown to this player, latest last.
     public readonly List<string> m_messages = new List<string>();
     // The controls of the latest SetControls call.
@@ -259,9 +261,18 @@ public class Player : Humanoid
     public void StartDoodadControl(IDoodadController shipControl) => m_doodadController = shipControl;
     public void StopDoodadControl() => m_doodadController = null;
     public IDoodadController GetDoodadController() => m_doodadController;
-    public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset, Transform cameraPos = null) => m_attached = colliderRoot;
-    public void AttachStop() => m_attached = null;
-    public Transform GetAttachPoint() => m_attached != null ? m_attached.transform : null;
+    public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset, Transform cameraPos = null)
+    {
+        m_attached = colliderRoot; m_attachPoint = attachPoint; m_detachOffset = detachOffset;
+        if (attachPoint != null) transform.position = attachPoint.position;
+    }
+    // Leaves the seat at the detach offset, taken in the attach point's space.
+    public void AttachStop()
+    {
+        if (m_attached != null && m_attachPoint != null) transform.position = m_attachPoint.TransformPoint(m_detachOffset);
+        m_attached = null; m_attachPoint = null;
+    }
+    public Transform GetAttachPoint() => m_attachPoint;
 }
 
 public class BaseAI : MonoBehaviour

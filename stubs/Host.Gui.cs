@@ -100,11 +100,10 @@ public class InventoryGui : MonoBehaviour
         if (m_currentContainer != null) m_containerGrid?.UpdateInventory(m_currentContainer.GetInventory(), null, m_dragItem);
     }
     private void UpdateCraftingPanel(bool focusView = false) { }
-    private void SetActiveGroup(int index, bool playSound) { for (int i = 0; i < m_uiGroups.Length; i++) m_uiGroups[i].m_active = i == index; }
     private void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount) { m_dragItem = item; m_dragInventory = inventory; }
     private void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos, InventoryGrid.Modifier mod) { }
     private void OnRightClickItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos) { }
     private void DoCrafting(Player player) { }
     public static bool SetupRequirement(Transform elementRoot, Piece.Requirement req, Player player, bool craft, int quality, int craftMultiplier = 1) => req.m_resItem != null;
-    private void ActivateGroup(UIGroupHandler group, bool active) => group.m_active = active;
+    private void SetActiveGroup(UIGroupHandler group, bool active) => group.m_active = active;
 }

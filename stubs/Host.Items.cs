@@ -10,9 +10,11 @@ public class ItemDrop : MonoBehaviour
 {
     private static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
     public ItemData m_itemData = new ItemData();
+    private ZNetView m_nview;
 
     private void Awake()
     {
+        m_nview = GetComponent<ZNetView>();
         // A fresh copy of the prefab's data for this instance, as the engine deserialises it.
         m_itemData = m_itemData.Clone();
         if (m_itemData.m_dropPrefab == null) m_itemData.m_dropPrefab = ObjectDB.instance?.GetItemPrefab(Utils.GetPrefabName(gameObject));
@@ -20,7 +22,7 @@ public class ItemDrop : MonoBehaviour
     }
     private void OnDestroy() => s_instances.Remove(this);
     public void Load() { }
-    public void RequestOwn() => GetComponent<ZNetView>()?.ClaimOwnership();
+    public void RequestOwn() => m_nview?.ClaimOwnership();
     public void SetStack(int stack) => m_itemData.m_stack = stack;
 
     [Serializable]

@@ -89,7 +89,8 @@ public class Destructible : MonoBehaviour, IDestructible
     public float m_health = 1f;
     public DestructibleType m_destructibleType = DestructibleType.Default;
     public GameObject m_spawnWhenDestroyed;
-    public void Damage(HitData hit)
+    public void Damage(HitData hit) => RPC_Damage(0L, hit);
+    private void RPC_Damage(long sender, HitData hit)
     {
         m_health -= hit.GetTotalDamage();
         if (m_health > 0f) return;
@@ -124,9 +125,26 @@ public class TreeBase : MonoBehaviour, IDestructible
     }
 }
 
-public class TreeLog : Destructible { }
-public class MineRock : Destructible { }
-public class MineRock5 : Destructible { }
+public class TreeLog : MonoBehaviour, IDestructible
+{
+    public float m_health = 60f;
+    public void Damage(HitData hit) => RPC_Damage(0L, hit);
+    private void RPC_Damage(long sender, HitData hit) { m_health -= hit.GetTotalDamage(); if (m_health <= 0f) Destroy(gameObject); }
+}
+
+public class MineRock : MonoBehaviour, IDestructible
+{
+    public float m_health = 100f;
+    public void Damage(HitData hit) => RPC_Hit(0L, hit, 0);
+    private void RPC_Hit(long sender, HitData hit, int hitAreaIndex) { m_health -= hit.GetTotalDamage(); if (m_health <= 0f) Destroy(gameObject); }
+}
+
+public class MineRock5 : MonoBehaviour, IDestructible
+{
+    public float m_health = 100f;
+    public void Damage(HitData hit) => RPC_Damage(0L, hit);
+    private void RPC_Damage(long sender, HitData hit) { m_health -= hit.GetTotalDamage(); if (m_health <= 0f) Destroy(gameObject); }
+}
 
 public class PrivateArea : MonoBehaviour
 {
@@ -195,9 +213,12 @@ public class Heightmap : MonoBehaviour
     {
         var comp = TerrainComp.FindTerrainCompiler(transform.position);
         if (comp != null) return comp;
-        comp = new GameObject("_TerrainCompiler").AddComponent<TerrainComp>();
-        comp.transform.position = transform.position;
-        comp.Initialize(this);
+        var holder = new GameObject("_TerrainCompiler");
+        holder.SetActive(false);
+        holder.transform.position = transform.position;
+        holder.AddComponent<ZNetView>();
+        comp = holder.AddComponent<TerrainComp>();
+        holder.SetActive(true);
         return comp;
     }
     // Copies the terrain compiler's paint onto the mask.
@@ -218,11 +239,20 @@ public class TerrainComp : MonoBehaviour
     private Color[] m_paintMask = new Color[0];
     private bool[] m_modifiedPaint = new bool[0];
     private int m_operations;
+    private Vector3 m_lastOpPoint;
     private float m_lastOpRadius;
     private Heightmap m_hmap;
+    private ZNetView m_nview;
     internal Color[] PaintMask => m_paintMask;
     internal bool[] ModifiedPaint => m_modifiedPaint;
-    public void Awake() => s_instances.Add(this);
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        var maps = new List<Heightmap>();
+        Heightmap.FindHeightmap(transform.position, 0f, maps);
+        if (maps.Count > 0) Initialize(maps[0]);
+        s_instances.Add(this);
+    }
     private void OnDestroy() => s_instances.Remove(this);
     internal void Initialize(Heightmap map)
     {
@@ -231,5 +261,6 @@ public class TerrainComp : MonoBehaviour
         m_paintMask = new Color[n]; m_modifiedPaint = new bool[n];
     }
     public static TerrainComp FindTerrainCompiler(Vector3 pos) => s_instances.FirstOrDefault(c => c.m_hmap != null && Utils.DistanceXZ(c.transform.position, pos) <= c.m_hmap.m_width * c.m_hmap.m_scale * 0.5f);
-    private void Save() => m_operations++;
+    // Writes the edit count to the network object, where the terrain data is kept.
+    private void Save(bool clearModifications) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("operations", m_operations); }
 }

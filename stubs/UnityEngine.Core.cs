@@ -105,22 +105,32 @@ namespace UnityEngine
             if (from is Behaviour b) ((Behaviour)to).enabledFlag = b.enabledFlag;
         }
 
-        private static object Remap(object value, Dictionary<object, object> map)
+        // Engine objects inside the copied tree are pointed at their copies; serializable plain classes,
+        // their arrays and lists are copied by value, as the engine's serializer does.
+        private static object Remap(object value, Dictionary<object, object> map, int depth = 0)
         {
-            if (value == null || map == null) return value;
+            if (value == null || map == null || depth > 10) return value;
             if (map.TryGetValue(value, out object mapped)) return mapped;
-            if (value is Array array && typeof(Object).IsAssignableFrom(array.GetType().GetElementType()))
+            Type vt = value.GetType();
+            if (value is Array array && !vt.GetElementType().IsPrimitive)
             {
                 Array copy = (Array)array.Clone();
-                for (int i = 0; i < copy.Length; i++) copy.SetValue(Remap(copy.GetValue(i), map), i);
+                for (int i = 0; i < copy.Length; i++) copy.SetValue(Remap(copy.GetValue(i), map, depth + 1), i);
                 return copy;
             }
-            Type vt = value.GetType();
-            if (vt.IsGenericType && vt.GetGenericTypeDefinition() == typeof(List<>) && typeof(Object).IsAssignableFrom(vt.GetGenericArguments()[0]))
+            if (vt.IsGenericType && vt.GetGenericTypeDefinition() == typeof(List<>))
             {
                 var list = (IList)Activator.CreateInstance(vt);
-                foreach (object item in (IList)value) list.Add(Remap(item, map));
+                foreach (object item in (IList)value) list.Add(Remap(item, map, depth + 1));
                 return list;
+            }
+            if (vt.IsClass && !(value is Object) && !(value is string) && vt.IsSerializable && vt.Assembly != typeof(object).Assembly && !typeof(Delegate).IsAssignableFrom(vt))
+            {
+                object copy = RuntimeHelpers.GetUninitializedObject(vt);
+                for (Type t = vt; t != null && t != typeof(object); t = t.BaseType)
+                    foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        f.SetValue(copy, Remap(f.GetValue(value), map, depth + 1));
+                return copy;
             }
             return value;
         }
