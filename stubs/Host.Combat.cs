@@ -2,6 +2,7 @@
 // an attack takes ammo and fires its projectiles; projectiles fly, hit and spawn; an area damages what it covers.
 using System;
 using System.Linq;
+using System.Collections.Generic;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -172,6 +173,7 @@ public class Aoe : MonoBehaviour
     public GameObject m_spawnOnHitTerrain;
     private Character m_owner;
     private float m_hitTimer, m_age;
+    private readonly HashSet<GameObject> m_hitList = new HashSet<GameObject>();
 
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo) => m_owner = owner;
 
@@ -182,10 +184,16 @@ public class Aoe : MonoBehaviour
         m_age += dt;
         if (m_age < m_activationDelay) return;
         if (m_ttl > 0f && m_age > m_ttl + m_activationDelay) { Destroy(gameObject); return; }
-        m_hitTimer -= dt;
-        if (m_hitTimer > 0f) return;
-        m_hitTimer = m_hitInterval;
-        foreach (var collider in Physics.OverlapSphere(transform.position, m_radius, -1, QueryTriggerInteraction.UseGlobal)) OnHit(collider, collider.ClosestPoint(transform.position));
+        // With a hit interval the targets are hit again each interval; without one, once each.
+        if (m_hitInterval > 0f)
+        {
+            m_hitTimer -= dt;
+            if (m_hitTimer > 0f) return;
+            m_hitTimer = m_hitInterval;
+            m_hitList.Clear();
+        }
+        foreach (var collider in Physics.OverlapSphere(transform.position, m_radius, -1, QueryTriggerInteraction.UseGlobal))
+            if (!m_hitList.Contains(Projectile.FindHitObject(collider))) OnHit(collider, collider.ClosestPoint(transform.position));
     }
 
     public bool OnHit(Collider collider, Vector3 hitPoint)
@@ -193,6 +201,7 @@ public class Aoe : MonoBehaviour
         var target = Projectile.FindHitObject(collider).GetComponent<IDestructible>();
         if (target == null) return false;
         if (target is Character c && c == m_owner && !m_hitOwner) return false;
+        m_hitList.Add(((Component)target).gameObject);
         var hit = new HitData { m_damage = m_damage, m_point = hitPoint, m_dir = (hitPoint - transform.position).normalized, m_hitCollider = collider, m_pushForce = m_attackForce };
         hit.SetAttacker(m_owner);
         target.Damage(hit);
