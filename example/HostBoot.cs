@@ -80,8 +80,10 @@ namespace FieldArtillery.Example
 
         private static GameObject Prefab(string name, params Type[] components)
         {
-            var prefab = new GameObject(name, components);
+            // Parented under the inactive root before its components come, so none of them wakes.
+            var prefab = new GameObject(name);
             prefab.transform.SetParent(prefabs, false);
+            foreach (var type in components) prefab.AddComponent(type);
             return prefab;
         }
 
@@ -116,7 +118,7 @@ namespace FieldArtillery.Example
             {
                 var vfx = Prefab(name);
                 var particles = new GameObject("trail").AddComponent<ParticleSystem>();
-                particles.gameObject.AddComponent<ParticleSystemRenderer>().sharedMaterial = Surface(name);
+                particles.GetComponent<ParticleSystemRenderer>().sharedMaterial = Surface(name);
                 particles.transform.SetParent(vfx.transform, false);
                 yield return vfx;
             }
@@ -174,7 +176,6 @@ namespace FieldArtillery.Example
 
             var bolt = Prefab("arbalest_projectile_blackmetal", typeof(ZNetView), typeof(Projectile));
             var trail = new GameObject("trail").AddComponent<ParticleSystem>();
-            trail.gameObject.AddComponent<ParticleSystemRenderer>();
             trail.transform.SetParent(bolt.transform, false);
             Look(bolt, "bolts_d");
             yield return bolt;

@@ -185,7 +185,8 @@ public class Player : Humanoid
     {
         base.Awake();
         s_players.Add(this);
-        m_playerID = GetZDOID().UserID;
+        m_playerID = 1000L + GetZDOID().ID;
+        GetZDO()?.Set(ZDOVars.s_playerID, m_playerID);
     }
     protected override void OnDestroy() { base.OnDestroy(); s_players.Remove(this); if (m_localPlayer == this) m_localPlayer = null; }
     public static Player GetPlayer(long playerID) => s_players.FirstOrDefault(p => p.GetPlayerID() == playerID);
@@ -259,7 +260,12 @@ public class Player : Humanoid
     }
 
     public void StartDoodadControl(IDoodadController shipControl) => m_doodadController = shipControl;
-    public void StopDoodadControl() => m_doodadController = null;
+    public void StopDoodadControl()
+    {
+        var controller = m_doodadController;
+        m_doodadController = null;
+        controller?.OnUseStop(this);
+    }
     public IDoodadController GetDoodadController() => m_doodadController;
     public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset, Transform cameraPos = null)
     {

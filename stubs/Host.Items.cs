@@ -321,14 +321,16 @@ public class Container : MonoBehaviour
         m_inventory.Save(pkg);
         m_nview.GetZDO().Set("items", pkg.GetBase64());
     }
-    private void Load()
+    // Reads the stored items back; false when nothing is stored.
+    private bool Load()
     {
-        if (m_nview == null || !m_nview.IsValid()) return;
+        if (m_nview == null || !m_nview.IsValid()) return false;
         string data = m_nview.GetZDO().GetString("items");
-        if (data == "") return;
+        if (data == "") return false;
         var callback = m_inventory.m_onChanged; m_inventory.m_onChanged = null;
         m_inventory.Load(new ZPackage(data));
         m_inventory.m_onChanged = callback;
+        return true;
     }
     public bool TakeAll(Humanoid character)
     {

@@ -28,7 +28,14 @@ public static class StringExtensionMethods
 public interface Hoverable { string GetHoverText(); string GetHoverName(); }
 public interface Interactable { bool Interact(Humanoid user, bool hold, bool alt); bool UseItem(Humanoid user, ItemDrop.ItemData item); }
 public interface IDestructible { void Damage(HitData hit); }
-public interface IDoodadController { }
+public interface IDoodadController
+{
+    void OnUseStop(Player player);
+    void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block);
+    Component GetControlledComponent();
+    Vector3 GetPosition();
+    bool IsValid();
+}
 
 public class ZNetScene : MonoBehaviour
 {

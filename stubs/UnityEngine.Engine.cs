@@ -337,6 +337,7 @@ namespace UnityEngine
     public enum ParticleSystemCollisionQuality { High, Medium, Low }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
     {
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { isPlaying = false; if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) Clear(); }

@@ -1,4 +1,5 @@
 // Shared test setup: the plug-in started once through the example's host boot, and plain scene props.
+using System.Linq;
 using FieldArtillery.Example;
 using UnityEngine;
 using Xunit;
@@ -14,14 +15,21 @@ namespace FieldArtillery.Tests
     {
         internal static void Start() => HostBoot.Start();
 
-        // A flat solid floor under the origin.
-        internal static GameObject Ground()
+        // A flat solid floor with its top at the given point; each test builds at its own spot.
+        internal static GameObject Ground(Vector3 at = default)
         {
             var ground = new GameObject("ground") { layer = LayerMask.NameToLayer("terrain") };
-            ground.transform.position = new Vector3(0f, -0.5f, 0f);
-            ground.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
+            ground.transform.position = at + Vector3.down * 0.5f;
+            ground.AddComponent<BoxCollider>().size = new Vector3(60f, 1f, 60f);
             return ground;
         }
+
+        // A copy of a registered prefab, awake in the world.
+        internal static T Spawn<T>(string prefab, Vector3 at) where T : Component =>
+            Object.Instantiate(HostBoot.Scene.GetPrefab(prefab), at, Quaternion.identity).GetComponent<T>();
+
+        internal static int Count(Humanoid who, string prefab) =>
+            who.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
         // A wild creature with a network view and a body on the character layer.
         internal static Character Creature(Vector3 position, bool tamed = false)
