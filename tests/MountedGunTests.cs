@@ -60,5 +60,77 @@ namespace FieldArtillery.Tests
             StandInLoop.Run(2);
             Assert.Null(Gun.Manned);
         }
+        [Fact]
+        public void MaximAimsWithinItsLimitsAndJamsPastItsHeatLimit()
+        {
+            Stage.Start();
+            var at = new Vector3(300f, 0f, 0f);
+            Stage.Ground(at);
+            var gun = Stage.Spawn<Gun>("bf_maxim_turret", at);
+            var player = HostBoot.SpawnPlayer(at + new Vector3(0f, 0f, -1.5f));
+            HostBoot.Give(player, "bf_maxim_belt", 1);
+            StandInLoop.Run(2);
+            Assert.True(gun.GetComponentInChildren<Slot>().Interact(player, false, false));
+            StandInLoop.Run(2);
+            Assert.Equal(250, gun.Rounds);
+            Assert.True(gun.GetComponentInChildren<Grips>().Interact(player, false, false));
+            StandInLoop.Run(2);
+
+            gun.ApplyControlls(Vector3.zero, new Vector3(0f, 1f, 0.1f), false, false, false);
+            StandInLoop.Run(60);
+            Assert.Equal(-20f, Mathf.DeltaAngle(0f, gun.m_barrel.localEulerAngles.x), 2);
+            gun.ApplyControlls(Vector3.zero, Vector3.forward, false, false, false);
+            StandInLoop.Run(60);
+
+            gun.SetTrigger(true);
+            StandInLoop.Run(800);
+            int left = gun.Rounds;
+            Assert.InRange(250 - left, 60, 70);
+            Assert.Contains("Jammed. Let the gun cool.", player.m_messages);
+            Assert.Contains(player.m_hits, h => h.m_damage.m_fire > 0f);
+            StandInLoop.Run(200);
+            Assert.Equal(left, gun.Rounds);
+            gun.SetTrigger(false);
+            player.StopDoodadControl();
+        }
+        [Fact]
+        public void MountedFlameBurnsCoalAndScorchesOnlyWhatStandsInItsCone()
+        {
+            Stage.Start();
+            var at = new Vector3(400f, 0f, 0f);
+            Stage.Ground(at);
+            var gun = Stage.Spawn<Gun>("solrenia_surtling_flame_carriage_turret", at);
+            var player = HostBoot.SpawnPlayer(at + new Vector3(0f, 0f, -1.5f));
+            HostBoot.Give(player, "Coal", 2);
+            StandInLoop.Run(2);
+            var slot = gun.GetComponentInChildren<Slot>();
+            Assert.True(slot.Interact(player, false, false));
+            StandInLoop.Run(2);
+            Assert.True(slot.Interact(player, false, false));
+            StandInLoop.Run(2);
+            Assert.Equal(2, gun.Rounds);
+            Assert.StartsWith("Coal hatch · 2/20", slot.GetHoverText());
+            Assert.True(gun.GetComponentInChildren<Grips>().Interact(player, false, false));
+            StandInLoop.Run(2);
+
+            Vector3 nozzle = gun.m_muzzle.position, ahead = gun.m_muzzle.forward;
+            var inCone = Stage.Creature(nozzle + ahead * 8f + Vector3.down * 0.9f);
+            var aside = Stage.Creature(nozzle + Vector3.Cross(Vector3.up, ahead) * 8f + Vector3.down * 0.9f);
+            var beyond = Stage.Creature(nozzle + ahead * 24f + Vector3.down * 0.9f);
+            gun.SetTrigger(true);
+            StandInLoop.Run(40);
+            Assert.True(gun.GetComponent<MountedFlame>().IsBurning);
+            Assert.NotEmpty(inCone.m_hits);
+            Assert.All(inCone.m_hits, h => Assert.Equal(24f, h.m_damage.m_fire));
+            Assert.Empty(aside.m_hits);
+            Assert.Empty(beyond.m_hits);
+            Assert.Equal(2, gun.Rounds);
+            StandInLoop.Run(6500);
+            Assert.Equal(1, gun.Rounds);
+            gun.SetTrigger(false);
+            player.StopDoodadControl();
+            StandInLoop.Run(5);
+            Assert.False(gun.GetComponent<MountedFlame>().IsBurning);
+        }
     }
 }
