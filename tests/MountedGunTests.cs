@@ -132,5 +132,37 @@ namespace FieldArtillery.Tests
             StandInLoop.Run(5);
             Assert.False(gun.GetComponent<MountedFlame>().IsBurning);
         }
+
+        [Fact]
+        public void AmmoRulesFeedMatchingDescriptionsCostsAndElementBadges()
+        {
+            Stage.Start();
+            var cannon = Guns.Find("solrenia_iron_cannon");
+            Assert.True(ElementalAmmo.Accepts(cannon, "solrenia_heavy_ammo".GetStableHashCode()));
+            Assert.False(ElementalAmmo.Accepts(cannon, "bf_maxim_belt".GetStableHashCode()));
+            Assert.False(ElementalAmmo.Accepts(cannon, "solrenia_bronze_bolt".GetStableHashCode()));
+            Assert.Same(ElementalAmmo.Find("solrenia_frost_heavy_shot"), ElementalAmmo.Find("solrenia_frost_heavy_shot".GetStableHashCode()));
+            Assert.Null(ElementalAmmo.Find(0));
+
+            string Description(string prefab) => HostBoot.Scene.GetPrefab(prefab).GetComponent<Piece>().m_description;
+            Assert.EndsWith("Ammo: Heavy Shot. Uses one per shot.", Description("solrenia_iron_cannon"));
+            Assert.EndsWith("Ammo: Cartridge Pack. Each pack loads 250 rounds.", Description("bf_maxim"));
+            Assert.EndsWith("Fuel: Coal. Holds up to 20 and burns it at one eighth of a smelter's rate while firing.", Description("solrenia_surtling_flame_carriage"));
+
+            string Cost(string item) => string.Join(", ", HostBoot.Database.m_recipes.Single(r => r.m_item.name == item).m_resources.Select(r => r.m_resItem.name + " x" + r.m_amount));
+            Assert.Equal("Stone x1, Coal x1, FreezeGland x2", Cost("solrenia_frost_heavy_shot"));
+            Assert.Equal("Wood x10, Flint x10, Eitr x4", Cost("solrenia_spirit_bolt"));
+            Assert.Equal(10, HostBoot.Database.m_recipes.Single(r => r.m_item.name == "solrenia_spirit_bolt").m_amount);
+            Assert.Equal("BlackMetal x20, BlackMarble x12, Mandible x4, Softtissue x4", string.Join(", ", HostBoot.Scene.GetPrefab("bf_maxim").GetComponent<Piece>().m_resources.Select(r => r.m_resItem.name + " x" + r.m_amount)));
+
+            // A 64-pixel icon gets a badge at x 46..59, y 4..17: frost draws a plus in its colour over the backdrop.
+            var icon = HostBoot.Database.GetItemPrefab("solrenia_frost_bolt_magazine").GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0].texture;
+            var pixels = (Color32[])typeof(Texture2D).GetField("pixels", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(icon);
+            Color32 At(int x, int y) => pixels[y * icon.width + x];
+            Assert.Equal(new Color32(126, 218, 248, 255), At(52, 10));
+            Assert.Equal(new Color32(126, 218, 248, 255), At(54, 10));
+            Assert.Equal(new Color32(29, 27, 23, 245), At(46, 4));
+            Assert.Equal(new Color32(29, 27, 23, 245), At(56, 14));
+        }
     }
 }
