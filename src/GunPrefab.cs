@@ -107,6 +107,7 @@ internal static class GunPrefab
         ZSFX source = stock.m_wheelLoops?.FirstOrDefault(source => source != null);
         // Only the first non-null wheel sound is copied. If the cart has none, the array is empty.
         vagon.m_wheelLoops = source == null ? [] : [Object.Instantiate(source.gameObject, frame).GetComponent<ZSFX>()];
+        GroundedHitch.AddHandle(vagon);
     }
 
     /// <summary>

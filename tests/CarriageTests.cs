@@ -1,0 +1,78 @@
+using System.Linq;
+using FieldArtillery.Example;
+using Solrenia.FieldArtillery;
+using UnityEngine;
+using Xunit;
+
+namespace FieldArtillery.Tests
+{
+    [Collection("plugin")]
+    public class CarriageTests
+    {
+        [Fact]
+        public void CarriageIsHitchedReleasedAndParkedUnderAGunner()
+        {
+            Stage.Start();
+            var at = new Vector3(500f, 0f, 0f);
+            Stage.Ground(at);
+            var wagon = Stage.Spawn<Vagon>("solrenia_iron_cannon", at);
+            var gun = wagon.GetComponent<Gun>();
+            var body = wagon.GetComponent<Rigidbody>();
+            var player = HostBoot.SpawnPlayer(at + new Vector3(0f, 0f, -3f));
+            StandInLoop.Run(2);
+
+            var handle = wagon.GetComponentInChildren<Handle>();
+            Assert.True(handle.Interact(player, false, false));
+            Assert.True(wagon.IsAttached(player));
+            Assert.Contains("$KEY_Use to unhitch.", player.m_messages);
+
+            ZInput.PressButton("Use");
+            StandInLoop.Run(1);
+            ZInput.ResetButtonStatus("Use");
+            Assert.False(wagon.IsAttached());
+
+            var frozen = RigidbodyConstraints.FreezePositionX | RigidbodyConstraints.FreezePositionZ;
+            Assert.NotEqual(frozen, body.constraints & frozen);
+            Assert.True(gun.GetComponentInChildren<Grips>().Interact(player, false, false));
+            StandInLoop.Run(2);
+            Assert.Equal(frozen, body.constraints & frozen);
+            Assert.All(wagon.m_wheels, wheel => Assert.Equal(body.mass * 8f, wheel.GetComponent<ConfigurableJoint>().angularYZDrive.positionDamper));
+
+            Assert.False(handle.Interact(player, false, false));
+            Assert.False(wagon.IsAttached());
+            Assert.Contains("The gunner must dismount before towing.", player.m_messages);
+
+            player.StopDoodadControl();
+            StandInLoop.Run(2);
+            Assert.NotEqual(frozen, body.constraints & frozen);
+            Assert.All(wagon.m_wheels, wheel => Assert.Equal(0f, wheel.GetComponent<ConfigurableJoint>().angularYZDrive.positionDamper));
+        }
+
+        [Fact]
+        public void RaisedHitchRelaysToTheWagonOnlyWithWardAccess()
+        {
+            Stage.Start();
+            var at = new Vector3(560f, 0f, 0f);
+            Stage.Ground(at);
+            var wagon = Stage.Spawn<Vagon>("solrenia_iron_cannon", at);
+            var player = HostBoot.SpawnPlayer(at + new Vector3(0f, 0f, -3f));
+            StandInLoop.Run(2);
+            var hitch = wagon.GetComponentInChildren<GroundedHitch>();
+            Assert.Equal(wagon.GetHoverText(), hitch.GetHoverText());
+            Assert.Equal(wagon.GetHoverName(), hitch.GetHoverName());
+
+            var ward = new GameObject("ward").AddComponent<PrivateArea>();
+            ward.transform.position = at;
+            ward.m_ownerID = player.GetPlayerID() + 1;
+            Assert.False(hitch.Interact(player, false, false));
+            Assert.False(wagon.IsAttached());
+            ward.m_permitted.Add(player.GetPlayerID());
+            Assert.False(hitch.Interact(player, true, false));
+            Assert.True(hitch.Interact(player, false, false));
+            Assert.True(wagon.IsAttached(player));
+            Object.Destroy(ward.gameObject);
+            Assert.True(hitch.Interact(player, false, false));
+            Assert.False(wagon.IsAttached());
+        }
+    }
+}
