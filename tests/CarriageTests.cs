@@ -74,5 +74,64 @@ namespace FieldArtillery.Tests
             Assert.True(hitch.Interact(player, false, false));
             Assert.False(wagon.IsAttached());
         }
+            [Fact]
+        public void OwnerAnswersARepeatedRequestAlikeAndRefusesAnOlderOneReturningTheRound()
+        {
+            Stage.Start();
+            var at = new Vector3(620f, 0f, 0f);
+            Stage.Ground(at);
+            var gun = Stage.Spawn<Gun>("solrenia_iron_cannon_turret", at);
+            var player = HostBoot.SpawnPlayer(at + new Vector3(0f, 0f, -1.5f));
+            HostBoot.Give(player, "solrenia_heavy_ammo", 2);
+            StandInLoop.Run(2);
+            Assert.True(gun.GetComponentInChildren<Slot>().Interact(player, false, false));
+            StandInLoop.Run(2);
+            Assert.Equal(1, gun.Rounds);
+            var zdo = gun.GetComponent<ZNetView>().GetZDO();
+            long accepted = zdo.GetLong($"solrenia_fieldartillery_load_v2_{player.GetPlayerID()}");
+            Assert.True(accepted > 0L);
+
+            string key = $"solrenia.fieldartillery.load.{ZNet.instance.GetWorldUID()}.{zdo.m_uid.UserID}.{zdo.m_uid.ID}";
+            void Resend(long request)
+            {
+                var round = new Inventory("Artillery loading", null, 1, 1);
+                round.AddItem(Stage.Item("solrenia_heavy_ammo", 1));
+                var package = new ZPackage();
+                package.Write(request);
+                round.Save(package);
+                player.m_customData[key] = package.GetBase64();
+                StandInLoop.Run(80);
+                Assert.False(player.m_customData.ContainsKey(key));
+            }
+            Resend(accepted);
+            Assert.Equal("Loaded Heavy Shot.", player.m_messages.Last());
+            Assert.Equal(1, gun.Rounds);
+            Assert.Equal(1, Stage.Count(player, "solrenia_heavy_ammo"));
+            Resend(accepted - 1);
+            Assert.Equal("The weapon is already loaded or reloading. Ammunition returned.", player.m_messages.Last());
+            Assert.Equal(1, gun.Rounds);
+            Assert.Equal(2, Stage.Count(player, "solrenia_heavy_ammo"));
+        }
+
+        [Fact]
+        public void FixedEmplacementLoadsFromItsCrateOnlyWhenMannedAndEmpty()
+        {
+            Stage.Start();
+            var at = new Vector3(660f, 0f, 0f);
+            Stage.Ground(at);
+            var gun = Stage.Spawn<Gun>("solrenia_iron_cannon_turret", at);
+            var player = HostBoot.SpawnPlayer(at + new Vector3(0f, 0f, -1.5f));
+            StandInLoop.Run(2);
+            var crate = gun.GetComponentInChildren<Container>().GetInventory();
+            crate.AddItem(Stage.Item("solrenia_heavy_ammo", 2));
+            StandInLoop.Run(30);
+            Assert.Equal(0, gun.Rounds);
+            Assert.True(gun.GetComponentInChildren<Grips>().Interact(player, false, false));
+            StandInLoop.Run(30);
+            Assert.Equal(1, gun.Rounds);
+            Assert.Equal(1, crate.GetAllItems().Sum(i => i.m_stack));
+            player.StopDoodadControl();
+            StandInLoop.Run(2);
+        }
     }
 }

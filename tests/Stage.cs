@@ -28,6 +28,15 @@ namespace FieldArtillery.Tests
         internal static T Spawn<T>(string prefab, Vector3 at) where T : Component =>
             Object.Instantiate(HostBoot.Scene.GetPrefab(prefab), at, Quaternion.identity).GetComponent<T>();
 
+        // A stack of a registered item, not yet in any inventory.
+        internal static ItemDrop.ItemData Item(string prefab, int count)
+        {
+            var item = HostBoot.Database.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = HostBoot.Database.GetItemPrefab(prefab);
+            item.m_stack = count;
+            return item;
+        }
+
         internal static int Count(Humanoid who, string prefab) =>
             who.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
