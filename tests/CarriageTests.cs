@@ -133,5 +133,13 @@ namespace FieldArtillery.Tests
             player.StopDoodadControl();
             StandInLoop.Run(2);
         }
+            [Fact]
+        public void CarriageWoodTakesTheCartPlanks()
+        {
+            Stage.Start();
+            var carriage = HostBoot.Scene.GetPrefab("solrenia_iron_cannon").transform.Find("cannon-carriage").GetComponent<MeshRenderer>();
+            Assert.Equal("Field Artillery cart timber", carriage.sharedMaterial.name);
+            Assert.Equal("Planks5c_low", carriage.sharedMaterial.mainTexture.name);
+        }
     }
 }
