@@ -109,6 +109,8 @@ public class Humanoid : Character
     public ItemDrop.ItemData m_rightItem, m_leftItem, m_ammoItem;
     private ItemDrop.ItemData m_shoulderItem, m_utilityItem;
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+    // Each live character gets its own inventory; a copy must not share its prefab's.
+    protected override void Awake() { base.Awake(); m_inventory = new Inventory("Inventory", null, 8, 4); }
     public Attack m_currentAttack;
 
     public Inventory GetInventory() => m_inventory;

@@ -30,6 +30,8 @@ public class Attack
         m_character = character; m_weapon = weapon;
         if (m_attackType == AttackType.Projectile && !HaveAmmo(character, weapon)) return false;
         if (m_requiresReload && character is Player player && !player.IsWeaponLoaded()) return false;
+        // The first round is drawn as the attack starts; the shot then triggers.
+        if (m_attackType == AttackType.Projectile && !UseAmmo(out _)) return false;
         if (m_attackType == AttackType.Projectile) ProjectileAttackTriggered();
         return true;
     }
@@ -73,8 +75,8 @@ public class Attack
     }
     private void FireProjectileBurst()
     {
-        if (m_perBurstResourceUsage || m_projectileBurstsFired == 0)
-            if (!UseAmmo(out _)) return;
+        // Later bursts draw their own round only when each burst uses resources.
+        if (m_perBurstResourceUsage && m_projectileBurstsFired > 0 && !UseAmmo(out _)) return;
         m_projectileBurstsFired++;
         GetProjectileSpawnPoint(out Vector3 spawnPoint, out Vector3 aimDir);
         GameObject prefab = m_ammoItem?.m_shared.m_attack.m_attackProjectile ?? m_attackProjectile;

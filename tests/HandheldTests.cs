@@ -1,0 +1,98 @@
+using System.Linq;
+using FieldArtillery.Example;
+using Solrenia.FieldArtillery;
+using UnityEngine;
+using Xunit;
+
+namespace FieldArtillery.Tests
+{
+    [Collection("plugin")]
+    public class HandheldTests
+    {
+        const string Rounds = "solrenia.fieldartillery.magazine.rounds";
+
+        static Player Armed(string weapon, out ItemDrop.ItemData held)
+        {
+            Stage.Start();
+            var player = HostBoot.SpawnPlayer(new Vector3(700f, 0f, 0f));
+            held = HostBoot.Give(player, weapon);
+            player.EquipItem(held);
+            return player;
+        }
+
+        static int Shots() => Object.FindObjectsOfType<Projectile>().Length;
+
+        static void Trigger(Player player)
+        {
+            player.SetControls(Vector3.zero, true, false, false, false, false, false, false, false, false, false);
+            StandInLoop.Run(1);
+        }
+
+        [Fact]
+        public void MagazineFillsTheRepeaterSpendsOneAShotKeepsItsCountAndRefusesAtZero()
+        {
+            var player = Armed("solrenia_flint_light_repeater", out var repeater);
+            HostBoot.Give(player, "solrenia_flint_bolt_magazine", 2);
+            StandInLoop.Run(200);
+            Assert.True(player.IsWeaponLoaded());
+            Assert.Equal("20", repeater.m_customData[Rounds]);
+            Assert.Equal(1, Stage.Count(player, "solrenia_flint_bolt_magazine"));
+
+            int before = Shots();
+            Trigger(player);
+            Assert.Equal("19", repeater.m_customData[Rounds]);
+            Assert.True(player.IsWeaponLoaded());
+            Assert.Equal(before + 1, Shots());
+
+            player.UnequipItem(repeater);
+            player.EquipItem(repeater);
+            StandInLoop.Run(1);
+            Assert.True(player.IsWeaponLoaded());
+            Assert.Equal("19", repeater.m_customData[Rounds]);
+            Assert.Equal(1, Stage.Count(player, "solrenia_flint_bolt_magazine"));
+
+            repeater.m_customData[Rounds] = "0";
+            before = Shots();
+            Trigger(player);
+            Assert.Equal(before, Shots());
+            Assert.Equal("0", repeater.m_customData[Rounds]);
+        }
+
+        [Fact]
+        public void VolleyCrossbowSpendsThreeBoltsATriggerFromSixty()
+        {
+            var player = Armed("solrenia_flint_burst_crossbow", out var volley);
+            HostBoot.Give(player, "solrenia_flint_bolt_magazine");
+            StandInLoop.Run(300);
+            Assert.Equal("60", volley.m_customData[Rounds]);
+            int before = Shots();
+            Trigger(player);
+            Assert.Equal("57", volley.m_customData[Rounds]);
+            Assert.Equal(before + 3, Shots());
+        }
+
+        [Fact]
+        public void HuntingCrossbowKeepsItsChamberedBoltThroughAnUnequipAndSpendsItOnFiring()
+        {
+            var player = Armed("solrenia_flint_hunting_crossbow", out var crossbow);
+            HostBoot.Give(player, "solrenia_bronze_bolt", 3);
+            StandInLoop.Run(200);
+            Assert.True(player.IsWeaponLoaded());
+            Assert.Equal("solrenia_bronze_bolt:1:0", crossbow.m_customData[PersistentWeaponLoad.LoadedAmmo]);
+            Assert.Equal(2, Stage.Count(player, "solrenia_bronze_bolt"));
+
+            player.UnequipItem(crossbow);
+            StandInLoop.Run(2);
+            player.EquipItem(crossbow);
+            StandInLoop.Run(2);
+            Assert.True(player.IsWeaponLoaded());
+            Assert.Equal(2, Stage.Count(player, "solrenia_bronze_bolt"));
+
+            int before = Shots();
+            Trigger(player);
+            Assert.Equal(before + 1, Shots());
+            Assert.False(crossbow.m_customData.ContainsKey(PersistentWeaponLoad.LoadedAmmo));
+            Assert.Equal(2, Stage.Count(player, "solrenia_bronze_bolt"));
+        }
+    }
+}
