@@ -125,7 +125,7 @@ public class Humanoid : Character
             case ItemDrop.ItemData.ItemType.Ammo: m_ammoItem = item; break;
             case ItemDrop.ItemData.ItemType.Shoulder: m_shoulderItem = item; break;
             case ItemDrop.ItemData.ItemType.Utility: m_utilityItem = item; break;
-            default: if (m_rightItem != null) m_rightItem.m_equipped = false; m_rightItem = item; break;
+            default: if (m_rightItem != null) m_rightItem.m_equipped = false; m_rightItem = item; HoldModel(item); break;
         }
         item.m_equipped = true;
         return true;
@@ -133,12 +133,20 @@ public class Humanoid : Character
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null) return;
-        if (m_rightItem == item) m_rightItem = null;
+        if (m_rightItem == item) { m_rightItem = null; HoldModel(null); }
         if (m_leftItem == item) m_leftItem = null;
         if (m_ammoItem == item) m_ammoItem = null;
         if (m_shoulderItem == item) m_shoulderItem = null;
         if (m_utilityItem == item) m_utilityItem = null;
         item.m_equipped = false;
+    }
+    private GameObject m_heldModel;
+    // The held model is a copy of the item prefab's "attach" child on the visual.
+    private void HoldModel(ItemDrop.ItemData item)
+    {
+        if (m_heldModel != null) UnityEngine.Object.DestroyImmediate(m_heldModel);
+        var attach = item?.m_dropPrefab != null ? item.m_dropPrefab.transform.Find("attach") : null;
+        m_heldModel = attach != null ? UnityEngine.Object.Instantiate(attach.gameObject, GetVisual().transform) : null;
     }
     public void ShowPickupMessage(ItemDrop.ItemData item, int amount) { }
 

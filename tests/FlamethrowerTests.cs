@@ -1,0 +1,60 @@
+using System.Linq;
+using FieldArtillery.Example;
+using Solrenia.FieldArtillery;
+using UnityEngine;
+using Xunit;
+
+namespace FieldArtillery.Tests
+{
+    [Collection("plugin")]
+    public class FlamethrowerTests
+    {
+        static void Hold(Player player, int frames, bool attack = true)
+        {
+            for (int frame = 0; frame < frames; frame++)
+            {
+                player.SetControls(Vector3.zero, false, attack, false, false, false, false, false, false, false, false);
+                StandInLoop.Run(1);
+            }
+        }
+
+        [Fact]
+        public void HeldTriggerBurnsPackCoalAndPulsesFireIntoTheConeOnly()
+        {
+            Stage.Start();
+            var at = new Vector3(740f, 0f, 0f);
+            Stage.Ground(at);
+            var player = HostBoot.SpawnPlayer(at);
+            var pack = HostBoot.Give(player, "solrenia_surtling_backpack");
+            player.EquipItem(pack);
+            player.EquipItem(HostBoot.Give(player, "solrenia_surtling_flamethrower"));
+            var ahead = Stage.Creature(at + Vector3.forward * 5f);
+            ahead.m_health = 10000f;
+            var aside = Stage.Creature(at + new Vector3(4f, 0f, 3f));
+            var zdo = player.GetComponent<ZNetView>().GetZDO();
+
+            Hold(player, 10);
+            Assert.Empty(ahead.m_hits);
+            Assert.Contains("Load Coal into the Engine Pack's top-left fuel slot.", player.m_messages);
+            Assert.False(zdo.GetBool(HandheldFlamethrower.ActiveKey));
+
+            var cargo = SurtlingBackpack.Contents(pack);
+            Assert.True(cargo.AddItem(Stage.Item("Coal", 2), 2, 0, 0));
+            Hold(player, 50);
+            Assert.True(zdo.GetBool(HandheldFlamethrower.ActiveKey));
+            Assert.InRange(ahead.m_hits.Count, 4, 5);
+            Assert.All(ahead.m_hits, hit => Assert.Equal(13f, hit.m_damage.m_fire));
+            Assert.Empty(aside.m_hits);
+            Assert.Equal(1, cargo.GetAllItems().Sum(item => item.m_stack));
+
+            Hold(player, 20, attack: false);
+            Assert.False(zdo.GetBool(HandheldFlamethrower.ActiveKey));
+            int hits = ahead.m_hits.Count;
+            Hold(player, 300);
+            Assert.Equal(1, cargo.GetAllItems().Sum(item => item.m_stack));
+            Assert.InRange(ahead.m_hits.Count - hits, 24, 25);
+            Hold(player, 100);
+            Assert.Empty(cargo.GetAllItems());
+        }
+    }
+}
