@@ -54,5 +54,41 @@ namespace FieldArtillery.Tests
             piece.m_resources[0].m_amount = 5;
             Assert.False(player.HaveRequirements(piece, Player.RequirementMode.CanBuild));
         }
+            [Fact]
+        public void DrillMinesRockOnlyWhileThePackHasCoalSpendingOnePulseAStrike()
+        {
+            var player = Wearing(out var pack);
+            var drill = HostBoot.Give(player, SurtlingTools.Drill);
+            player.EquipItem(drill);
+            var rock = new GameObject("rock", typeof(ZNetView)) { layer = LayerMask.NameToLayer("static_solid") };
+            rock.transform.position = player.GetEyePoint() + player.transform.forward * 2f;
+            rock.AddComponent<BoxCollider>().size = Vector3.one;
+            var ore = rock.AddComponent<MineRock>();
+            ore.m_health = 10000f;
+            void Hold(int frames)
+            {
+                for (int frame = 0; frame < frames; frame++)
+                {
+                    player.SetControls(Vector3.zero, false, true, false, false, false, false, false, false, false, false);
+                    StandInLoop.Run(1);
+                }
+            }
+
+            Hold(20);
+            Assert.Equal(10000f, ore.m_health);
+            Assert.Contains("Load Coal into the Engine Pack's top-left fuel slot.", player.m_messages);
+
+            var cargo = SurtlingBackpack.Contents(pack);
+            cargo.AddItem(Stage.Item("Coal", 1), 1, 0, 0);
+            Hold(50);
+            int strikes = Mathf.RoundToInt((10000f - ore.m_health) / SurtlingHarvest.PickDamage);
+            Assert.InRange(strikes, 5, 6);
+            Assert.Empty(cargo.GetAllItems());
+            Assert.Equal(SurtlingTools.PulsesPerCoal - strikes, SurtlingBackpack.Fuel(pack, SurtlingTools.PulsesPerCoal));
+            Assert.Equal(SurtlingTools.Drill.GetStableHashCode(), player.GetComponent<ZNetView>().GetZDO().GetInt(SurtlingTools.MotorKey));
+
+            Hold(50);
+            Assert.Equal(SurtlingTools.PulsesPerCoal, Mathf.RoundToInt((10000f - ore.m_health) / SurtlingHarvest.PickDamage));
+        }
     }
 }
