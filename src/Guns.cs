@@ -96,8 +96,8 @@ internal static class Guns
                 item = ItemRegistration.CloneItem(template, spec.Prefab, out ItemDrop.ItemData.SharedData data);
                 data.m_name = spec.Name; data.m_description = spec.Description; data.m_icons = [Files.PrefabIcon(host, spec.Prefab, Files.Icon(host, spec.Icon))];
                 data.m_maxStackSize = spec.MaxStack; data.m_weight = spec.Weight; data.m_damages = default;
-                // Any ammo id not listed here becomes a bolt.
-                data.m_ammoType = spec.Prefab switch { "bf_maxim_belt" => "FieldArtillery light ammo", "solrenia_heavy_ammo" => "FieldArtillery heavy ammo", _ => "FieldArtillery bolts" };
+                // Elemental ammo takes its family's type; any other id not listed here becomes a bolt.
+                data.m_ammoType = ElementalAmmo.Find(spec.Prefab)?.Family ?? spec.Prefab switch { "bf_maxim_belt" => "FieldArtillery light ammo", "solrenia_heavy_ammo" => "FieldArtillery heavy ammo", _ => "FieldArtillery bolts" };
                 AmmoArt.Fit(db, host, item, spec);
                 AmmoItems.Add(spec.Prefab, item);
             }

@@ -55,7 +55,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public float m_health = 100f;
     public bool m_tamed;
     protected ZNetView m_nview;
-    private bool m_attackHold;
+    protected bool m_attackHold;
     // Every hit this character took, latest last.
     public readonly List<HitData> m_hits = new List<HitData>();
 
@@ -189,7 +189,7 @@ public class Player : Humanoid
     // Every message shown to this player, latest last.
     public readonly List<string> m_messages = new List<string>();
     // The controls of the latest SetControls call.
-    public bool m_attack, m_attackHold, m_secondaryAttack, m_secondaryAttackHold;
+    public bool m_attack, m_secondaryAttack, m_secondaryAttackHold;
 
     protected override void Awake()
     {

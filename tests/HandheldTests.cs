@@ -11,10 +11,13 @@ namespace FieldArtillery.Tests
     {
         const string Rounds = "solrenia.fieldartillery.magazine.rounds";
 
+        static int players;
+
+        // Each armed player stands apart, clear of the others' shots.
         static Player Armed(string weapon, out ItemDrop.ItemData held)
         {
             Stage.Start();
-            var player = HostBoot.SpawnPlayer(new Vector3(700f, 0f, 0f));
+            var player = HostBoot.SpawnPlayer(new Vector3(700f - 3f * ++players, 0f, 0f));
             held = HostBoot.Give(player, weapon);
             player.EquipItem(held);
             return player;
@@ -93,6 +96,54 @@ namespace FieldArtillery.Tests
             Assert.Equal(before + 1, Shots());
             Assert.False(crossbow.m_customData.ContainsKey(PersistentWeaponLoad.LoadedAmmo));
             Assert.Equal(2, Stage.Count(player, "solrenia_bronze_bolt"));
+        }
+            [Fact]
+        public void DrumCrossbowKeepsFiringWhileHeldUntilItRunsDry()
+        {
+            var player = Armed(HandheldAutomaticCrossbow.FlintId, out var drum);
+            HostBoot.Give(player, "solrenia_flint_bolt_magazine");
+            StandInLoop.Run(340);
+            Assert.Equal("100", drum.m_customData[Rounds]);
+            player.SetControls(Vector3.zero, true, true, false, false, false, false, false, false, false, false);
+            for (int frame = 0; frame < 50; frame++)
+            {
+                StandInLoop.Run(1);
+                player.SetControls(Vector3.zero, false, true, false, false, false, false, false, false, false, false);
+            }
+            Assert.InRange(int.Parse(drum.m_customData[Rounds]), 88, 90);
+            player.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
+            StandInLoop.Run(20);
+            string left = drum.m_customData[Rounds];
+            StandInLoop.Run(20);
+            Assert.Equal(left, drum.m_customData[Rounds]);
+
+            drum.m_customData[Rounds] = "3";
+            player.SetControls(Vector3.zero, true, true, false, false, false, false, false, false, false, false);
+            for (int frame = 0; frame < 50; frame++)
+            {
+                StandInLoop.Run(1);
+                player.SetControls(Vector3.zero, false, true, false, false, false, false, false, false, false, false);
+            }
+            Assert.Equal("0", drum.m_customData[Rounds]);
+            Assert.False(player.IsWeaponLoaded());
+        }
+
+        [Fact]
+        public void DuckfootFansFivePelletsEachCarryingAFifthOfTheElementalBonus()
+        {
+            var player = Armed(HandheldDuckfoot.Id, out _);
+            HostBoot.Give(player, "solrenia_fire_heavy_shot");
+            StandInLoop.Run(250);
+            Assert.True(player.IsWeaponLoaded());
+            var before = Object.FindObjectsOfType<Projectile>();
+            Trigger(player);
+            var pellets = Object.FindObjectsOfType<Projectile>().Except(before).ToArray();
+            Assert.Equal(5, pellets.Length);
+            var angles = pellets.Select(p => Mathf.RoundToInt(Mathf.Atan2(p.GetVelocity().x, p.GetVelocity().z) * Mathf.Rad2Deg)).OrderBy(a => a);
+            Assert.Equal(new[] { -36, -18, 0, 18, 36 }, angles);
+            float bonus = ElementalAmmo.Find("solrenia_fire_heavy_shot").Damage().m_fire;
+            Assert.True(bonus > 0f);
+            Assert.All(pellets, p => Assert.Equal(bonus / 5f, p.m_damage.m_fire, 3));
         }
     }
 }
