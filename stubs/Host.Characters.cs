@@ -147,6 +147,7 @@ public class Humanoid : Character
         if (m_heldModel != null) UnityEngine.Object.DestroyImmediate(m_heldModel);
         var attach = item?.m_dropPrefab != null ? item.m_dropPrefab.transform.Find("attach") : null;
         m_heldModel = attach != null ? UnityEngine.Object.Instantiate(attach.gameObject, GetVisual().transform) : null;
+        GetZDO()?.Set(ZDOVars.s_rightItem, item?.m_dropPrefab != null ? item.m_dropPrefab.name.GetStableHashCode() : 0);
     }
     public void ShowPickupMessage(ItemDrop.ItemData item, int amount) { }
 

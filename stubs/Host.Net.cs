@@ -147,7 +147,8 @@ public class ZNetView : MonoBehaviour
     public void InvokeRPC(long targetID, string method, params object[] parameters)
     {
         if (!handlers.TryGetValue(method.GetStableHashCode(), out Delegate handler)) return;
-        handler.DynamicInvoke(new object[] { ZDOMan.GetSessionID() }.Concat(parameters).ToArray());
+        // A package arrives as a fresh copy read from its start, as if sent over the wire.
+        handler.DynamicInvoke(new object[] { ZDOMan.GetSessionID() }.Concat(parameters.Select(p => p is ZPackage package ? new ZPackage(package.GetArray()) : p)).ToArray());
     }
 }
 

@@ -56,5 +56,33 @@ namespace FieldArtillery.Tests
             Hold(player, 100);
             Assert.Empty(cargo.GetAllItems());
         }
+            [Fact]
+        public void SprayedForestGroundTurnsToAshAheadOnly()
+        {
+            Stage.Start();
+            var at = new Vector3(900f, 40f, 0f);
+            Stage.Ground(at);
+            var map = new GameObject("terrain").AddComponent<Heightmap>();
+            map.transform.position = at;
+            WorldGenerator.instance = new WorldGenerator { m_biome = Heightmap.Biome.BlackForest };
+            try
+            {
+                var player = HostBoot.SpawnPlayer(at);
+                var pack = HostBoot.Give(player, "solrenia_surtling_backpack");
+                player.EquipItem(pack);
+                player.EquipItem(HostBoot.Give(player, "solrenia_surtling_flamethrower"));
+                SurtlingBackpack.Contents(pack).AddItem(Stage.Item("Coal", 1), 1, 0, 0);
+                Hold(player, 30);
+
+                bool Ash(int x, int y) => HandheldFlameScorch.IsAsh(map.GetPaintMask(x, y));
+                map.WorldToVertexMask(at + Vector3.forward * 5f, out int x, out int y);
+                Assert.True(Ash(x, y));
+                map.WorldToVertexMask(at + Vector3.back * 5f, out x, out y);
+                Assert.False(Ash(x, y));
+                map.WorldToVertexMask(at + new Vector3(5f, 0f, 1f), out x, out y);
+                Assert.False(Ash(x, y));
+            }
+            finally { WorldGenerator.instance = null; }
+        }
     }
 }
