@@ -25,6 +25,9 @@ namespace FieldArtillery.Tests
 
         static int Shots() => Object.FindObjectsOfType<Projectile>().Length;
 
+        // A shot that has flown one frame lies on its line of flight from where it left.
+        static bool LeftFrom(Projectile shot, Vector3 point) => Vector3.Angle(shot.transform.position - point, shot.GetVelocity()) < 1f;
+
         static void Trigger(Player player)
         {
             player.SetControls(Vector3.zero, true, false, false, false, false, false, false, false, false, false);
@@ -139,11 +142,32 @@ namespace FieldArtillery.Tests
             Trigger(player);
             var pellets = Object.FindObjectsOfType<Projectile>().Except(before).ToArray();
             Assert.Equal(5, pellets.Length);
+            var muzzle = Utils.FindChild(player.GetVisual().transform, "Field Artillery muzzle");
+            var barrels = Enumerable.Range(0, 5).Select(i => Utils.FindChild(player.GetVisual().transform, "Duckfoot barrel " + i).position).ToArray();
+            Assert.All(pellets, p => Assert.Single(barrels, b => LeftFrom(p, b)));
+            Assert.Contains(Object.FindObjectsOfType<TimedDestruction>(), t => t.name == HandheldDuckfoot.Id + "_report(Clone)" && t.transform.position == muzzle.position);
             var angles = pellets.Select(p => Mathf.RoundToInt(Mathf.Atan2(p.GetVelocity().x, p.GetVelocity().z) * Mathf.Rad2Deg)).OrderBy(a => a);
             Assert.Equal(new[] { -36, -18, 0, 18, 36 }, angles);
             float bonus = ElementalAmmo.Find("solrenia_fire_heavy_shot").Damage().m_fire;
             Assert.True(bonus > 0f);
             Assert.All(pellets, p => Assert.Equal(bonus / 5f, p.m_damage.m_fire, 3));
+        }
+
+        [Fact]
+        public void TrollHunterLaunchesItsHeavyBronzeBoltFromTheBoltTip()
+        {
+            var player = Armed(HandheldTrollHunter.Id, out var crossbow);
+            HostBoot.Give(player, "solrenia_bronze_bolt", 2);
+            StandInLoop.Run(300);
+            Assert.True(player.IsWeaponLoaded());
+            var before = Object.FindObjectsOfType<Projectile>();
+            Trigger(player);
+            var bolt = Assert.Single(Object.FindObjectsOfType<Projectile>().Except(before));
+            Assert.Equal("solrenia_troll_hunter_crossbow_bronze_bolt(Clone)", bolt.name);
+            Assert.Equal(11f, bolt.m_gravity);
+            Assert.Equal(crossbow.GetDamage().m_pierce + HandheldTrollHunter.BronzeBoltBonus, bolt.m_damage.m_pierce, 3);
+            Assert.True(LeftFrom(bolt, Utils.FindChild(player.GetVisual().transform, HandheldTrollHunter.Muzzle).position));
+            Assert.Equal(1, Stage.Count(player, "solrenia_bronze_bolt"));
         }
     }
 }
