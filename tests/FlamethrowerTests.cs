@@ -56,7 +56,33 @@ namespace FieldArtillery.Tests
             Hold(player, 100);
             Assert.Empty(cargo.GetAllItems());
         }
-            [Fact]
+        [Fact]
+        public void WithAGraphicsDeviceTheJetShowsOnlyWhileSpraying()
+        {
+            Stage.Start();
+            var at = new Vector3(820f, 0f, 0f);
+            Stage.Ground(at);
+            SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Vulkan;
+            try
+            {
+                var player = HostBoot.SpawnPlayer(at);
+                var pack = HostBoot.Give(player, "solrenia_surtling_backpack");
+                player.EquipItem(pack);
+                player.EquipItem(HostBoot.Give(player, "solrenia_surtling_flamethrower"));
+                SurtlingBackpack.Contents(pack).AddItem(Stage.Item("Coal", 1), 1, 0, 0);
+                Hold(player, 5, attack: false);
+                var jet = Utils.FindChild(player.GetVisual().transform, "Surtling fire breath").gameObject;
+                Assert.False(jet.activeSelf);
+                Hold(player, 10);
+                Assert.True(jet.activeSelf);
+                Assert.NotEmpty(jet.GetComponentsInChildren<ParticleSystem>());
+                Hold(player, 10, attack: false);
+                Assert.False(jet.activeSelf);
+            }
+            finally { SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Null; }
+        }
+
+        [Fact]
         public void SprayedForestGroundTurnsToAshAheadOnly()
         {
             Stage.Start();
@@ -81,8 +107,27 @@ namespace FieldArtillery.Tests
                 Assert.False(Ash(x, y));
                 map.WorldToVertexMask(at + new Vector3(5f, 0f, 1f), out x, out y);
                 Assert.False(Ash(x, y));
+                Assert.Null(map.transform.Find("Black Forest ash"));
+
+                // With a graphics device the ash is drawn over the scorched samples, and hidden once the ground loses its edits.
+                SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Vulkan;
+                map.Regenerate();
+                var ash = map.transform.Find("Black Forest ash");
+                Assert.True(ash.gameObject.activeSelf);
+                var drawn = ash.GetComponent<MeshFilter>().sharedMesh.vertices;
+                Vector3 scorched = at + Vector3.forward * 5f - map.transform.position;
+                Assert.InRange(scorched.z, drawn.Min(v => v.z), drawn.Max(v => v.z));
+                Assert.True(drawn.Min(v => v.z) > -5f);
+                Object.Destroy(TerrainComp.FindTerrainCompiler(at).gameObject);
+                StandInLoop.Run(1);
+                map.Regenerate();
+                Assert.False(ash.gameObject.activeSelf);
             }
-            finally { WorldGenerator.instance = null; }
+            finally
+            {
+                WorldGenerator.instance = null;
+                SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Null;
+            }
         }
     }
 }
