@@ -39,14 +39,15 @@ public class InventoryGrid : MonoBehaviour
     private readonly List<InventoryElement> m_elements = new List<InventoryElement>();
 
     public Inventory GetInventory() => m_inventory;
-    // One element per slot of the shown inventory.
+    // One element per slot of the shown inventory, made from the element prefab when there is one.
     public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem)
     {
         m_inventory = inventory;
         int needed = inventory.GetWidth() * inventory.GetHeight();
         while (m_elements.Count < needed)
         {
-            var element = new GameObject("element").AddComponent<InventoryElement>();
+            var slot = m_elementPrefab != null ? UnityEngine.Object.Instantiate(m_elementPrefab) : new GameObject("element");
+            var element = slot.GetComponent<InventoryElement>() ?? slot.AddComponent<InventoryElement>();
             element.transform.SetParent(m_gridRoot != null ? m_gridRoot : transform, false);
             element.m_pos = new Vector2i(m_elements.Count % inventory.GetWidth(), m_elements.Count / inventory.GetWidth());
             m_elements.Add(element);
@@ -70,7 +71,13 @@ public class InventoryGui : MonoBehaviour
     private float m_craftTimer = -1f;
     private bool m_visible;
 
-    private void Awake() => instance = this;
+    // Slot clicks in both grids come to OnSelectedItem, as the host wires them.
+    private void Awake()
+    {
+        instance = this;
+        foreach (var grid in new[] { m_playerGrid, m_containerGrid })
+            if (grid != null) grid.m_onSelected = OnSelectedItem;
+    }
     public InventoryGrid ContainerGrid => m_containerGrid;
     public static bool IsVisible() => instance != null && instance.m_visible;
     public void Show(Container container, int activeGroup = 1)
@@ -105,5 +112,10 @@ public class InventoryGui : MonoBehaviour
     private void OnRightClickItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos) { }
     private void DoCrafting(Player player) { }
     public static bool SetupRequirement(Transform elementRoot, Piece.Requirement req, Player player, bool craft, int quality, int craftMultiplier = 1) => req.m_resItem != null;
-    private void SetActiveGroup(UIGroupHandler group, bool active) => group.m_active = active;
+    // Gives focus to one group; the flag only chooses whether a sound plays.
+    private void SetActiveGroup(UIGroupHandler group, bool playSound)
+    {
+        foreach (var other in m_uiGroups) other.m_active = false;
+        group.m_active = true;
+    }
 }

@@ -90,5 +90,86 @@ namespace FieldArtillery.Tests
             Hold(50);
             Assert.Equal(SurtlingTools.PulsesPerCoal, Mathf.RoundToInt((10000f - ore.m_health) / SurtlingHarvest.PickDamage));
         }
+
+        // The host's inventory screen on a 1920x1080 canvas: the player panel at the top left, no chest open.
+        static InventoryGui Screen()
+        {
+            RectTransform Rect(string name, Transform parent, Vector2 at, Vector2 size)
+            {
+                var rect = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+                rect.SetParent(parent, false);
+                rect.localPosition = at;
+                rect.sizeDelta = size;
+                return rect;
+            }
+            var canvas = new GameObject("GUI", typeof(RectTransform), typeof(Canvas));
+            ((RectTransform)canvas.transform).sizeDelta = new Vector2(1920f, 1080f);
+            var holder = Rect("InventoryGui", canvas.transform, Vector2.zero, new Vector2(1920f, 1080f));
+            holder.gameObject.SetActive(false);
+            var gui = holder.gameObject.AddComponent<InventoryGui>();
+            gui.m_inventoryRoot = Rect("root", holder, Vector2.zero, new Vector2(1920f, 1080f));
+            gui.m_player = Rect("Player", gui.m_inventoryRoot, new Vector2(-500f, 300f), new Vector2(600f, 300f));
+            gui.m_playerGrid = gui.m_player.gameObject.AddComponent<InventoryGrid>();
+            gui.m_playerGrid.m_uiGroup = gui.m_player.gameObject.AddComponent<UIGroupHandler>();
+            gui.m_uiGroups = new[] { gui.m_playerGrid.m_uiGroup };
+            gui.m_container = Rect("Container", gui.m_inventoryRoot, new Vector2(-500f, -100f), new Vector2(600f, 300f));
+            gui.m_container.gameObject.SetActive(false);
+            gui.m_containerGrid = gui.m_container.gameObject.AddComponent<InventoryGrid>();
+            var slot = new GameObject("slot", typeof(RectTransform));
+            slot.AddComponent<InventoryElement>();
+            Rect("binding", slot.transform, Vector2.zero, new Vector2(60f, 16f)).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+            gui.m_containerGrid.m_elementPrefab = slot;
+            gui.m_containerName = Rect("name", gui.m_container, Vector2.zero, new Vector2(300f, 30f)).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+            gui.m_takeAllButton = Rect("take all", gui.m_container, Vector2.zero, new Vector2(150f, 30f)).gameObject.AddComponent<UnityEngine.UI.Button>();
+            gui.m_stackAllButton = Rect("stack all", gui.m_container, Vector2.zero, new Vector2(150f, 30f)).gameObject.AddComponent<UnityEngine.UI.Button>();
+            gui.m_crafting = Rect("Crafting", gui.m_inventoryRoot, new Vector2(400f, 100f), new Vector2(700f, 600f));
+            gui.m_info = Rect("Info", gui.m_inventoryRoot, new Vector2(400f, -400f), new Vector2(700f, 100f));
+            holder.gameObject.SetActive(true);
+            return gui;
+        }
+
+        [Fact]
+        public void OpenKeyShowsThePackPanelBelowThePlayerPanelAndShiftClicksMoveItemsBetweenThem()
+        {
+            var player = Wearing(out var pack);
+            var gui = Screen();
+            var contents = SurtlingBackpack.Contents(pack);
+            contents.AddItem(Stage.Item("Wood", 10), 10, 1, 0);
+            Input.SetKey(KeyCode.I, true);
+            StandInLoop.Run(1);
+            Input.SetKey(KeyCode.I, false);
+            Input.Clear();
+
+            Assert.True(InventoryGui.IsVisible());
+            var panel = (RectTransform)gui.m_inventoryRoot.Find("Engine Pack panel");
+            Assert.True(panel.gameObject.activeSelf);
+            var grid = panel.Find("Grid").GetComponent<InventoryGrid>();
+            Assert.Same(contents, grid.GetInventory());
+            Assert.True(grid.m_uiGroup.IsActive);
+            Assert.Contains(panel.GetComponentsInChildren<TMPro.TMP_Text>(), text => text.text == "Fuel");
+            float weight = Stage.Item("Wood", 10).GetWeight() * 0.1f;
+            Assert.Contains(panel.GetComponentsInChildren<TMPro.TMP_Text>(), text => text.text == $"Surtling Engine Pack   ·   {weight:0.#} wt");
+            // Full size, its top-left corner 9 units below the player panel's lower-left corner.
+            Assert.Equal(Vector3.one, panel.localScale);
+            Vector2 size = new Vector2(5f * 70f + 24f, 4f * 70f + 31f + 33f + 24f);
+            Assert.Equal(new Vector2(-800f, 150f - 9f - size.y) - gui.m_inventoryRoot.rect.min, panel.anchoredPosition);
+
+            var wood = contents.GetItemAt(1, 0);
+            grid.m_onSelected(grid, wood, new Vector2i(1, 0), InventoryGrid.Modifier.Move);
+            Assert.Empty(contents.GetAllItems());
+            Assert.Equal(10, Stage.Count(player, "Wood"));
+            gui.m_playerGrid.UpdateInventory(player.GetInventory(), player, null);
+            var carried = player.GetInventory().GetAllItems().Single(item => item.m_dropPrefab?.name == "Wood");
+            gui.m_playerGrid.m_onSelected(gui.m_playerGrid, carried, carried.m_gridPos, InventoryGrid.Modifier.Move);
+            Assert.Equal(0, Stage.Count(player, "Wood"));
+            Assert.Equal(10, contents.GetAllItems().Sum(item => item.m_stack));
+            gui.m_playerGrid.m_onSelected(gui.m_playerGrid, pack, pack.m_gridPos, InventoryGrid.Modifier.Move);
+            Assert.Contains(pack, player.GetInventory().GetAllItems());
+
+            gui.Hide();
+            Assert.False(panel.gameObject.activeSelf);
+            Assert.True(gui.m_playerGrid.m_uiGroup.IsActive);
+            Object.Destroy(gui.transform.parent.gameObject);
+        }
     }
 }
