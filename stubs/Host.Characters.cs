@@ -123,7 +123,7 @@ public class Humanoid : Character
         switch (item.m_shared.m_itemType)
         {
             case ItemDrop.ItemData.ItemType.Ammo: m_ammoItem = item; break;
-            case ItemDrop.ItemData.ItemType.Shoulder: m_shoulderItem = item; break;
+            case ItemDrop.ItemData.ItemType.Shoulder: m_shoulderItem = item; WearModel(item); break;
             case ItemDrop.ItemData.ItemType.Utility: m_utilityItem = item; break;
             default: if (m_rightItem != null) m_rightItem.m_equipped = false; m_rightItem = item; HoldModel(item); break;
         }
@@ -136,7 +136,7 @@ public class Humanoid : Character
         if (m_rightItem == item) { m_rightItem = null; HoldModel(null); }
         if (m_leftItem == item) m_leftItem = null;
         if (m_ammoItem == item) m_ammoItem = null;
-        if (m_shoulderItem == item) m_shoulderItem = null;
+        if (m_shoulderItem == item) { m_shoulderItem = null; WearModel(null); }
         if (m_utilityItem == item) m_utilityItem = null;
         item.m_equipped = false;
     }
@@ -148,6 +148,22 @@ public class Humanoid : Character
         var attach = item?.m_dropPrefab != null ? item.m_dropPrefab.transform.Find("attach") : null;
         m_heldModel = attach != null ? UnityEngine.Object.Instantiate(attach.gameObject, GetVisual().transform) : null;
         GetZDO()?.Set(ZDOVars.s_rightItem, item?.m_dropPrefab != null ? item.m_dropPrefab.name.GetStableHashCode() : 0);
+    }
+    private readonly List<GameObject> m_wornModels = new List<GameObject>();
+    // A worn item's "attach_<bone>" children are copied, shown, onto that bone of the visual.
+    private void WearModel(ItemDrop.ItemData item)
+    {
+        foreach (var model in m_wornModels) UnityEngine.Object.DestroyImmediate(model);
+        m_wornModels.Clear();
+        if (item?.m_dropPrefab == null) return;
+        foreach (Transform child in item.m_dropPrefab.transform)
+        {
+            var bone = child.name.StartsWith("attach_") ? Utils.FindChild(GetVisual().transform, child.name.Substring("attach_".Length)) : null;
+            if (bone == null) continue;
+            var model = UnityEngine.Object.Instantiate(child.gameObject, bone);
+            model.SetActive(true);
+            m_wornModels.Add(model);
+        }
     }
     public void ShowPickupMessage(ItemDrop.ItemData item, int amount) { }
 

@@ -42,6 +42,9 @@ namespace FieldArtillery.Tests
             Assert.True(cargo.AddItem(Stage.Item("Coal", 2), 2, 0, 0));
             Hold(player, 50);
             Assert.True(zdo.GetBool(HandheldFlamethrower.ActiveKey));
+            var engine = player.GetComponentInChildren<SurtlingPackEngine>();
+            Assert.True(engine.IsBurning);
+            Assert.Matches(@"^1 · \d+(\.\d+)?s$", Stage.FuelShown());
             Assert.InRange(ahead.m_hits.Count, 4, 5);
             Assert.All(ahead.m_hits, hit => Assert.Equal(13f, hit.m_damage.m_fire));
             Assert.Empty(aside.m_hits);
@@ -49,6 +52,7 @@ namespace FieldArtillery.Tests
 
             Hold(player, 20, attack: false);
             Assert.False(zdo.GetBool(HandheldFlamethrower.ActiveKey));
+            Assert.False(engine.IsBurning);
             int hits = ahead.m_hits.Count;
             Hold(player, 300);
             Assert.Equal(1, cargo.GetAllItems().Sum(item => item.m_stack));

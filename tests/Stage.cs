@@ -40,6 +40,15 @@ namespace FieldArtillery.Tests
         internal static int Count(Humanoid who, string prefab) =>
             who.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
+        // What the HUD's status list shows for the engine pack's fuel, built as the host builds it each frame.
+        internal static string FuelShown()
+        {
+            var list = new System.Collections.Generic.List<StatusEffect>();
+            typeof(Hud).GetMethod("UpdateStatusEffects", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(Hud.instance ??= new GameObject("hud").AddComponent<Hud>(), new object[] { list });
+            return list.OfType<Solrenia.FieldArtillery.EngineFuelStatus>().SingleOrDefault()?.GetIconText();
+        }
+
         // A wild creature with a network view and a body on the character layer.
         internal static Character Creature(Vector3 position, bool tamed = false)
         {

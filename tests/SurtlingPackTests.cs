@@ -76,6 +76,7 @@ namespace FieldArtillery.Tests
 
             Hold(20);
             Assert.Equal(10000f, ore.m_health);
+            Assert.Equal("0 · 0", Stage.FuelShown());
             Assert.Contains("Load Coal into the Engine Pack's top-left fuel slot.", player.m_messages);
 
             var cargo = SurtlingBackpack.Contents(pack);
@@ -86,6 +87,8 @@ namespace FieldArtillery.Tests
             Assert.Empty(cargo.GetAllItems());
             Assert.Equal(SurtlingTools.PulsesPerCoal - strikes, SurtlingBackpack.Fuel(pack, SurtlingTools.PulsesPerCoal));
             Assert.Equal(SurtlingTools.Drill.GetStableHashCode(), player.GetComponent<ZNetView>().GetZDO().GetInt(SurtlingTools.MotorKey));
+            Assert.True(player.GetComponentInChildren<SurtlingPackEngine>().IsBurning);
+            Assert.Equal($"0 · {SurtlingTools.PulsesPerCoal - strikes}", Stage.FuelShown());
 
             Hold(50);
             Assert.Equal(SurtlingTools.PulsesPerCoal, Mathf.RoundToInt((10000f - ore.m_health) / SurtlingHarvest.PickDamage));
