@@ -111,6 +111,7 @@ namespace Solrenia.FieldArtillery
             // them exist.
             if (hauler == null && cart != null && HaulerCost.All(cost => __instance.GetItemPrefab(cost.Item) != null))
                 hauler = BuildHauler(__instance, cart, forgePieces);
+            if (hauler != null && !forgePieces.Contains(hauler)) forgePieces.Add(hauler);
             var backpack = SurtlingBackpack.Register(__instance, scene, host);
             // Refreshed again so that the backpack item registered just above is included.
             ItemRegistration.Refresh(__instance);

@@ -9,13 +9,22 @@ namespace FieldArtillery.Tests
     [Collection("plugin")]
     public class SurtlingPackTests
     {
-        static Player Wearing(out ItemDrop.ItemData pack)
+        static Player Wearing(out ItemDrop.ItemData pack, float x = 800f)
         {
             Stage.Start();
-            var player = HostBoot.SpawnPlayer(new Vector3(800f, 0f, 0f));
+            var player = HostBoot.SpawnPlayer(new Vector3(x, 0f, 0f));
             pack = HostBoot.Give(player, SurtlingBackpack.Id);
             player.EquipItem(pack);
             return player;
+        }
+
+        static void HoldTrigger(Player player, int frames)
+        {
+            for (int frame = 0; frame < frames; frame++)
+            {
+                player.SetControls(Vector3.zero, false, true, false, false, false, false, false, false, false, false);
+                StandInLoop.Run(1);
+            }
         }
 
         [Fact]
@@ -65,14 +74,7 @@ namespace FieldArtillery.Tests
             rock.AddComponent<BoxCollider>().size = Vector3.one;
             var ore = rock.AddComponent<MineRock>();
             ore.m_health = 10000f;
-            void Hold(int frames)
-            {
-                for (int frame = 0; frame < frames; frame++)
-                {
-                    player.SetControls(Vector3.zero, false, true, false, false, false, false, false, false, false, false);
-                    StandInLoop.Run(1);
-                }
-            }
+            void Hold(int frames) => HoldTrigger(player, frames);
 
             Hold(20);
             Assert.Equal(10000f, ore.m_health);
@@ -173,6 +175,62 @@ namespace FieldArtillery.Tests
             Assert.False(panel.gameObject.activeSelf);
             Assert.True(gui.m_playerGrid.m_uiGroup.IsActive);
             Object.Destroy(gui.transform.parent.gameObject);
+        }
+
+        [Fact]
+        public void ChainsawFellsATreeAndCutsItsLogSendingItsWoodToThePack()
+        {
+            var player = Wearing(out var pack, 860f);
+            player.EquipItem(HostBoot.Give(player, SurtlingTools.Chainsaw));
+            var cargo = SurtlingBackpack.Contents(pack);
+            cargo.AddItem(Stage.Item("Coal", 1), 1, 0, 0);
+            var wood = HostBoot.Database.GetItemPrefab("Wood");
+            var stray = Object.Instantiate(wood, player.transform.position + Vector3.right * 2f, Quaternion.identity);
+
+            GameObject Timber(string name, Transform parent)
+            {
+                var timber = new GameObject(name, typeof(ZNetView));
+                timber.transform.SetParent(parent, false);
+                timber.transform.position = player.transform.position + player.transform.forward * 2f;
+                var trunk = timber.AddComponent<BoxCollider>();
+                trunk.size = new Vector3(0.6f, 4f, 0.6f); trunk.center = Vector3.up * 2f;
+                return timber;
+            }
+            var prefabs = new GameObject("prefabs");
+            prefabs.SetActive(false);
+            var log = Timber("log", prefabs.transform);
+            log.AddComponent<TreeLog>();
+            var tree = Timber("tree", null).AddComponent<TreeBase>();
+            tree.m_health = 300f;
+            tree.m_logPrefab = log;
+            tree.m_dropWhenDestroyed.m_drops.Add(new DropTable.DropData { m_item = wood });
+
+            HoldTrigger(player, 80);
+            Assert.False(tree);
+            Assert.Empty(Object.FindObjectsOfType<TreeLog>());
+            Assert.Equal(SurtlingTools.PulsesPerCoal - 3, SurtlingBackpack.Fuel(pack, SurtlingTools.PulsesPerCoal));
+            Assert.Equal(1, cargo.CountItems(wood.GetComponent<ItemDrop>().m_itemData.m_shared.m_name));
+            Assert.Equal(0, Stage.Count(player, "Wood"));
+            Assert.True(stray);
+        }
+
+        [Fact]
+        public void HaulerIsBuiltWithTheHammerAtTheWorkbenchAndItsFurnaceGlowsWhileItsCargoHoldsCoal()
+        {
+            Stage.Start();
+            var prefab = HostBoot.Scene.GetPrefab(SurtlingTools.Hauler);
+            Assert.Contains(prefab, HostBoot.Database.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces);
+            var piece = prefab.GetComponent<Piece>();
+            Assert.Equal("piece_workbench", piece.m_craftingStation.name);
+            Assert.Equal("FineWood x24, BronzeNails x20, Resin x12, SurtlingCore x2", string.Join(", ", piece.m_resources.Select(r => r.m_resItem.name + " x" + r.m_amount)));
+
+            var cart = Stage.Spawn<Vagon>(SurtlingTools.Hauler, new Vector3(880f, 0f, 0f));
+            StandInLoop.Run(1);
+            var glow = cart.GetComponentInChildren<SurtlingFurnace>().GetComponentInChildren<Light>();
+            Assert.False(glow.enabled);
+            cart.m_container.GetInventory().AddItem(Stage.Item("Coal", 3));
+            StandInLoop.Run(1);
+            Assert.True(glow.enabled);
         }
     }
 }
