@@ -94,6 +94,36 @@ namespace FieldArtillery.Tests
             player.StopDoodadControl();
         }
         [Fact]
+        public void PuckleLoadsEightFromAPackWaitsOutItsReloadAndTurnsItsCylinderAStepAShot()
+        {
+            Stage.Start();
+            var at = new Vector3(500f, 0f, 0f);
+            Stage.Ground(at);
+            var gun = Stage.Spawn<Gun>(LateArsenal.Puckle, at);
+            var player = HostBoot.SpawnPlayer(at + new Vector3(0f, 0f, -1.5f));
+            HostBoot.Give(player, "bf_maxim_belt", 2);
+            StandInLoop.Run(2);
+            Assert.True(gun.GetComponentInChildren<Slot>().Interact(player, false, false));
+            StandInLoop.Run(2);
+            Assert.Equal(8, gun.Rounds);
+            Assert.True(gun.Busy);
+            Assert.True(gun.GetComponentInChildren<Grips>().Interact(player, false, false));
+            StandInLoop.Run(2);
+
+            gun.SetTrigger(true);
+            StandInLoop.Run(140);
+            Assert.Equal(8, gun.Rounds);
+            StandInLoop.Run(100);
+            gun.SetTrigger(false);
+            StandInLoop.Run(20);
+            int shots = 8 - gun.Rounds;
+            Assert.InRange(shots, 1, 3);
+            var rotor = Utils.FindChild(gun.transform, "puckle-rotor");
+            Assert.Equal(shots * 45f, Mathf.Repeat(rotor.localEulerAngles.z, 360f), 1);
+            player.StopDoodadControl();
+        }
+
+        [Fact]
         public void MountedFlameBurnsCoalAndScorchesOnlyWhatStandsInItsCone()
         {
             Stage.Start();
