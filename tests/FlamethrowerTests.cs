@@ -9,13 +9,14 @@ namespace FieldArtillery.Tests
     [Collection("plugin")]
     public class FlamethrowerTests
     {
-        static void Hold(Player player, int frames, bool attack = true)
+        // A player at the spot wearing the engine pack and holding the flamethrower, the pack still empty.
+        static Player Sprayer(Vector3 at, out ItemDrop.ItemData pack)
         {
-            for (int frame = 0; frame < frames; frame++)
-            {
-                player.SetControls(Vector3.zero, false, attack, false, false, false, false, false, false, false, false);
-                StandInLoop.Run(1);
-            }
+            var player = HostBoot.SpawnPlayer(at);
+            pack = HostBoot.Give(player, "solrenia_surtling_backpack");
+            player.EquipItem(pack);
+            player.EquipItem(HostBoot.Give(player, "solrenia_surtling_flamethrower"));
+            return player;
         }
 
         [Fact]
@@ -24,23 +25,20 @@ namespace FieldArtillery.Tests
             Stage.Start();
             var at = new Vector3(740f, 0f, 0f);
             Stage.Ground(at);
-            var player = HostBoot.SpawnPlayer(at);
-            var pack = HostBoot.Give(player, "solrenia_surtling_backpack");
-            player.EquipItem(pack);
-            player.EquipItem(HostBoot.Give(player, "solrenia_surtling_flamethrower"));
+            var player = Sprayer(at, out var pack);
             var ahead = Stage.Creature(at + Vector3.forward * 5f);
             ahead.m_health = 10000f;
             var aside = Stage.Creature(at + new Vector3(4f, 0f, 3f));
             var zdo = player.GetComponent<ZNetView>().GetZDO();
 
-            Hold(player, 10);
+            Stage.Hold(player, 10);
             Assert.Empty(ahead.m_hits);
             Assert.Contains("Load Coal into the Engine Pack's top-left fuel slot.", player.m_messages);
             Assert.False(zdo.GetBool(HandheldFlamethrower.ActiveKey));
 
             var cargo = SurtlingBackpack.Contents(pack);
             Assert.True(cargo.AddItem(Stage.Item("Coal", 2), 2, 0, 0));
-            Hold(player, 50);
+            Stage.Hold(player, 50);
             Assert.True(zdo.GetBool(HandheldFlamethrower.ActiveKey));
             var engine = player.GetComponentInChildren<SurtlingPackEngine>();
             Assert.True(engine.IsBurning);
@@ -50,14 +48,14 @@ namespace FieldArtillery.Tests
             Assert.Empty(aside.m_hits);
             Assert.Equal(1, cargo.GetAllItems().Sum(item => item.m_stack));
 
-            Hold(player, 20, attack: false);
+            Stage.Hold(player, 20, attack: false);
             Assert.False(zdo.GetBool(HandheldFlamethrower.ActiveKey));
             Assert.False(engine.IsBurning);
             int hits = ahead.m_hits.Count;
-            Hold(player, 300);
+            Stage.Hold(player, 300);
             Assert.Equal(1, cargo.GetAllItems().Sum(item => item.m_stack));
             Assert.InRange(ahead.m_hits.Count - hits, 24, 25);
-            Hold(player, 100);
+            Stage.Hold(player, 100);
             Assert.Empty(cargo.GetAllItems());
         }
         [Fact]
@@ -69,18 +67,15 @@ namespace FieldArtillery.Tests
             SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Vulkan;
             try
             {
-                var player = HostBoot.SpawnPlayer(at);
-                var pack = HostBoot.Give(player, "solrenia_surtling_backpack");
-                player.EquipItem(pack);
-                player.EquipItem(HostBoot.Give(player, "solrenia_surtling_flamethrower"));
+                var player = Sprayer(at, out var pack);
                 SurtlingBackpack.Contents(pack).AddItem(Stage.Item("Coal", 1), 1, 0, 0);
-                Hold(player, 5, attack: false);
+                Stage.Hold(player, 5, attack: false);
                 var jet = Utils.FindChild(player.GetVisual().transform, "Surtling fire breath").gameObject;
                 Assert.False(jet.activeSelf);
-                Hold(player, 10);
+                Stage.Hold(player, 10);
                 Assert.True(jet.activeSelf);
                 Assert.NotEmpty(jet.GetComponentsInChildren<ParticleSystem>());
-                Hold(player, 10, attack: false);
+                Stage.Hold(player, 10, attack: false);
                 Assert.False(jet.activeSelf);
             }
             finally { SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Null; }
@@ -97,12 +92,9 @@ namespace FieldArtillery.Tests
             WorldGenerator.instance = new WorldGenerator { m_biome = Heightmap.Biome.BlackForest };
             try
             {
-                var player = HostBoot.SpawnPlayer(at);
-                var pack = HostBoot.Give(player, "solrenia_surtling_backpack");
-                player.EquipItem(pack);
-                player.EquipItem(HostBoot.Give(player, "solrenia_surtling_flamethrower"));
+                var player = Sprayer(at, out var pack);
                 SurtlingBackpack.Contents(pack).AddItem(Stage.Item("Coal", 1), 1, 0, 0);
-                Hold(player, 30);
+                Stage.Hold(player, 30);
 
                 bool Ash(int x, int y) => HandheldFlameScorch.IsAsh(map.GetPaintMask(x, y));
                 map.WorldToVertexMask(at + Vector3.forward * 5f, out int x, out int y);

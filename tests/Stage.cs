@@ -40,6 +40,16 @@ namespace FieldArtillery.Tests
         internal static int Count(Humanoid who, string prefab) =>
             who.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
+        // Frames with the attack trigger held (or released), as the host feeds a player's controls each frame.
+        internal static void Hold(Player player, int frames, bool attack = true)
+        {
+            for (int frame = 0; frame < frames; frame++)
+            {
+                player.SetControls(Vector3.zero, false, attack, false, false, false, false, false, false, false, false);
+                StandInLoop.Run(1);
+            }
+        }
+
         // What the HUD's status list shows for the engine pack's fuel, built as the host builds it each frame.
         internal static string FuelShown()
         {

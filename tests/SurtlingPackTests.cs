@@ -18,15 +18,6 @@ namespace FieldArtillery.Tests
             return player;
         }
 
-        static void HoldTrigger(Player player, int frames)
-        {
-            for (int frame = 0; frame < frames; frame++)
-            {
-                player.SetControls(Vector3.zero, false, true, false, false, false, false, false, false, false, false);
-                StandInLoop.Run(1);
-            }
-        }
-
         [Fact]
         public void PackContentsAreSavedInTheItemAndWeighATenth()
         {
@@ -74,7 +65,7 @@ namespace FieldArtillery.Tests
             rock.AddComponent<BoxCollider>().size = Vector3.one;
             var ore = rock.AddComponent<MineRock>();
             ore.m_health = 10000f;
-            void Hold(int frames) => HoldTrigger(player, frames);
+            void Hold(int frames) => Stage.Hold(player, frames);
 
             Hold(20);
             Assert.Equal(10000f, ore.m_health);
@@ -205,7 +196,7 @@ namespace FieldArtillery.Tests
             tree.m_logPrefab = log;
             tree.m_dropWhenDestroyed.m_drops.Add(new DropTable.DropData { m_item = wood });
 
-            HoldTrigger(player, 80);
+            Stage.Hold(player, 80);
             Assert.False(tree);
             Assert.Empty(Object.FindObjectsOfType<TreeLog>());
             Assert.Equal(SurtlingTools.PulsesPerCoal - 3, SurtlingBackpack.Fuel(pack, SurtlingTools.PulsesPerCoal));
