@@ -270,6 +270,32 @@ public class Minimap : MonoBehaviour
     public static bool IsOpen() => false;
 }
 
+// The host's input-taking screens: each says whether it has the keys; opening one is setting its flag.
+public class Chat : MonoBehaviour
+{
+    public static Chat instance;
+    public bool m_hasFocus;
+    public bool HasFocus() => m_hasFocus;
+}
+
+public class Console : MonoBehaviour
+{
+    public static bool s_visible;
+    public static bool IsVisible() => s_visible;
+}
+
+public class TextInput : MonoBehaviour
+{
+    public static bool s_visible;
+    public static bool IsVisible() => s_visible;
+}
+
+public class Menu : MonoBehaviour
+{
+    public static bool s_visible;
+    public static bool IsVisible() => s_visible;
+}
+
 public class ClutterSystem : MonoBehaviour
 {
     public static ClutterSystem instance;

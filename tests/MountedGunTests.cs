@@ -36,27 +36,38 @@ namespace FieldArtillery.Tests
             Assert.Equal("Bronze Cannon Turret", gun.GetComponentInChildren<Grips>().GetHoverName());
 
             var target = Stage.Creature(gun.m_muzzle.position + gun.m_muzzle.forward * 20f + Vector3.down * 0.9f);
-            gun.SetTrigger(true);
-            StandInLoop.Run(30);
-            gun.SetTrigger(false);
+            Stage.Hold(player, 30);
+            Stage.Hold(player, 1, false);
             Assert.True(gun.Busy);
             Assert.Equal(1, gun.Rounds);
             StandInLoop.Run(260);
             Assert.False(gun.Busy);
-            gun.SetTrigger(true);
-            StandInLoop.Run(60);
-            gun.SetTrigger(false);
+            // While a host input screen has the keys, a held attack fires nothing.
+            Menu.s_visible = true;
+            Stage.Hold(player, 60);
+            Menu.s_visible = false;
+            Stage.Hold(player, 1, false);
+            Assert.Equal(1, gun.Rounds);
+            Stage.Hold(player, 60);
+            Stage.Hold(player, 1, false);
             Assert.Equal(0, gun.Rounds);
             Assert.NotEmpty(target.m_hits);
             Assert.True(target.m_hits.Sum(h => h.GetTotalDamage()) > 0f);
 
             int hits = target.m_hits.Count;
-            gun.SetTrigger(true);
-            StandInLoop.Run(360);
-            gun.SetTrigger(false);
+            Stage.Hold(player, 360);
+            Stage.Hold(player, 1, false);
             Assert.Equal(hits, target.m_hits.Count);
             Assert.Contains(player.m_messages, m => m.StartsWith("Empty. Load"));
-            player.StopDoodadControl();
+
+            // From the seat, the secondary attack loads the last shot and Use dismounts.
+            player.SetControls(Vector3.zero, false, false, true, false, false, false, false, false, false, false);
+            StandInLoop.Run(2);
+            Assert.Equal(1, gun.Rounds);
+            Assert.Equal(0, Stage.Count(player, "solrenia_heavy_ammo"));
+            ZInput.PressButton("Use");
+            StandInLoop.Run(1);
+            ZInput.ResetButtonStatus("Use");
             StandInLoop.Run(2);
             Assert.Null(Gun.Manned);
         }
@@ -82,15 +93,14 @@ namespace FieldArtillery.Tests
             gun.ApplyControlls(Vector3.zero, Vector3.forward, false, false, false);
             StandInLoop.Run(60);
 
-            gun.SetTrigger(true);
-            StandInLoop.Run(800);
+            Stage.Hold(player, 800);
             int left = gun.Rounds;
             Assert.InRange(250 - left, 60, 70);
             Assert.Contains("Jammed. Let the gun cool.", player.m_messages);
             Assert.Contains(player.m_hits, h => h.m_damage.m_fire > 0f);
-            StandInLoop.Run(200);
+            Stage.Hold(player, 200);
             Assert.Equal(left, gun.Rounds);
-            gun.SetTrigger(false);
+            Stage.Hold(player, 1, false);
             player.StopDoodadControl();
         }
         [Fact]
@@ -110,12 +120,10 @@ namespace FieldArtillery.Tests
             Assert.True(gun.GetComponentInChildren<Grips>().Interact(player, false, false));
             StandInLoop.Run(2);
 
-            gun.SetTrigger(true);
-            StandInLoop.Run(140);
+            Stage.Hold(player, 140);
             Assert.Equal(8, gun.Rounds);
-            StandInLoop.Run(100);
-            gun.SetTrigger(false);
-            StandInLoop.Run(20);
+            Stage.Hold(player, 100);
+            Stage.Hold(player, 20, false);
             int shots = 8 - gun.Rounds;
             Assert.InRange(shots, 1, 3);
             var rotor = Utils.FindChild(gun.transform, "puckle-rotor");
@@ -147,17 +155,16 @@ namespace FieldArtillery.Tests
             var inCone = Stage.Creature(nozzle + ahead * 8f + Vector3.down * 0.9f);
             var aside = Stage.Creature(nozzle + Vector3.Cross(Vector3.up, ahead) * 8f + Vector3.down * 0.9f);
             var beyond = Stage.Creature(nozzle + ahead * 24f + Vector3.down * 0.9f);
-            gun.SetTrigger(true);
-            StandInLoop.Run(40);
+            Stage.Hold(player, 40);
             Assert.True(gun.GetComponent<MountedFlame>().IsBurning);
             Assert.NotEmpty(inCone.m_hits);
             Assert.All(inCone.m_hits, h => Assert.Equal(24f, h.m_damage.m_fire));
             Assert.Empty(aside.m_hits);
             Assert.Empty(beyond.m_hits);
             Assert.Equal(2, gun.Rounds);
-            StandInLoop.Run(6500);
+            Stage.Hold(player, 6500);
             Assert.Equal(1, gun.Rounds);
-            gun.SetTrigger(false);
+            Stage.Hold(player, 1, false);
             player.StopDoodadControl();
             StandInLoop.Run(5);
             Assert.False(gun.GetComponent<MountedFlame>().IsBurning);
