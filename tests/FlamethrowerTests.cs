@@ -75,6 +75,7 @@ namespace FieldArtillery.Tests
                 Stage.Hold(player, 10);
                 Assert.True(jet.activeSelf);
                 Assert.NotEmpty(jet.GetComponentsInChildren<ParticleSystem>());
+                Assert.Contains(jet.GetComponentInParent<HandheldFlameJet>().GetComponents<AudioSource>(), source => source.Played.Any(clip => clip.name == "surtling-flame-ignite"));
                 Stage.Hold(player, 10, attack: false);
                 Assert.False(jet.activeSelf);
             }

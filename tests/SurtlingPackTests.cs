@@ -82,6 +82,7 @@ namespace FieldArtillery.Tests
             Assert.Equal(SurtlingTools.Drill.GetStableHashCode(), player.GetComponent<ZNetView>().GetZDO().GetInt(SurtlingTools.MotorKey));
             Assert.True(player.GetComponentInChildren<SurtlingPackEngine>().IsBurning);
             Assert.Equal($"0 · {SurtlingTools.PulsesPerCoal - strikes}", Stage.FuelShown());
+            Assert.Equal("surtling-drill", player.GetComponentInChildren<SurtlingMotor>().GetComponent<AudioSource>().clip.name);
 
             Hold(50);
             Assert.Equal(SurtlingTools.PulsesPerCoal, Mathf.RoundToInt((10000f - ore.m_health) / SurtlingHarvest.PickDamage));
