@@ -299,12 +299,14 @@ internal static class HandheldArsenal {
           [("Wood", 10), ("Flint", 10), (element.Ingredient, 4)], element: element);
     }
     ItemRegistration.Refresh(__instance);
-    // Turns these items, where present, into ammo of the given category with no damage of their
-    // own; bonus damage comes from ApplyShotAmmunition instead.
+    // Turns these items and the elemental light and heavy ammo, where present, into ammo of the
+    // given category with no damage of their own; bonus damage comes from ApplyShotAmmunition instead.
     MakeAmmo(__instance, "solrenia_light_ammo", BoltAmmo);
     MakeAmmo(__instance, "solrenia_bronze_bolt", BoltAmmo);
     MakeAmmo(__instance, "bf_maxim_belt", LightAmmo);
     MakeAmmo(__instance, "solrenia_heavy_ammo", HeavyAmmo);
+    foreach (var element in ElementalAmmo.All.Where(element => element.Family is LightAmmo or HeavyAmmo))
+      MakeAmmo(__instance, element.Id, element.Family);
     // Registers network prefabs only when a scene already exists; otherwise RegisterScene does it
     // later.
     if (scene) RegisterNetwork(scene);

@@ -142,6 +142,7 @@ namespace FieldArtillery.Tests
             Trigger(player);
             var pellets = Object.FindObjectsOfType<Projectile>().Except(before).ToArray();
             Assert.Equal(5, pellets.Length);
+            Assert.All(pellets, p => Assert.Equal("solrenia_handheld_pellet_projectile(Clone)", p.name));
             var muzzle = Utils.FindChild(player.GetVisual().transform, "Field Artillery muzzle");
             var barrels = Enumerable.Range(0, 5).Select(i => Utils.FindChild(player.GetVisual().transform, "Duckfoot barrel " + i).position).ToArray();
             Assert.All(pellets, p => Assert.Single(barrels, b => LeftFrom(p, b)));
