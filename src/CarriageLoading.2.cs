@@ -157,7 +157,7 @@ namespace Solrenia.FieldArtillery
             Inventory inventory = crate.GetInventory();
             ItemDrop.ItemData item = inventory.GetItem(Feed.Item.Prefab, -1, true);
             if (item == null && StaticTurrets.UsesBolts(gun.m_prefab))
-                item = inventory.GetItem("solrenia_bronze_bolt", -1, true);
+                item = inventory.GetItem("solrenia_light_ammo", -1, true) ?? inventory.GetItem("solrenia_bronze_bolt", -1, true);
             if (item != null && inventory.RemoveItem(item, 1))
                 CompleteLoad();
         }

@@ -92,7 +92,7 @@ namespace Solrenia.FieldArtillery
                 var mask = new Color32[maskWidth * maskHeight];
                 for (int z = 0; z < maskHeight; z++) for (int x = 0; x < maskWidth; x++)
                 {
-                    float sampleX = low.x + x / (float)SamplesPerMeter + .5f, sampleZ = low.y + z / (float)SamplesPerMeter + .5f;
+                    float sampleX = low.x + x / (float)SamplesPerMeter, sampleZ = low.y + z / (float)SamplesPerMeter;
                     int cellX = Mathf.FloorToInt(sampleX), cellZ = Mathf.FloorToInt(sampleZ);
                     float fx = sampleX - cellX, fz = sampleZ - cellZ;
                     // Bilinear blend of the four surrounding cell marks, giving values from 0 to

@@ -136,10 +136,10 @@ internal sealed class HandheldAshSurface : MonoBehaviour
         for (int z = 0; z < height; z++)
             for (int x = 0; x < width; x++)
             {
-                // Texel x maps to sample low.x + x / 5 + 0.5, so texel 0 lies halfway between the
-                // first two samples, and fade blends the four surrounding marks.
-                float sourceX = low.x + x / (float)SamplesPerMeter + 0.5f;
-                float sourceZ = low.y + z / (float)SamplesPerMeter + 0.5f;
+                // Texel x maps to sample low.x + x / 5, the vertex it lies on, so texel 0 lies on the
+                // first sample, and fade blends the four surrounding marks.
+                float sourceX = low.x + x / (float)SamplesPerMeter;
+                float sourceZ = low.y + z / (float)SamplesPerMeter;
                 int cellX = Mathf.FloorToInt(sourceX), cellZ = Mathf.FloorToInt(sourceZ);
                 float fade = Mathf.Lerp(Mathf.Lerp(Mark(cellX, cellZ), Mark(cellX + 1, cellZ), sourceX - cellX),
                     Mathf.Lerp(Mark(cellX, cellZ + 1), Mark(cellX + 1, cellZ + 1), sourceX - cellX), sourceZ - cellZ);

@@ -428,7 +428,7 @@ namespace Solrenia.FieldArtillery
                 // When idle the crank eases back to rest at 470°/s. turn follows its angle, so the
                 // next winding starts from there without a jump.
                 transform.localRotation = Quaternion.RotateTowards(transform.localRotation, Quaternion.identity, 470f * Time.deltaTime);
-                turn = transform.localEulerAngles.x;
+                turn = 2f * Mathf.Atan2(transform.localRotation.x, transform.localRotation.w) * Mathf.Rad2Deg;
                 nextClick = 0f;
                 return;
             }

@@ -445,7 +445,7 @@ public sealed class HandheldSiegeCrank : MonoBehaviour
         if (!actor || !actor.IsValid() || !actor.GetZDO().GetBool(ReloadKey))
         {
             transform.localRotation = Quaternion.RotateTowards(transform.localRotation, Quaternion.identity, 470f * Time.deltaTime);
-            turn = transform.localEulerAngles.x;
+            turn = 2f * Mathf.Atan2(transform.localRotation.x, transform.localRotation.w) * Mathf.Rad2Deg;
             nextClick = 0f;
             return;
         }

@@ -267,8 +267,9 @@ public sealed class RepeaterAnimation : MonoBehaviour, IGunExtra
             bool firing = loaded && view.GetZDO().GetBool(gun.Spec.Keys + "_firing");
             spin = Mathf.MoveTowards(spin, firing ? 1 : 0, Time.deltaTime * (firing ? 2.6f : 1.5f));
             // Spin reaches full in about 0.38 s (1/2.6) and stops in about 0.67 s (1/1.5). At full
-            // spin the barrels turn 960 degrees a second.
-            angle = Mathf.Repeat(angle + spin * Time.deltaTime * 960, 360);
+            // spin the barrels turn 960 degrees a second. The angle wraps at 9000 degrees, 25 turns
+            // of the barrels and 13 of the crank, so neither snaps.
+            angle = Mathf.Repeat(angle + spin * Time.deltaTime * 960, 9000);
             handle.localRotation = Quaternion.AngleAxis(angle * -.52f, Vector3.right);
         }
         else if (previous > rounds) angle += (previous - rounds) * 45;
@@ -285,18 +286,19 @@ public sealed class LoadedBoltVisual : MonoBehaviour, IGunExtra
 {
     [SerializeField] private GameObject bolt;
     [SerializeField] private Transform boltTransform;
+    [SerializeField] private Vector3 rest;
     private float loadShownUntil;
     public bool Busy => false;
-    public void Initialize(GameObject display) { bolt = display; boltTransform = display.transform; display.SetActive(false); }
+    public void Initialize(GameObject display) { bolt = display; boltTransform = display.transform; rest = boltTransform.localPosition; display.SetActive(false); }
     public void OnLoadShow() => loadShownUntil = Time.time + .23f;
     public void Tick(bool loaded)
     {
         if (bolt == null) return;
         // Toggled only when the loaded state changes.
         if (bolt.activeSelf != loaded) bolt.SetActive(loaded);
-        // After a load, the display sits up to .115 back (.5 × .23 s) and slides to rest as the
-        // .23 s runs out.
-        if (loaded) boltTransform.localPosition = Vector3.back * (.5f * Mathf.Max(0, loadShownUntil - Time.time));
+        // After a load, the display sits up to .115 back (.5 × .23 s) from its rest position and
+        // slides to rest as the .23 s runs out.
+        if (loaded) boltTransform.localPosition = rest + Vector3.back * (.5f * Mathf.Max(0, loadShownUntil - Time.time));
     }
 }
 

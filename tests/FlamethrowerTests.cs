@@ -115,6 +115,11 @@ namespace FieldArtillery.Tests
                 Vector3 scorched = at + Vector3.forward * 5f - map.transform.position;
                 Assert.InRange(scorched.z, drawn.Min(v => v.z), drawn.Max(v => v.z));
                 Assert.True(drawn.Min(v => v.z) > -5f);
+                // The mask's first row and column lie on the bare samples around the ash, so the layer fades out at its border.
+                var mask = (Texture2D)ash.GetComponent<MeshRenderer>().sharedMaterial.mainTexture;
+                var texels = mask.GetPixels32();
+                Assert.Contains(texels, t => t.a == 255);
+                Assert.All(texels.Where((t, i) => i < mask.width || i % mask.width == 0), t => Assert.Equal(0, t.a));
                 Object.Destroy(TerrainComp.FindTerrainCompiler(at).gameObject);
                 StandInLoop.Run(1);
                 map.Regenerate();

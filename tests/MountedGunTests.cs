@@ -92,6 +92,7 @@ namespace FieldArtillery.Tests
             Assert.Equal(-20f, Mathf.DeltaAngle(0f, gun.m_barrel.localEulerAngles.x), 2);
             gun.ApplyControlls(Vector3.zero, Vector3.forward, false, false, false);
             StandInLoop.Run(60);
+            Assert.Equal(new Vector3(.37f, -.16f, -.27f), Utils.FindChild(gun.transform, "Light ammo belt box").localPosition);
 
             Stage.Hold(player, 800);
             int left = gun.Rounds;
