@@ -79,13 +79,7 @@ namespace FieldArtillery.Tests
         {
             Stage.Start();
             var at = new Vector3(620f, 0f, 0f);
-            Stage.Ground(at);
-            var gun = Stage.Spawn<Gun>("solrenia_iron_cannon_turret", at);
-            var player = HostBoot.SpawnPlayer(at + new Vector3(0f, 0f, -1.5f));
-            HostBoot.Give(player, "solrenia_heavy_ammo", 2);
-            StandInLoop.Run(2);
-            Assert.True(gun.GetComponentInChildren<Slot>().Interact(player, false, false));
-            StandInLoop.Run(2);
+            var gun = Stage.Loaded("solrenia_iron_cannon_turret", at, "solrenia_heavy_ammo", 2, out var player);
             Assert.Equal(1, gun.Rounds);
             var zdo = gun.GetComponent<ZNetView>().GetZDO();
             long accepted = zdo.GetLong($"solrenia_fieldartillery_load_v2_{player.GetPlayerID()}");

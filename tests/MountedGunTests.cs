@@ -76,13 +76,7 @@ namespace FieldArtillery.Tests
         {
             Stage.Start();
             var at = new Vector3(300f, 0f, 0f);
-            Stage.Ground(at);
-            var gun = Stage.Spawn<Gun>("bf_maxim_turret", at);
-            var player = HostBoot.SpawnPlayer(at + new Vector3(0f, 0f, -1.5f));
-            HostBoot.Give(player, "bf_maxim_belt", 1);
-            StandInLoop.Run(2);
-            Assert.True(gun.GetComponentInChildren<Slot>().Interact(player, false, false));
-            StandInLoop.Run(2);
+            var gun = Stage.Loaded("bf_maxim_turret", at, "bf_maxim_belt", 1, out var player);
             Assert.Equal(250, gun.Rounds);
             Assert.True(gun.GetComponentInChildren<Grips>().Interact(player, false, false));
             StandInLoop.Run(2);
@@ -109,13 +103,7 @@ namespace FieldArtillery.Tests
         {
             Stage.Start();
             var at = new Vector3(500f, 0f, 0f);
-            Stage.Ground(at);
-            var gun = Stage.Spawn<Gun>(LateArsenal.Puckle, at);
-            var player = HostBoot.SpawnPlayer(at + new Vector3(0f, 0f, -1.5f));
-            HostBoot.Give(player, "bf_maxim_belt", 2);
-            StandInLoop.Run(2);
-            Assert.True(gun.GetComponentInChildren<Slot>().Interact(player, false, false));
-            StandInLoop.Run(2);
+            var gun = Stage.Loaded(LateArsenal.Puckle, at, "bf_maxim_belt", 2, out var player);
             Assert.Equal(8, gun.Rounds);
             Assert.True(gun.Busy);
             Assert.True(gun.GetComponentInChildren<Grips>().Interact(player, false, false));

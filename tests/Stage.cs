@@ -1,6 +1,7 @@
 // Shared test setup: the plug-in started once through the example's host boot, and plain scene props.
 using System.Linq;
 using FieldArtillery.Example;
+using Solrenia.FieldArtillery;
 using UnityEngine;
 using Xunit;
 
@@ -35,6 +36,19 @@ namespace FieldArtillery.Tests
             item.m_dropPrefab = HostBoot.Database.GetItemPrefab(prefab);
             item.m_stack = count;
             return item;
+        }
+
+        // A gun on its own ground with a player beside it who has loaded it from the ammo given.
+        internal static Gun Loaded(string prefab, Vector3 at, string ammo, int count, out Player player)
+        {
+            Ground(at);
+            var gun = Spawn<Gun>(prefab, at);
+            player = HostBoot.SpawnPlayer(at + new Vector3(0f, 0f, -1.5f));
+            HostBoot.Give(player, ammo, count);
+            StandInLoop.Run(2);
+            Assert.True(gun.GetComponentInChildren<Slot>().Interact(player, false, false));
+            StandInLoop.Run(2);
+            return gun;
         }
 
         internal static int Count(Humanoid who, string prefab) =>
