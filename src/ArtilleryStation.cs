@@ -51,7 +51,7 @@ internal sealed class Slot : ArtilleryStation
     {
         FeedSpec? feed = Gun?.Spec?.Feed;
         if (feed == null) return "";
-        string word = AmmoText.ForMount(Gun!.Spec);
+        string ammo = AmmoText.ForMount(Gun!.Spec);
         // The coal hatch shows only the count, with no drawing or reload status.
         if (Gun.Spec.CoalFlame)
             return Localization.instance.Localize(
@@ -65,7 +65,7 @@ internal sealed class Slot : ArtilleryStation
             Gun.Rounds + feed.RoundsPerItem > feed.Most ? "Full" : "Ready";
         return Localization.instance.Localize(
             $"Loading point · {Gun!.Rounds}/{feed.Most} · {status}\n" +
-            $"[<color=yellow><b>$KEY_Use</b></color>] Load {word}");
+            $"[<color=yellow><b>$KEY_Use</b></color>] Load {ammo}");
     }
 
     public override bool Interact(Humanoid user, bool hold, bool alt) =>

@@ -92,9 +92,9 @@ namespace Solrenia.FieldArtillery
         {
             // The point where the cords meet slides from z .335 to -.21, scaled, and smoothstep
             // eases both ends.
-            Vector3 base_=new Vector3(0f,.17f,Mathf.Lerp(.335f,-.21f,Mathf.SmoothStep(0,1,progress)))*scale;
-            FitCord(leftCord,new Vector3(-.94f,.17f,.34f)*scale,base_);
-            FitCord(rightCord,new Vector3(.94f,.17f,.34f)*scale,base_);
+            Vector3 meetPoint=new Vector3(0f,.17f,Mathf.Lerp(.335f,-.21f,Mathf.SmoothStep(0,1,progress)))*scale;
+            FitCord(leftCord,new Vector3(-.94f,.17f,.34f)*scale,meetPoint);
+            FitCord(rightCord,new Vector3(.94f,.17f,.34f)*scale,meetPoint);
             // The crank turns two full revolutions over one draw.
             crank.localRotation=Quaternion.Euler(-720f*progress,0,0);
             // The bolt appears only in the last 28% of the draw. It starts .19×scale forward and
@@ -135,21 +135,21 @@ namespace Solrenia.FieldArtillery
             var harmony=new HarmonyLib.Harmony(id);
             detach=HarmonyLib.AccessTools.MethodDelegate<System.Action<Vagon>>(HarmonyLib.AccessTools.Method(typeof(Vagon),"Detach"));
             exitMask=LayerMask.GetMask("terrain","Default","static_solid","Default_small","piece","vehicle");
-            harmony.Patch(HarmonyLib.AccessTools.Method(typeof(Vagon),"AttachTo"),postfix:dl(nameof(TrackTow)));
+            harmony.Patch(HarmonyLib.AccessTools.Method(typeof(Vagon),"AttachTo"),postfix:PatchMethod(nameof(TrackTow)));
             // The prefix runs while the player is still attached, so the release cue can still
             // test IsAttached. The postfix clears the tracked tow afterwards.
-            harmony.Patch(HarmonyLib.AccessTools.Method(typeof(Vagon),"Detach"),prefix:dl(nameof(TowReleaseCue)),postfix:dl(nameof(ClearTow)));
-            harmony.Patch(HarmonyLib.AccessTools.Method(typeof(Player),"Update"),prefix:dl(nameof(ReleaseInput)));
-            harmony.Patch(HarmonyLib.AccessTools.Method(typeof(Player),"Interact"),prefix:dl(nameof(SuppressInteraction)));
+            harmony.Patch(HarmonyLib.AccessTools.Method(typeof(Vagon),"Detach"),prefix:PatchMethod(nameof(TowReleaseCue)),postfix:PatchMethod(nameof(ClearTow)));
+            harmony.Patch(HarmonyLib.AccessTools.Method(typeof(Player),"Update"),prefix:PatchMethod(nameof(ReleaseInput)));
+            harmony.Patch(HarmonyLib.AccessTools.Method(typeof(Player),"Interact"),prefix:PatchMethod(nameof(SuppressInteraction)));
             detachOffset=HarmonyLib.AccessTools.FieldRefAccess<Player,Vector3>("m_detachOffset");
-            var loadWhileMounted=dl(nameof(ReloadWhileMounted));
+            var loadWhileMounted=PatchMethod(nameof(ReloadWhileMounted));
             // Running first means every other SetControls prefix already sees the secondary attack
             // cleared.
             loadWhileMounted.priority=HarmonyLib.Priority.First;
             harmony.Patch(HarmonyLib.AccessTools.Method(typeof(Player),nameof(Player.SetControls)),prefix:loadWhileMounted);
-            harmony.Patch(HarmonyLib.AccessTools.Method(typeof(Gun),nameof(Gun.OnGrant)),postfix:dl(nameof(AimHint)));
-            harmony.Patch(HarmonyLib.AccessTools.Method(typeof(Gun),nameof(Gun.OnUseStop)),prefix:dl(nameof(PrepareDismount)));
-            harmony.Patch(HarmonyLib.AccessTools.Method(typeof(Vagon),nameof(Vagon.Interact)),prefix:dl(nameof(CheckTowAccess)));
+            harmony.Patch(HarmonyLib.AccessTools.Method(typeof(Gun),nameof(Gun.OnGrant)),postfix:PatchMethod(nameof(AimHint)));
+            harmony.Patch(HarmonyLib.AccessTools.Method(typeof(Gun),nameof(Gun.OnUseStop)),prefix:PatchMethod(nameof(PrepareDismount)));
+            harmony.Patch(HarmonyLib.AccessTools.Method(typeof(Vagon),nameof(Vagon.Interact)),prefix:PatchMethod(nameof(CheckTowAccess)));
         }
 
         static bool Supported(string prefab)
@@ -157,32 +157,32 @@ namespace Solrenia.FieldArtillery
             return StaticTurrets.SourceOf(prefab) is "solrenia_flint_ballista"  or "solrenia_flametal_pak40" or "solrenia_bronze_polybolos" or "solrenia_iron_cannon" or "solrenia_silver_puckle" or "solrenia_blackmetal_gatling" or "solrenia_surtling_speedboat" or "bf_maxim" or "solrenia_surtling_flame_carriage";
         }
 
-        internal static void Configure(GameObject __result)
+        internal static void Configure(GameObject prefab)
         {
-            if(__result==null)return;
-            var gun=__result.GetComponent<Gun>();
-            var wagon=__result.GetComponent<Vagon>();
+            if(prefab==null)return;
+            var gun=prefab.GetComponent<Gun>();
+            var wagon=prefab.GetComponent<Vagon>();
             if(gun==null||wagon==null||!Supported(gun.m_prefab))return;
-            var base_=__result.transform;
+            var root=prefab.transform;
             var wheel=wagon.m_wheels[0].transform.localPosition;
             // Side controls sit .21 outside the wheel's lateral offset.
             float wheelInset=Mathf.Abs(wheel.x)+.21f;
             var attach=wagon.m_attachPoint.localPosition;
             if(gun.m_seat!=null)
             {
-                var seat=base_.InverseTransformPoint(gun.m_seat.position);
+                var seat=root.InverseTransformPoint(gun.m_seat.position);
                 // Keeps the seat no more than .86 forward of the hitch along local z.
                 seat.z=Mathf.Min(seat.z,attach.z+.86f);
-                gun.m_seat.position=base_.TransformPoint(seat);
+                gun.m_seat.position=root.TransformPoint(seat);
             }
-            var brake=__result.GetComponentInChildren<Handle>(true);
-            var grip=__result.GetComponentInChildren<Grips>(true);
-            var axleHandle=__result.GetComponentInChildren<Slot>(true);
-            __result.AddComponent<CarriageControls>();
-            __result.AddComponent<CarriageLoading>();
-            GroundedHitch.ConfigureControl(brake,base_,new Vector3(0f,1.19f,attach.z+.13f),new Vector3(1.13f,.86f,.71f));
-            GroundedHitch.ConfigureControl(grip,base_,new Vector3(-wheelInset,Mathf.Max(1.34f,wheel.y+.7f),-.51f),new Vector3(.86f,.88f,.81f));
-            GroundedHitch.ConfigureControl(axleHandle,base_,new Vector3(wheelInset,Mathf.Max(1.25f,wheel.y+.65f),.35f),new Vector3(.87f,.86f,.83f));
+            var towHandle=prefab.GetComponentInChildren<Handle>(true);
+            var grip=prefab.GetComponentInChildren<Grips>(true);
+            var slot=prefab.GetComponentInChildren<Slot>(true);
+            prefab.AddComponent<CarriageControls>();
+            prefab.AddComponent<CarriageLoading>();
+            GroundedHitch.ConfigureControl(towHandle,root,new Vector3(0f,1.19f,attach.z+.13f),new Vector3(1.13f,.86f,.71f));
+            GroundedHitch.ConfigureControl(grip,root,new Vector3(-wheelInset,Mathf.Max(1.34f,wheel.y+.7f),-.51f),new Vector3(.86f,.88f,.81f));
+            GroundedHitch.ConfigureControl(slot,root,new Vector3(wheelInset,Mathf.Max(1.25f,wheel.y+.65f),.35f),new Vector3(.87f,.86f,.83f));
         }
 
         void Awake()
@@ -211,10 +211,10 @@ namespace Solrenia.FieldArtillery
                 // The ray covers .62 above to 1.68 below the control. Steep surfaces and the
                 // carriage's own colliders are ignored, and the control is only ever raised.
                 int hits=Physics.RaycastNonAlloc(point+Vector3.up*.62f,Vector3.down,groundHits,2.3f,exitMask,QueryTriggerInteraction.Ignore);
-                for(int hit=0;hit<hits;hit++)
+                for(int i=0;i<hits;i++)
                 {
-                    var value=groundHits[hit];
-                    if(value.normal.y>=.42f&&!value.collider.transform.IsChildOf(transform))point.y=Mathf.Max(point.y,value.point.y+offset.y);
+                    var hit=groundHits[i];
+                    if(hit.normal.y>=.42f&&!hit.collider.transform.IsChildOf(transform))point.y=Mathf.Max(point.y,hit.point.y+offset.y);
                 }
                 interactions[index].SetPositionAndRotation(point,yaw);
             }
@@ -241,10 +241,10 @@ namespace Solrenia.FieldArtillery
             {
                 int hits=Physics.RaycastNonAlloc(wheel.position+Vector3.up*.08f,Vector3.down,groundHits,contact,exitMask,QueryTriggerInteraction.Ignore);
                 bool supported=false;
-                for(int hit=0;hit<hits;hit++)
+                for(int i=0;i<hits;i++)
                 {
-                    var value=groundHits[hit];
-                    if(value.normal.y>=.45f&&value.collider.attachedRigidbody==null&&!value.collider.transform.IsChildOf(transform))
+                    var hit=groundHits[i];
+                    if(hit.normal.y>=.45f&&hit.collider.attachedRigidbody==null&&!hit.collider.transform.IsChildOf(transform))
                     {
                         supported=true;
                         break;
@@ -278,7 +278,7 @@ namespace Solrenia.FieldArtillery
         {
             // Disposal can destroy the rigidbody before a final FixedUpdate.
             // Release on the way out only while it still exists.
-            if((bool)body){SetParkingHold(false);SetWheelBrake(false);}
+            if(body){SetParkingHold(false);SetWheelBrake(false);}
         }
 
         void SetWheelBrake(bool enabled)
@@ -361,12 +361,12 @@ namespace Solrenia.FieldArtillery
         static void PrepareDismount(Gun __instance,Player player)
         {
             var seat=__instance.m_seat;
-            var wagon=__instance.GetComponent<CarriageControls>();
+            var controls=__instance.GetComponent<CarriageControls>();
             // Only the local player sitting in this very seat gets a computed exit.
             if(player!=Player.m_localPlayer||seat==null||player.GetAttachPoint()!=seat)return;
             Transform root=__instance.transform,heading;float width;
             // Exits clear the wheel track by .72.
-            if(wagon!=null){heading=root;width=Mathf.Abs(wagon.wagon.m_wheels[0].transform.localPosition.x)+.72f;}
+            if(controls!=null){heading=root;width=Mathf.Abs(controls.wagon.m_wheels[0].transform.localPosition.x)+.72f;}
             else if(StaticTurrets.IsStatic(__instance.m_prefab)){heading=seat;width=.76f;}
             else return;
             // Stored relative to the seat. If no exit is found, the game's existing offset stays.
@@ -428,7 +428,7 @@ namespace Solrenia.FieldArtillery
             // was consumed.
             return __instance!=Player.m_localPlayer||!(Time.frameCount==consumedUseFrame);
         }
-        internal static HarmonyLib.HarmonyMethod dl(string name)
+        internal static HarmonyLib.HarmonyMethod PatchMethod(string name)
         {
             return new HarmonyLib.HarmonyMethod(typeof(CarriageControls),name);
         }

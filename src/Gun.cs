@@ -32,8 +32,8 @@ sealed class Gun : MonoBehaviour, IDoodadController
     GameObject heatSteam;
     Player requestedBy;
     float yaw, pitch;
-    float nextState, lastCommand, nextShot, pendingUntil, lampUntil, nextEmptyHint, nextBurn;
-    int voice;
+    float nextInputSend, lastCommand, nextShot, pendingUntil, lampUntil, nextEmptyHint, nextBurn;
+    int nextVoice;
     bool automatic, trigger, triggerSent, triggerHeld, shotSincePress, pendingTap, ownedLastTick;
     Vector3 look;
     string takeRpc, grantRpc, releaseRpc, inputRpc, fireRpc, userKey, ammoKey, yawKey, pitchKey, firingKey, heatKey, heatSinceKey, jamKey, shotReadyKey;
@@ -215,7 +215,7 @@ sealed class Gun : MonoBehaviour, IDoodadController
             CarriageControls.TryReleaseTow(player);
         Manned = this;
         trigger = triggerSent = false;
-        nextState = 0;
+        nextInputSend = 0;
         look = m_muzzle.forward;
         player.StartDoodadControl(this);
         var lying = m_prefab == "solrenia_surtling_speedboat";
@@ -269,7 +269,7 @@ sealed class Gun : MonoBehaviour, IDoodadController
 
     void SendInput()
     {
-        nextState = Time.time + 0.085f;
+        nextInputSend = Time.time + 0.085f;
         triggerSent = trigger;
         view.InvokeRPC(inputRpc, new Vector3(yaw, pitch, trigger ? 1 : 0));
     }
@@ -301,7 +301,7 @@ sealed class Gun : MonoBehaviour, IDoodadController
         if (Manned == this)
         {
             Aim();
-            if (Time.time >= nextState)
+            if (Time.time >= nextInputSend)
                 SendInput();
         }
         else
@@ -369,11 +369,11 @@ sealed class Gun : MonoBehaviour, IDoodadController
             || Time.time - lastCommand > 4;
         if (stale && User != 0)
             ClearUser();
-        var cooler = Spec.Heat == null || data.GetLong(jamKey) <= Now * 1000;
+        var notJammed = Spec.Heat == null || data.GetLong(jamKey) <= Now * 1000;
         var fresh = Time.time - lastCommand <= 0.65f;
         if (!fresh)
             pendingTap = false;
-        var firing = !stale && (triggerHeld || pendingTap) && fresh && !Busy && cooler;
+        var firing = !stale && (triggerHeld || pendingTap) && fresh && !Busy && notJammed;
         var blazing = firing && Rounds > 0 && (automatic || !shotSincePress);
         if (data.GetBool(firingKey) != blazing)
             data.Set(firingKey, blazing);
@@ -440,7 +440,7 @@ sealed class Gun : MonoBehaviour, IDoodadController
             return;
         if (m_voices.Length > 0)
         {
-            var voice = m_voices[this.voice++ % m_voices.Length];
+            var voice = m_voices[nextVoice++ % m_voices.Length];
             if (voice.clip != null)
                 voice.Play();
         }

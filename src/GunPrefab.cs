@@ -15,14 +15,14 @@ internal static class GunPrefab
     internal static GameObject Build(IModHost host, MountedGun spec, Transform holder, GameObject cart, GameObject forge)
     {
         GameObject prefab = WagonModel.Child(holder, spec.Prefab).gameObject;
-        bool fixed_ = StaticTurrets.IsStatic(spec.Prefab);
+        bool isStatic = StaticTurrets.IsStatic(spec.Prefab);
         // Fixed guns go on the "piece" layer; towed guns go on "vehicle", like the cart.
-        prefab.layer = LayerMask.NameToLayer(fixed_ ? "piece" : "vehicle");
+        prefab.layer = LayerMask.NameToLayer(isStatic ? "piece" : "vehicle");
         ZNetView sync = prefab.AddComponent<ZNetView>(); sync.m_persistent = true;
         ZNetView stockSync = cart.GetComponent<ZNetView>();
         if (stockSync != null) sync.m_type = stockSync.m_type;
         Rigidbody body = null;
-        if (!fixed_)
+        if (!isStatic)
         {
             // A gun without a carriage keeps a kinematic body, so physics never moves it.
             body = prefab.AddComponent<Rigidbody>(); body.interpolation = RigidbodyInterpolation.Interpolate; body.isKinematic = spec.Carriage == null;
@@ -43,8 +43,8 @@ internal static class GunPrefab
         piece.m_icon = Files.PrefabIcon(host, spec.Prefab, Files.Icon(host, spec.Icon)); piece.m_category = spec.Category; piece.m_usage = Piece.UsageTagFlags.Crafter;
         piece.m_canBeRemoved = true; piece.m_placeEffect = forge.GetComponent<Piece>().m_placeEffect;
         WearNTear wear = prefab.AddComponent<WearNTear>(); WearNTear source = forge.GetComponent<WearNTear>();
-        wear.m_health = spec.Health; wear.m_supports = false; wear.m_noSupportWear = fixed_; wear.m_materialType = WearNTear.MaterialType.Iron;
-        wear.m_staticPosition = fixed_; wear.m_hitEffect = source.m_hitEffect; wear.m_destroyedEffect = source.m_destroyedEffect;
+        wear.m_health = spec.Health; wear.m_supports = false; wear.m_noSupportWear = isStatic; wear.m_materialType = WearNTear.MaterialType.Iron;
+        wear.m_staticPosition = isStatic; wear.m_hitEffect = source.m_hitEffect; wear.m_destroyedEffect = source.m_destroyedEffect;
         prefab.AddComponent<Gun>().Configure(spec, parts, host);
         CarriageControls.Configure(prefab);
         StaticTurrets.ConfigurePrefab(cart, prefab);
@@ -55,29 +55,29 @@ internal static class GunPrefab
 
     private static void AddCart(MountedGun spec, Vagon stock, GunBuilder parts, Rigidbody body)
     {
-        Transform frame = parts.Root; CarriageSpec cara = spec.Carriage;
+        Transform frame = parts.Root; CarriageSpec carriage = spec.Carriage;
         Rigidbody template = stock.GetComponent<Rigidbody>();
         // The frame and both wheels each get a third, so the three bodies together weigh
         // m_baseMass. For example, a base mass of 30 gives 10 each.
-        float halfWheelMass = (float)stock.m_baseMass / 3f;
-        body.mass = halfWheelMass;
+        float partMass = stock.m_baseMass / 3f;
+        body.mass = partMass;
         // The centre of mass sits below axle height by 0.45 of the wheel radius. A 0.5 m wheel
         // puts it 0.225 m lower.
-        body.centerOfMass = new Vector3(0f, cara.Wheel.y - cara.WheelRadius * 0.45f, cara.Wheel.z);
+        body.centerOfMass = new Vector3(0f, carriage.Wheel.y - carriage.WheelRadius * 0.45f, carriage.Wheel.z);
         body.linearDamping = template.linearDamping; body.angularDamping = 1.25f;
-        float hitchZ = ClearRearHitch(frame, cara.HitchZ);
+        float hitchZ = ClearRearHitch(frame, carriage.HitchZ);
         var wheels = new Rigidbody[2];
         for (int i = 0; i < wheels.Length; i++)
         {
             float side = i == 0 ? -1f : 1f;
-            Transform pylon = parts.Point(frame, "wheel", new Vector3(side * cara.Wheel.x, cara.Wheel.y, cara.Wheel.z));
+            Transform pylon = parts.Point(frame, "wheel", new Vector3(side * carriage.Wheel.x, carriage.Wheel.y, carriage.Wheel.z));
             // Picks the stock wheel on the same side. Mathf.Sign(0) is 1, so a centred wheel
             // counts as right. This throws if a side has no wheel.
             Rigidbody donor = stock.m_wheels.First(donor => Mathf.Sign(donor.transform.localPosition.x) == side);
             pylon.localRotation = donor.transform.localRotation;
             Rigidbody axle = pylon.gameObject.AddComponent<Rigidbody>();
-            axle.mass = halfWheelMass; axle.linearDamping = donor.linearDamping; axle.angularDamping = donor.angularDamping; axle.interpolation = RigidbodyInterpolation.Interpolate;
-            AddWheelContact(pylon, donor.transform, stock.transform.up, cara.WheelRadius);
+            axle.mass = partMass; axle.linearDamping = donor.linearDamping; axle.angularDamping = donor.angularDamping; axle.interpolation = RigidbodyInterpolation.Interpolate;
+            AddWheelContact(pylon, donor.transform, stock.transform.up, carriage.WheelRadius);
             ConfigurableJoint from = donor.GetComponent<ConfigurableJoint>(), joint = pylon.gameObject.AddComponent<ConfigurableJoint>();
             // Auto-configuration is off so the joint stays on the wheel's own origin, pinned at
             // the wheel position on the carriage body.
@@ -86,10 +86,10 @@ internal static class GunPrefab
             joint.angularXMotion = from.angularXMotion; joint.angularYMotion = from.angularYMotion; joint.angularZMotion = from.angularZMotion;
             joint.rotationDriveMode = from.rotationDriveMode; joint.angularYZDrive = from.angularYZDrive;
             wheels[i] = axle;
-            Quaternion turnForTransport = side < 0f ? Quaternion.Euler(0f, 180f, 0f) : Quaternion.identity;
+            Quaternion faceOutward = side < 0f ? Quaternion.Euler(0f, 180f, 0f) : Quaternion.identity;
             // Cancels the donor's rotation so the model keeps the frame's orientation. The left
             // model is also turned 180° to face outward.
-            parts.Part(pylon, cara.WheelModel, Vector3.zero, Quaternion.Inverse(pylon.localRotation) * turnForTransport);
+            parts.Part(pylon, carriage.WheelModel, Vector3.zero, Quaternion.Inverse(pylon.localRotation) * faceOutward);
         }
 
         Vagon vagon = frame.gameObject.AddComponent<Vagon>();
@@ -97,7 +97,7 @@ internal static class GunPrefab
         vagon.m_breakForce = stock.m_breakForce; vagon.m_detachDistance = stock.m_detachDistance; vagon.m_playerExtraPullMass = stock.m_playerExtraPullMass;
         // The stock attach height is measured from the ground under the wheels, which is the axle
         // height minus the radius.
-        Vector3 hitch = new(0f, stock.m_attachOffset.y + cara.Wheel.y - cara.WheelRadius, hitchZ);
+        Vector3 hitch = new(0f, stock.m_attachOffset.y + carriage.Wheel.y - carriage.WheelRadius, hitchZ);
         vagon.m_attachPoint = parts.Point(frame, "attach", hitch);
         vagon.m_attachOffset = stock.m_attachOffset; vagon.m_lineAttachOffset = stock.m_lineAttachOffset;
         vagon.m_lineAttachPoints0 = parts.Point(frame, "line left", hitch + Vector3.left * .25f);
@@ -142,7 +142,7 @@ internal static class GunPrefab
         // the axle.
         Transform contact = WagonModel.Child(wheel, "Native wheel contact", donor.InverseTransformPoint(source.position) * scaleBy);
         contact.localRotation = Quaternion.Inverse(donor.rotation) * source.rotation;
-        Vector3 footprint = source.lossyScale; contact.localScale = footprint * scaleBy;
+        contact.localScale = source.lossyScale * scaleBy;
         MeshCollider tyre = contact.gameObject.AddComponent<MeshCollider>();
         tyre.sharedMesh = native.sharedMesh; tyre.convex = native.convex; tyre.sharedMaterial = native.sharedMaterial;
     }

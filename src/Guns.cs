@@ -22,10 +22,10 @@ internal static class Guns
 
     internal static void Apply(Harmony harmony)
     {
-        MethodInfo scene = AccessTools.Method(typeof(ZNetScene), "Awake");
+        MethodInfo sceneAwake = AccessTools.Method(typeof(ZNetScene), "Awake");
         // As a prefix, this adds prefabs to m_prefabs before Awake processes that list.
-        harmony.Patch(scene, new HarmonyMethod(typeof(Guns), nameof(RegisterScene)) { priority = Priority.First });
-        harmony.Patch(scene, postfix: new HarmonyMethod(typeof(Guns), nameof(FinishScene)) { priority = Priority.Last });
+        harmony.Patch(sceneAwake, new HarmonyMethod(typeof(Guns), nameof(RegisterScene)) { priority = Priority.First });
+        harmony.Patch(sceneAwake, postfix: new HarmonyMethod(typeof(Guns), nameof(FinishScene)) { priority = Priority.Last });
         // Items are installed again whenever the item database is rebuilt or copied.
         foreach (string method in new[] { "Awake", "CopyOtherDB" })
             harmony.Patch(AccessTools.Method(typeof(ObjectDB), method), postfix: new HarmonyMethod(typeof(Guns), nameof(RegisterItems)) { priority = Priority.First });

@@ -87,9 +87,9 @@ internal static class AmmoArt
         // Commit runs after every shape is added. The collider goes on the pack child, because the
         // item's other colliders were disabled above.
         m.Commit();
-        var collider2 = art.gameObject.AddComponent<BoxCollider>();
-        collider2.center = new Vector3(0f, 0.085f, 0.018f);
-        collider2.size = new Vector3(0.39f, 0.17f, 0.29f);
+        var packCollider = art.gameObject.AddComponent<BoxCollider>();
+        packCollider.center = new Vector3(0f, 0.085f, 0.018f);
+        packCollider.size = new Vector3(0.39f, 0.17f, 0.29f);
     }
 }
 
@@ -201,7 +201,7 @@ internal static class ElementalAmmo
     /// </summary>
     internal static Sprite Icon(IModHost host, Variant ammo)
     {
-        Color32 icon = ammo.Kind switch { Element.Fire => new Color32(239,127,67,255), Element.Frost => new Color32(126,218,248,255), Element.Poison => new Color32(160,214,99,255), _ => new Color32(225,194,251,255) };
+        Color32 markColor = ammo.Kind switch { Element.Fire => new Color32(239,127,67,255), Element.Frost => new Color32(126,218,248,255), Element.Poison => new Color32(160,214,99,255), _ => new Color32(225,194,251,255) };
         var texture = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = ammo.Id };
         // An unreadable image throws InvalidDataException instead of returning a sprite made from
         // the 2×2 placeholder texture.
@@ -214,7 +214,7 @@ internal static class ElementalAmmo
             // rows, frost a plus sign, poison a centre dot over a lower-half square, and spirit a
             // diamond. Unmarked badge pixels get a fixed backdrop colour.
             bool mark = ammo.Kind switch { Element.Fire => lateral < 2 * scale && radial < (y < middle ? 2 * scale : scale), Element.Frost => radial < scale && lateral < 2 * scale || lateral < scale && radial < 2 * scale, Element.Poison => radial < scale && lateral < scale || radial < 2 * scale && y < middle && lateral < 2 * scale, _ => radial + lateral < 2 * scale };
-            texture.SetPixel(left + x, 2 * scale + y, mark ? icon : new Color32(29,27,23,245));
+            texture.SetPixel(left + x, 2 * scale + y, mark ? markColor : new Color32(29,27,23,245));
         }
         // Uploads the pixels without mipmaps and marks the texture non-readable, so SetPixel can
         // no longer be used on it.

@@ -21,8 +21,8 @@ public sealed class PribeTraPlugin : BaseUnityPlugin
         SurtlingBackpack.Apply(harmony, Config);
         SurtlingTools.Apply(Id, host);
         HandheldFlamethrower.Apply(harmony, host);
-        Solrenia.FieldArtillery.Guns.Apply(harmony);
-        Solrenia.FieldArtillery.Gun.Apply(harmony);
+        Guns.Apply(harmony);
+        Gun.Apply(harmony);
         CarriageControls.Apply(Id);
         MountedFlame.Register(host, new System.Collections.Generic.Dictionary<string, Color>(), Plugin.StandardCarriage());
         var tints = new System.Collections.Generic.Dictionary<string, Color>();
