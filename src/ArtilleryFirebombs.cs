@@ -156,9 +156,8 @@ internal static class ArtilleryFirebombs
         blast.m_hitInterval = 0;
         blast.m_ttl = .5f;
         WidenBlastEffect(blast, spec);
-        GameObject visual = ArtilleryFirebombArt.ReplaceModel(
+        projectile.m_visual = ArtilleryFirebombArt.ReplaceModel(
             db, thrown.transform, thrown.transform, spec.Id, spec.Id == FlintFirebomb);
-        projectile.m_visual = visual;
         projectile.m_gravity = 20;
         projectile.m_ttl = 12;
         projectile.m_spawnOnTtl = false;
@@ -206,13 +205,13 @@ internal static class ArtilleryFirebombs
     {
         // Blasts from other sources return true, so the original OnHit runs untouched.
         if (__instance.m_name is not ResinFirebomb and not FlintFirebomb) return true;
-        var hit = Projectile.FindHitObject(collider).GetComponent<Character>();
+        var target = Projectile.FindHitObject(collider).GetComponent<Character>();
         // A hit proceeds only with a known owner, and only against an untamed, non-player enemy.
         // The line from 0.18 m above the blast centre to the target's centre must also be clear of
         // cover. Otherwise the original is skipped and reports false.
-        if (___m_owner != null && hit != null && !hit.IsPlayer() && !hit.IsTamed() && IsEnemy(___m_owner, hit) &&
+        if (___m_owner != null && target != null && !target.IsPlayer() && !target.IsTamed() && IsEnemy(___m_owner, target) &&
             !Physics.Linecast(__instance.transform.position + Vector3.up * .18f,
-                hit.GetCenterPoint(), coverMask, QueryTriggerInteraction.Ignore))
+                target.GetCenterPoint(), coverMask, QueryTriggerInteraction.Ignore))
             return true;
         __result = false;
         return false;

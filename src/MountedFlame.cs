@@ -110,8 +110,7 @@ internal sealed class MountedFlame : MonoBehaviour, IFurnacePower
         // The key is derived from the gun's Keys and read from the ZDO, so burn progress travels
         // with the networked object.
         progressKey = (spec.Keys + "_coal_burn_seconds").GetStableHashCode();
-        ZNetScene? scene = ZNetScene.instance;
-        Smelter? furnace = scene?.GetPrefab("smelter")?.GetComponent<Smelter>();
+        Smelter? furnace = ZNetScene.instance?.GetPrefab("smelter")?.GetComponent<Smelter>();
         // Coal lasts 8 times the smelter's seconds per fuel. For example, 30 s per product on 2
         // fuel gives 15 s, so 120 s per coal. Without a smelter, 8 × 15 also gives 120 s.
         secondsPerCoal = BurnRateFactor *
@@ -192,21 +191,21 @@ internal sealed class MountedFlame : MonoBehaviour, IFurnacePower
             // edge.
             float along = Mathf.Clamp(Vector3.Dot(target.GetCenterPoint() - origin, ahead), 0, Reach);
             Vector3 contact = collider.ClosestPoint(origin + ahead * along);
-            Vector3 range = contact - origin;
+            Vector3 offset = contact - origin;
             // When the contact falls on the muzzle itself, the character's centre is used instead.
-            if (range.sqrMagnitude < .001f)
-                range = target.GetCenterPoint() - origin;
-            float distance = range.magnitude;
+            if (offset.sqrMagnitude < .001f)
+                offset = target.GetCenterPoint() - origin;
+            float distance = offset.magnitude;
             // The near-zero check guards the normalising divisions that follow.
             if (distance > Reach || distance < .001f ||
-                Vector3.Dot(ahead, range / distance) < ConeDot ||
-                HasCover(origin, range / distance, distance)) continue;
+                Vector3.Dot(ahead, offset / distance) < ConeDot ||
+                HasCover(origin, offset / distance, distance)) continue;
 
             hitThisPulse.Add(target);
             var hit = new HitData
             {
                 m_point = contact,
-                m_dir = range / distance,
+                m_dir = offset / distance,
                 m_hitCollider = collider,
                 m_hitType = HitData.HitType.PlayerHit,
                 m_ranged = true,

@@ -67,11 +67,9 @@ public sealed class ShotPresentation : MonoBehaviour
     internal static void Launch(Gun gun, ShotPresentation presentation, Vector3 point, Vector3 direction,
         long playerId, bool owner)
     {
-        Player player = Player.GetPlayer(playerId);
         GameObject round = new("Gunnr round");
-        GunnrRound simulation = round.AddComponent<GunnrRound>();
-        simulation.Begin(Track(round, gun, gun.Spec.Round, gun.Spec.Fire.Range, presentation, point, direction,
-            player, owner));
+        round.AddComponent<GunnrRound>().Begin(Track(round, gun, gun.Spec.Round, gun.Spec.Fire.Range, presentation, point, direction,
+            Player.GetPlayer(playerId), owner));
     }
 
     /// <summary>

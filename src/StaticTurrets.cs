@@ -82,7 +82,7 @@ internal static class StaticTurrets
             UnityEngine.Object.DestroyImmediate(child.gameObject);
         }
         Transform pivot = builder.Swivel;
-        Vector3 pivotHeight = pivot.localPosition;
+        Vector3 pivotPosition = pivot.localPosition;
         Transform turret = WagonModel.Child(pivot, "Turret controls", Vector3.zero);
         Vector3 pivotScale = pivot.localScale;
         // The inverse scale cancels the pivot's scale. For example, a pivot scale of 2 gives 0.5.
@@ -92,24 +92,24 @@ internal static class StaticTurrets
         seat.SetParent(turret, false);
         // Heights subtract the pivot height so they are measured from the base level. The seat
         // sits just outside the base ring, behind it.
-        seat.localPosition = new Vector3(0f, 0.08f - pivotHeight.y, -radius - 0.52f);
+        seat.localPosition = new Vector3(0f, 0.08f - pivotPosition.y, -radius - 0.52f);
         seat.localRotation = Quaternion.identity;
         GroundedHitch.ConfigureControl(builder.Grips.GetComponent<Grips>(), turret,
-            new Vector3(0f, 1.14f - pivotHeight.y, -radius - 0.4f),
+            new Vector3(0f, 1.14f - pivotPosition.y, -radius - 0.4f),
             new Vector3(radius * 2f + 0.35f, 0.95f, 0.7f));
         GroundedHitch.ConfigureControl(root.GetComponentInChildren<Slot>(true), turret,
-            new Vector3(radius + 0.22f, 1.04f - pivotHeight.y, 0.13f), new Vector3(0.62f, 0.65f, 0.71f));
+            new Vector3(radius + 0.22f, 1.04f - pivotPosition.y, 0.13f), new Vector3(0.62f, 0.65f, 0.71f));
 
-        Transform timber = WagonModel.Child(root, "Fixed timber foundation",
-            new Vector3(pivotHeight.x, 0f, pivotHeight.z));
-        builder.Solid(timber, new Vector3(0f, 0.13f, 0f), new Vector3(radius * 1.77f, 0.26f, radius * 1.77f),
+        Transform foundation = WagonModel.Child(root, "Fixed timber foundation",
+            new Vector3(pivotPosition.x, 0f, pivotPosition.z));
+        builder.Solid(foundation, new Vector3(0f, 0.13f, 0f), new Vector3(radius * 1.77f, 0.26f, radius * 1.77f),
             Quaternion.identity).AddComponent<Grips>();
         // The column spans from 0.25 up to 0.25 + 0.72 × pivot height. For a height of 1, that is
         // 0.25 to 0.97.
-        builder.Solid(timber, new Vector3(0f, 0.25f + pivotHeight.y * 0.36f, 0f),
-            new Vector3(radius * 0.93f, pivotHeight.y * 0.72f, radius * 0.93f),
+        builder.Solid(foundation, new Vector3(0f, 0.25f + pivotPosition.y * 0.36f, 0f),
+            new Vector3(radius * 0.93f, pivotPosition.y * 0.72f, radius * 0.93f),
             Quaternion.identity).AddComponent<Grips>();
-        Component point = builder.Point(root, "Turret aim contact", pivotHeight);
+        Component point = builder.Point(root, "Turret aim contact", pivotPosition);
         point.gameObject.AddComponent<Grips>();
         BoxCollider grip = point.gameObject.AddComponent<BoxCollider>();
         grip.center = Vector3.up * 0.17f;
@@ -121,26 +121,26 @@ internal static class StaticTurrets
     /// This only acts on registered turret prefabs. Sync is turned off because the mount never
     /// moves.
     /// </summary>
-    internal static void ConfigurePrefab(GameObject cart, GameObject __result)
+    internal static void ConfigurePrefab(GameObject cart, GameObject prefab)
     {
-        Gun gun = __result?.GetComponent<Gun>();
+        Gun gun = prefab?.GetComponent<Gun>();
         if (gun == null || !IsStatic(gun.m_prefab)) return;
-        ZSyncTransform sync = __result.GetComponent<ZSyncTransform>();
+        ZSyncTransform sync = prefab.GetComponent<ZSyncTransform>();
         sync.m_syncPosition = false;
         sync.m_syncRotation = false;
         sync.m_syncBodyVelocity = false;
-        __result.GetComponent<Piece>().m_usage = Piece.UsageTagFlags.IsSiegeEmplacement;
-        __result.AddComponent<CarriageLoading>();
+        prefab.GetComponent<Piece>().m_usage = Piece.UsageTagFlags.IsSiegeEmplacement;
+        prefab.AddComponent<CarriageLoading>();
         // Flame mounts are fed through their hatch and get no crate.
         if (MountedFlame.IsMount(gun.m_prefab)) return;
-        if (gun.m_prefab == "bf_maxim_turret") __result.AddComponent<CannonReload>().Configure(2.6f);
+        if (gun.m_prefab == "bf_maxim_turret") prefab.AddComponent<CannonReload>().Configure(2.6f);
         // This lookup cannot miss, because IsStatic already confirmed the key.
         Emplacement mount = Emplacements[gun.m_prefab];
 
         // This depends on BuildMount having created the foundation.
-        Vector3 timberCenter = __result.transform.Find("Fixed timber foundation").localPosition;
+        Vector3 timberCenter = prefab.transform.Find("Fixed timber foundation").localPosition;
         Container wagonStorage = cart.GetComponent<Vagon>().m_container;
-        Transform crate = WagonModel.Child(__result.transform, CrateName,
+        Transform crate = WagonModel.Child(prefab.transform, CrateName,
             timberCenter + new Vector3(mount.Radius + 0.34f, 0.015f, 0.27f));
         BoxCollider click = crate.gameObject.AddComponent<BoxCollider>();
         click.isTrigger = true;
@@ -149,7 +149,7 @@ internal static class StaticTurrets
         Container storage = crate.gameObject.AddComponent<Container>();
         storage.m_name = CrateName;
         // The crate uses the turret's ZNetView instead of one of its own.
-        storage.m_rootObjectOverride = __result.GetComponent<ZNetView>();
+        storage.m_rootObjectOverride = prefab.GetComponent<ZNetView>();
         // The crate has 3 × 2 = 6 slots.
         storage.m_width = 3;
         storage.m_height = 2;
@@ -204,8 +204,8 @@ internal static class StaticTurrets
         }
         WagonModel model = new WagonModel(db, crate);
         model.Box(timber, 0f, 0.057f, 0f, 0.62f, 0.1f, 0.42f, Vector3.zero);
-        foreach (float y in new float[] { -0.18f, 0.18f })
-            model.Box(timber, 0f, 0.18f, y, 0.62f, 0.16f, 0.054f, Vector3.zero);
+        foreach (float z in new float[] { -0.18f, 0.18f })
+            model.Box(timber, 0f, 0.18f, z, 0.62f, 0.16f, 0.054f, Vector3.zero);
         foreach (float x in new float[] { -0.28f, 0.28f })
             model.Box(timber, x, 0.18f, 0f, 0.055f, 0.16f, 0.31f, Vector3.zero);
         model.Box(metal, 0f, 0.208f, 0.214f, 0.078f, 0.065f, 0.024f, Vector3.zero);

@@ -23,9 +23,9 @@ internal static class TowableArt
     /// Acts only on guns whose source prefab is in the list below. With a null cart nothing
     /// changes.
     /// </summary>
-    internal static void FitPrefab(GameObject cart, GameObject __result)
+    internal static void FitPrefab(GameObject cart, GameObject prefab)
     {
-        var gun = __result.GetComponent<Gun>();
+        var gun = prefab.GetComponent<Gun>();
         if (gun == null || StaticTurrets.SourceOf(gun.m_prefab) is not
             ("solrenia_flint_ballista" or "solrenia_flametal_pak40" or "solrenia_bronze_polybolos" or
             "solrenia_iron_cannon" or "solrenia_silver_puckle" or "solrenia_blackmetal_gatling" or

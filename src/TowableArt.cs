@@ -28,9 +28,9 @@ internal static class TowableArt
     /// Acts only on guns whose source prefab, as given by StaticTurrets.SourceOf, is one of the
     /// listed kinds; a missing cart leaves the gun unchanged.
     /// </summary>
-    internal static void FitPrefab(GameObject cart, GameObject __result)
+    internal static void FitPrefab(GameObject cart, GameObject prefab)
     {
-        var gun = __result.GetComponent<Gun>();
+        var gun = prefab.GetComponent<Gun>();
         if (!gun || StaticTurrets.SourceOf(gun.m_prefab) is not ("solrenia_flint_ballista" or "solrenia_flametal_pak40"
             or "solrenia_bronze_polybolos" or "solrenia_iron_cannon" or "solrenia_silver_puckle" or "solrenia_blackmetal_gatling"
             or "solrenia_surtling_speedboat" or "bf_maxim" or "solrenia_surtling_flame_carriage"))
@@ -59,8 +59,8 @@ internal static class TowableArt
             // An x of exactly 0 counts as the left side.
             var right = wheel.transform.localPosition.x > 0;
             var donor = cart.m_wheels.FirstOrDefault(candidate => candidate.transform.localPosition.x > 0 == right);
-            var dimensions = wheel.GetComponent<SphereCollider>();
-            if (!donor || !dimensions) continue;
+            var sphere = wheel.GetComponent<SphereCollider>();
+            if (!donor || !sphere) continue;
             var meshes = donor.GetComponentsInChildren<MeshRenderer>(true)
                 .Where(renderer => renderer.enabled && renderer.GetComponent<MeshFilter>()?.sharedMesh)
                 .ToArray();
@@ -74,7 +74,7 @@ internal static class TowableArt
             visual.localRotation = Quaternion.Euler(0, right ? -90 : 90, 0);
             // Sizes the copy by collider radius over 0.51: radius 0.51 gives scale 1, and radius
             // 0.765 gives 1.5.
-            visual.localScale = Vector3.one * (dimensions.radius / 0.51f);
+            visual.localScale = Vector3.one * (sphere.radius / 0.51f);
             foreach (var donorMesh in meshes)
             {
                 var copy = new GameObject(donorMesh.name) { layer = wheel.gameObject.layer };
@@ -150,13 +150,13 @@ internal static class TowableArt
             var source = db.GetItemPrefab("ShieldBronzeBuckler")?.GetComponentsInChildren<MeshRenderer>(true)
                 .SelectMany(renderer => renderer.sharedMaterials)
                 .FirstOrDefault(material => material && material.mainTexture);
-            var material = FinishFrom(db, "cast cannon bronze", source ?? fallback.Item1,
+            var material = FinishFrom(db, "cast cannon bronze", source ?? fallback.Material,
                 new(0.82f, 0.65f, 0.48f), 0.62f);
             material.SetFloat("_Glossiness", 0.27f);
             material.SetFloat("_BumpScale", 0.38f);
             // The hand-set rect applies only when a buckler texture was found; otherwise the
             // native bronze surface supplies both the material and the rect.
-            return (material, source is null ? fallback.Item2 : Rect.MinMaxRect(0.22f, 0.16f, 0.77f, 0.65f));
+            return (material, source is null ? fallback.Face : Rect.MinMaxRect(0.22f, 0.16f, 0.77f, 0.65f));
         }
         // Wood slots use cart timber only while cartWood is set; otherwise they fall through to
         // native wood below.
@@ -212,7 +212,7 @@ internal static class TowableArt
     static Material FinishFrom(ObjectDB db, string name, Material source, Color color, float metallic)
     {
         if (Finishes.TryGetValue(name, out var finish)) return finish;
-        finish = new(ItemModel.NativeSurface(db, "iron").Item1) { name = "Field Artillery " + name,
+        finish = new(ItemModel.NativeSurface(db, "iron").Material) { name = "Field Artillery " + name,
             mainTexture = source.mainTexture, color = color };
         // When the source has no normal map, the clone's _BumpMap and keyword are cleared so it
         // does not keep the iron base's normals.
@@ -240,7 +240,7 @@ internal static class SpeedboatHullGeometry
     /// Stations in increasing z; index 0 is capped as the stern, and the last station, with
     /// halfBeam near zero, pinches the bow.
     /// </summary>
-    internal static readonly (float z, float halfBeam, float sheerHeight, float chineHeight, float keelHeight)[] Sections =
+    internal static readonly (float z, float halfBeam, float sheerHeight, float chineHeight, float deckHeight)[] Sections =
     [
         (-2.18f, .72f, .48f, -.24f, .48f),
         (-1.78f, .86f, .455f, -.37f, .425f),
@@ -284,7 +284,7 @@ internal static class SpeedboatHullGeometry
     }
     /// <summary>
     /// Indices 0–3 run up the left side from chine to sheer, 12–15 mirror them on the right from
-    /// sheer down, and 4–11 are eight points from left to right at keelHeight.
+    /// sheer down, and 4–11 are eight points from left to right at deckHeight.
     /// </summary>
     static Vector3[] Ring(int station)
     {
@@ -308,7 +308,7 @@ internal static class SpeedboatHullGeometry
         {
             // i=0 gives −0.87, i=7 gives +0.87, and i=3 gives (6/7 − 1) · 0.87 ≈ −0.124.
             var across = (2 * i / (float)DeckPlanks - 1) * .87f;
-            ring[4 + i] = new(section.halfBeam * across, section.keelHeight, section.z);
+            ring[4 + i] = new(section.halfBeam * across, section.deckHeight, section.z);
         }
         return ring;
     }
@@ -333,12 +333,12 @@ internal static class SpeedboatHullGeometry
         Action<Vector3, Vector3, Vector3> end)
     {
         var section = Sections[station];
-        var keel = new Vector3(0, (section.chineHeight + section.sheerHeight) * .5f, section.z);
+        var center = new Vector3(0, (section.chineHeight + section.sheerHeight) * .5f, section.z);
         for (var i = 0; i < ring.Length; i++)
         {
-            var lower = ring[(i + 1) % ring.Length];
-            if (stern) end(keel, ring[i], lower);
-            else end(keel, lower, ring[i]);
+            var next = ring[(i + 1) % ring.Length];
+            if (stern) end(center, ring[i], next);
+            else end(center, next, ring[i]);
         }
     }
 }
