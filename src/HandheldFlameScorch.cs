@@ -9,13 +9,13 @@ namespace Solrenia.FieldArtillery
     {
         internal const string AshwoodId = "solrenia_charred_ashwood";
         private const string ScorchRpc = "Gunnr_Scorch";
-        private const float Range = 8f;
+        private const float Range = HandheldFlamethrower.Range;
         private const float TreeBurnTime = 3f;
 
         private static readonly int PlayerHash = "Player".GetStableHashCode();
         private static readonly int NozzleHash =
             "solrenia_surtling_flamethrower".GetStableHashCode();
-        private static readonly float ConeDot = Mathf.Cos(25f * Mathf.Deg2Rad);
+        private static readonly float ConeDot = Mathf.Cos(HandheldFlamethrower.HalfAngle * Mathf.Deg2Rad);
         private static readonly Color32 Ash =
             new Color32(248, 2, 2, 255);
         private static readonly List<Heightmap> NearbyMaps =
@@ -98,8 +98,7 @@ namespace Solrenia.FieldArtillery
                     "A blackened piece of timber from the Black Forest. " +
                     "Feed it to a charcoal kiln to reclaim Coal.";
                 shared.m_weight = 1f;
-                Sprite source = shared.m_icons[0];
-                shared.m_icons = new[] { AshIcon(source) };
+                shared.m_icons = new[] { AshIcon(shared.m_icons[0]) };
                 foreach (MeshRenderer renderer in ashwood.GetComponentsInChildren<MeshRenderer>(true))
                 {
                     Material[] materials = renderer.sharedMaterials;
@@ -244,8 +243,7 @@ namespace Solrenia.FieldArtillery
                 {
                     continue;
                 }
-                Component compiler = map.GetAndCreateTerrainCompiler();
-                compiler?.GetComponent<ZNetView>()?.InvokeRPC(ScorchRpc, package);
+                map.GetAndCreateTerrainCompiler()?.GetComponent<ZNetView>()?.InvokeRPC(ScorchRpc, package);
             }
             // A tree has several colliders, so the set keeps it to one RPC per sweep. Overlaps
             // past the 128-slot buffer are dropped.
@@ -471,10 +469,10 @@ namespace Solrenia.FieldArtillery
             // bounds. That point can lie in empty air, so it must actually hit the tree, and fixed
             // trunk heights are tried next.
             bool concave = collider is MeshCollider { convex: false };
-            Vector3 leaf = concave
+            Vector3 target = concave
                 ? collider.ClosestPointOnBounds(ray)
                 : collider.ClosestPoint(ray);
-            if (ClearTreeRay(tree, shot, leaf, concave))
+            if (ClearTreeRay(tree, shot, target, concave))
             {
                 return true;
             }

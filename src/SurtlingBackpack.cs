@@ -141,8 +141,8 @@ namespace Solrenia.FieldArtillery {
         internal static UnityEngine.GameObject Register(ObjectDB db, ZNetScene scene, IModHost host) {
             UnityEngine.GameObject source = db.GetItemPrefab("CapeDeerHide");
             UnityEngine.GameObject hammer = db.GetItemPrefab("Hammer");
-            UnityEngine.GameObject survivor = scene.GetPrefab("Player");
-            Transform backTool = survivor?.GetComponentInChildren<VisEquipment>(true)?.m_backTool;
+            UnityEngine.GameObject playerPrefab = scene.GetPrefab("Player");
+            Transform backTool = playerPrefab?.GetComponentInChildren<VisEquipment>(true)?.m_backTool;
             if (!source || !hammer || !backTool)
                 return null;
 
@@ -167,7 +167,7 @@ namespace Solrenia.FieldArtillery {
                 shared.m_equipStatusEffect = shared.m_setStatusEffect = null;
                 shared.m_icons = new[] { Files.PrefabIcon(host, Id, shared.m_icons[0]) };
 
-                SurtlingBackpackArt.Build(db, prefab, survivor.transform, backTool);
+                SurtlingBackpackArt.Build(db, prefab, playerPrefab.transform, backTool);
             }
 
             // An ObjectDB that was rebuilt may no longer list the prefab, so it is added again
@@ -269,8 +269,8 @@ namespace Solrenia.FieldArtillery {
             ItemDrop.ItemData fuel = FuelStack(Contents(Equipped(player)));
             int count = fuel?.m_stack ?? 0;
             // The charge is read with capacity 8, so it shows as 0..7.
-            int charge = Equipped(player) is { } pack ? Fuel(pack, 8) : 0;
-            int ticks = Equipped(player) is { } lit ? FlameTicks(lit) : 0;
+            int charge = Equipped(player) is { } pack ? Fuel(pack, SurtlingTools.PulsesPerCoal) : 0;
+            int ticks = Equipped(player) is { } worn ? FlameTicks(worn) : 0;
             if (tool == Flamethrower) {
                 // For the flamethrower each tick adds a quarter second. For example, charge 5 and
                 // 2 ticks give 5.5, shown as "3 · 5.5s" with 3 coal.
@@ -944,7 +944,7 @@ namespace Solrenia.FieldArtillery {
                 Rect playerRect = Bounds(Gui.m_player);
                 Vector2 best = Vector2.zero;
                 float bestScale = 0f;
-                float bestAdjust = float.MaxValue;
+                float bestDistance = float.MaxValue;
                 // Candidate left edges are the player panel's left edge, the screen's left edge, a
                 // centered spot, the right edge of each obstacle plus a margin and the last spot
                 // flush right. Candidate top edges work the same way.
@@ -955,14 +955,14 @@ namespace Solrenia.FieldArtillery {
                 // first scale where any candidate fits.
                 for (int scaleStep = 20; scaleStep >= 5 && bestScale == 0f; scaleStep--) {
                     float scale = scaleStep / 20f;
-                    Vector2 panel = size * scale;
+                    Vector2 scaledSize = size * scale;
                     foreach (float targetX in leftTargets.Concat(obstacles.Select(rect => rect.xMax + Outside))
-                        .Append(screen.xMax - panel.x)) {
+                        .Append(screen.xMax - scaledSize.x)) {
                         foreach (float targetY in bottomTargets.Concat(obstacles.Select(rect => rect.yMin - Outside))
-                            .Append(screen.yMin + panel.y)) {
+                            .Append(screen.yMin + scaledSize.y)) {
                             // targetY is the top edge, so the rect reaches down by the panel
                             // height.
-                            Rect candidate = new Rect(targetX, targetY - panel.y, panel.x, panel.y);
+                            Rect candidate = new Rect(targetX, targetY - scaledSize.y, scaledSize.x, scaledSize.y);
                             if (!screen.Contains(candidate.min) || candidate.xMax > screen.xMax
                                 || candidate.yMax > screen.yMax
                                 || obstacles.Any(candidate.Overlaps)) {
@@ -970,12 +970,12 @@ namespace Solrenia.FieldArtillery {
                             }
                             // Scores a candidate by the squared distance from its top-left to just
                             // below the player panel's left corner; a smaller score wins.
-                            float adjust = (new Vector2(playerRect.xMin, playerRect.yMin - Outside)
+                            float distance = (new Vector2(playerRect.xMin, playerRect.yMin - Outside)
                                 - new Vector2(targetX, targetY)).sqrMagnitude;
-                            if (adjust < bestAdjust) {
+                            if (distance < bestDistance) {
                                 best = candidate.min;
                                 bestScale = scale;
-                                bestAdjust = adjust;
+                                bestDistance = distance;
                             }
                         }
                     }

@@ -115,15 +115,15 @@ namespace Solrenia.FieldArtillery
 
         internal static void Collect(Player player,Inventory cargo)
         {
-            var position=player.transform.position;var player_id=player.GetZDOID();
-            if(player_id.IsNone())return;
+            var position=player.transform.position;var playerId=player.GetZDOID();
+            if(playerId.IsNone())return;
             var inventory=player.GetInventory();
             // Walks from the end so that drops destroyed during the loop do not shift entries that
             // have not been visited yet.
             for(int index=worldDrops.Count-1;index>=0;--index)
             {
                 var drop=worldDrops[index];if(drop==null||(drop.transform.position-position).sqrMagnitude>CollectRadius*CollectRadius)continue;
-                var view=drop.GetComponent<ZNetView>();if(view==null||!view.IsValid()||view.GetZDO().GetZDOID(CollectorKey)!=player_id)continue;
+                var view=drop.GetComponent<ZNetView>();if(view==null||!view.IsValid()||view.GetZDO().GetZDOID(CollectorKey)!=playerId)continue;
                 // Only the owner may change or destroy the drop. Ownership is requested here and
                 // the drop is picked up on a later call.
                 if(!view.IsOwner()){drop.RequestOwn();continue;}
@@ -132,11 +132,11 @@ namespace Solrenia.FieldArtillery
                 int sent=cargo==null?0:StackStorage.Store(cargo,item,original);
                 if(sent>0)player.Message(MessageHud.MessageType.TopLeft,"Engine pack + "+item.m_shared.m_name,sent,item.GetIcon());
                 // Per-unit weight, e.g. a stack of 20 weighing 10 gives 0.5. With 3 weight of room
-                // left, weight_limit is 6. Weightless items are limited only by the stack size.
-                float carried=original>0?item.GetWeight(-1)/original:0f;
-                float weight_room=player.GetMaxCarryWeight()-inventory.GetTotalWeight();
-                int weight_limit=carried>0f?Mathf.FloorToInt(Mathf.Max(0f,weight_room)/carried):original;
-                int kept=StackStorage.Store(inventory,item,Mathf.Min(weight_limit,original-sent));
+                // left, weightLimit is 6. Weightless items are limited only by the stack size.
+                float unitWeight=original>0?item.GetWeight(-1)/original:0f;
+                float weightRoom=player.GetMaxCarryWeight()-inventory.GetTotalWeight();
+                int weightLimit=unitWeight>0f?Mathf.FloorToInt(Mathf.Max(0f,weightRoom)/unitWeight):original;
+                int kept=StackStorage.Store(inventory,item,Mathf.Min(weightLimit,original-sent));
                 if(kept>0)player.ShowPickupMessage(item,kept);
                 int remaining=original-sent-kept;
                 // A leftover drop loses its tag, so it stops being retried and becomes an ordinary

@@ -138,8 +138,8 @@ namespace Solrenia.FieldArtillery
             // Slash or pierce comes from the bronze axe or pickaxe. Chop and pickaxe damage are
             // fixed at 180 and 165.
             shared.m_damages = saw
-                ? new HitData.DamageTypes { m_slash = damages.m_slash, m_chop = 180f }
-                : new HitData.DamageTypes { m_pierce = damages.m_pierce, m_pickaxe = 165f };
+                ? new HitData.DamageTypes { m_slash = damages.m_slash, m_chop = SurtlingHarvest.ChopDamage }
+                : new HitData.DamageTypes { m_pierce = damages.m_pierce, m_pickaxe = SurtlingHarvest.PickDamage };
             shared.m_damagesPerLevel = default;
             // Ammo is cleared and both attacks are empty, so the vanilla attack has nothing to
             // fire. Strikes go through SurtlingHarvest instead.
@@ -230,7 +230,7 @@ namespace Solrenia.FieldArtillery
             if (ready && (state.HeldUntil > now || state.TapUntil > now) && now >= state.NextWork)
             {
                 bool saw = tool.Id == Chainsaw;
-                bool target = SurtlingHarvest.FindTarget(__instance, saw, out var destructible, out var hit);
+                bool hasTarget = SurtlingHarvest.FindTarget(__instance, saw, out var destructible, out var hit);
                 bool combat = destructible is Character;
                 // Enemy hits have their own 0.55 s (saw) or 0.65 s (drill) cooldown on top of the
                 // 0.19 s pulse rate.
@@ -241,12 +241,12 @@ namespace Solrenia.FieldArtillery
                     bool hasCoal = pack != null && (SurtlingBackpack.Fuel(pack, PulsesPerCoal) > 0 || SurtlingBackpack.FuelStack(cargo) != null || ReadFuel(equipped) > 0);
                     // With no target, the motor spins as long as any fuel exists, and nothing is
                     // spent. Only a strike spends a pulse.
-                    if (hasCoal && (!target || SpendFuel(equipped, pack, cargo)))
+                    if (hasCoal && (!hasTarget || SpendFuel(equipped, pack, cargo)))
                     {
                         // This is longer than the 0.19 s pulse gap, so holding the trigger keeps
                         // the motor running without breaks.
                         state.MotorUntil = now + .32f;
-                        if (target) { if (combat) state.NextCombat = now + (saw ? .55f : .65f); SurtlingHarvest.Strike(__instance, equipped, saw, destructible, hit); }
+                        if (hasTarget) { if (combat) state.NextCombat = now + (saw ? .55f : .65f); SurtlingHarvest.Strike(__instance, equipped, saw, destructible, hit); }
                     }
                     else if (now >= state.NextFuelHint)
                     {
@@ -258,11 +258,11 @@ namespace Solrenia.FieldArtillery
             }
             // This is what other clients read to spin and sound this tool. 0 means idle.
             int motorHash = ready && now < state.MotorUntil ? tool.Hash : 0;
-            var view = ___m_nview.GetZDO();
+            var zdo = ___m_nview.GetZDO();
             // Written only on change, so the ZDO is not re-sent every frame.
-            if (view.GetInt(MotorKey) != motorHash) view.Set(MotorKey, motorHash);
+            if (zdo.GetInt(MotorKey) != motorHash) zdo.Set(MotorKey, motorHash);
             bool packFuel = cargo != null && !__instance.IsDead() && SurtlingBackpack.HasFuel(pack, cargo, PulsesPerCoal);
-            if (view.GetBool(PackFuelKey) != packFuel) view.Set(PackFuelKey, packFuel);
+            if (zdo.GetBool(PackFuelKey) != packFuel) zdo.Set(PackFuelKey, packFuel);
             // Collection runs every 0.16 s even with no tool out, and it still runs when no pack
             // is worn.
             if (!__instance.IsDead() && !__instance.IsTeleporting() && Time.time >= state.NextCollect)
@@ -315,7 +315,7 @@ namespace Solrenia.FieldArtillery
         [SerializeField] private Transform rotor;
         [SerializeField] private Vector3 axis;
         [SerializeField] private int toolHash;
-        private ZNetView player;
+        private ZNetView wearer;
         private Quaternion rest;
         private float angle, rpm;
         private AudioSource sound;
@@ -323,9 +323,9 @@ namespace Solrenia.FieldArtillery
         { rotor = part; axis = rotationAxis; toolHash = hash; }
         private void Start()
         {
-            player = GetComponentInParent<Player>()?.GetComponent<ZNetView>();
+            wearer = GetComponentInParent<Player>()?.GetComponent<ZNetView>();
             // Outside a player's hierarchy there is no ZDO to read, so the motor turns itself off.
-            if (player == null || rotor == null) { enabled = false; return; }
+            if (wearer == null || rotor == null) { enabled = false; return; }
             rest = rotor.localRotation;
             var source = ZNetScene.instance?.GetPrefab("sfx_build_hammer_metal")?.GetComponentInChildren<ZSFX>(true);
             var clip = SurtlingTools.MotorClip(toolHash);
@@ -341,9 +341,9 @@ namespace Solrenia.FieldArtillery
         }
         private void Update()
         {
-            var view = player.IsValid() ? player.GetZDO() : null;
-            bool running = view != null && view.GetInt(SurtlingTools.MotorKey) == toolHash &&
-                (view.GetInt(ZDOVars.s_rightItem) == toolHash || view.GetInt(ZDOVars.s_leftItem) == toolHash);
+            var zdo = wearer.IsValid() ? wearer.GetZDO() : null;
+            bool running = zdo != null && zdo.GetInt(SurtlingTools.MotorKey) == toolHash &&
+                (zdo.GetInt(ZDOVars.s_rightItem) == toolHash || zdo.GetInt(ZDOVars.s_leftItem) == toolHash);
             if (sound != null)
             {
                 if (running && !sound.isPlaying) sound.Play();
