@@ -118,18 +118,18 @@ internal static class HandheldArsenal {
       new() { m_pierce = 225 }, 11, 2.5f, 55, .45f, 4, [("Wood", 16), ("Flint", 6), ("LeatherScraps", 3)], Projectiles: 1, Stamina: 9),
     new("solrenia_flint_light_repeater", "flint-light-repeater", "Flint Light Repeating Crossbow",
       "A light repeating crossbow built for quick follow-up shots.", "piece_workbench", Magazine,
-      new() { m_pierce = 102 }, 4, 3.8f, 53, 1.1f, 3, [("Wood", 18), ("Flint", 10), ("LeatherScraps", 4), ("Resin", 4)], 20, 1, 9), 
+      new() { m_pierce = 102 }, 4, 3.8f, 53, 1.1f, 3, [("Wood", 18), ("Flint", 10), ("LeatherScraps", 4), ("Resin", 4)], MagazineCapacity, 1, 9), 
     new("solrenia_flint_burst_crossbow", "flint-volley-crossbow", "Flint Volley Crossbow",
       "Fires three spreading bolts in quick succession. A fire magazine's bonus is split between the three bolts.",
       "piece_workbench", Magazine,
-      new() { m_pierce = 11 }, 5, 4.15f, 54, 2.6f, 2.1f, [("Wood", 22), ("Flint", 14), ("LeatherScraps", 6), ("Resin", 6)], 60, BurstCount: 3, Stamina: 9, BurstInterval: .11f, Stagger: 1.1f),
+      new() { m_pierce = 11 }, 5, 4.15f, 54, 2.6f, 2.1f, [("Wood", 22), ("Flint", 14), ("LeatherScraps", 6), ("Resin", 6)], VolleyCapacity, BurstCount: BoltsPerVolley, Stamina: 9, BurstInterval: .11f, Stagger: 1.1f),
     new("solrenia_bronze_handcannon", "bronze-handcannon", "Bronze Hand Cannon",
       "A short-range blast with heavy blunt damage and strong knockback.", "forge", HeavyAmmo,
       new() { m_blunt = 500 }, 176, 3.25f, 37, 2.3f, .53f, [("Bronze", 10), ("Wood", 8), ("LeatherScraps", 4)], Projectiles: 1, Stamina: 9),
     new("solrenia_bronze_duckfoot", "bronze-duckfoot", "Bronze Duckfoot Hand Cannon",
       "Five barrels fire together in a fan. The center barrel shoots straight ahead. Each pellet deals 300 base blunt damage.",
       "forge", HeavyAmmo,
-      new() { m_blunt = 300 }, 90, 4.2f, 37, 0, .44f, [("Bronze", 16), ("Wood", 8), ("LeatherScraps", 4)], Projectiles: 5, Stamina: 12),
+      new() { m_blunt = 300 }, 90, 4.2f, 37, 0, .44f, [("Bronze", 16), ("Wood", 8), ("LeatherScraps", 4)], Projectiles: HandheldDuckfoot.BarrelCount, Stamina: 12),
     new("solrenia_troll_hunter_crossbow", "troll-hunter-crossbow", "Troll Hunter Crossbow",
       "A heavy crossbow built for big game. The Bronze Bolt adds 225 base pierce. Draws one bolt at a time.",
       "forge", BoltAmmo,
@@ -140,11 +140,11 @@ internal static class HandheldArsenal {
       new() { m_pierce = 450 }, 32, 7.5f, 62, .52f, 3.2f, [("Wood", 24), ("Flint", 14), ("LeatherScraps", 6), ("Resin", 4)], Projectiles: 1, Stamina: 12),
     new("solrenia_bronze_repeating_crossbow", "bronze-repeating-crossbow", "Bronze Repeating Crossbow",
       "A reinforced repeating crossbow with more power and a tighter spread.", "forge", Magazine,
-      new() { m_pierce = 138 }, 8, 3.35f, 66, .85f, 3.4f, [("Bronze", 12), ("FineWood", 12), ("LeatherScraps", 4)], 20, 1, 9),
+      new() { m_pierce = 138 }, 8, 3.35f, 66, .85f, 3.4f, [("Bronze", 12), ("FineWood", 12), ("LeatherScraps", 4)], MagazineCapacity, 1, 9),
     new("solrenia_bronze_burst_crossbow", "bronze-volley-crossbow", "Bronze Volley Crossbow",
       "Fires three spreading bolts in quick succession. A fire magazine's bonus is split between the three bolts.",
       "forge", Magazine,
-      new() { m_pierce = 14 }, 7, 3.7f, 64, 1.9f, 2.6f, [("Bronze", 16), ("FineWood", 14), ("LeatherScraps", 6), ("Resin", 4)], 60, BurstCount: 3, Stamina: 9, BurstInterval: .085f, Stagger: 1.15f),
+      new() { m_pierce = 14 }, 7, 3.7f, 64, 1.9f, 2.6f, [("Bronze", 16), ("FineWood", 14), ("LeatherScraps", 6), ("Resin", 4)], VolleyCapacity, BurstCount: BoltsPerVolley, Stamina: 9, BurstInterval: .085f, Stagger: 1.15f),
     new("solrenia_iron_flintlock", "iron-flintlock", "Iron Flintlock Musket", "A deliberate long gun with a slow reload.",
       "forge", LightAmmo, new() { m_pierce = 555 }, 17, 3.7f, 88, .55f, 3.4f, [("Iron", 14), ("RoundLog", 8), ("Flint", 4)], Projectiles: 1, Stamina: 9),
     new("solrenia_iron_blunderbuss", "iron-blunderbuss", "Iron Blunderbuss", "Fires 18 pellets in a wide spread at close range.",
@@ -162,15 +162,15 @@ internal static class HandheldArsenal {
     new("solrenia_flint_drum_crossbow", "flint-drum-crossbow", "Flint Drum Crossbow",
       "A leather-bound wooden drum with flint guides. Hold primary attack to fire up to 600 bolts per minute.",
       "piece_workbench", Magazine, new() { m_pierce = 8 }, 2.5f, 6.5f, 55, 3.3f, 2.2f,
-      [("Wood", 24), ("Flint", 14), ("LeatherScraps", 6), ("Resin", 4)], 100, 1, 9, null, 1, .1f, 1),
+      [("Wood", 24), ("Flint", 14), ("LeatherScraps", 6), ("Resin", 4)], HandheldAutomaticCrossbow.Capacity, 1, 9, null, 1, .1f, 1),
     new("solrenia_bronze_drum_crossbow", "bronze-drum-crossbow", "Bronze Drum Crossbow",
       "Bronze guides tighten the spread. Hold primary attack to fire up to 600 bolts per minute.",
       "forge", Magazine, new() { m_pierce = 12 }, 2.5f, 5.5f, 60, 2.5f, 2.2f,
-      [("Bronze", 12), ("FineWood", 16), ("BronzeNails", 10), ("LeatherScraps", 6)], 100, 1, 9, null, 1, .1f, 1),
+      [("Bronze", 12), ("FineWood", 16), ("BronzeNails", 10), ("LeatherScraps", 6)], HandheldAutomaticCrossbow.Capacity, 1, 9, null, 1, .1f, 1),
     new("solrenia_blackmetal_drum_crossbow", "iron-drum-crossbow", "Iron Drum Crossbow",
       "An iron receiver with the tightest spread and quickest reload of the drum crossbows. Hold primary attack to fire up to 600 bolts per minute.",
       "forge", Magazine, new() { m_pierce = 18 }, 2.5f, 4.5f, 66, 1.9f, 2.2f,
-      [("Iron", 16), ("RoundLog", 12), ("IronNails", 10), ("LeatherScraps", 6)], 100, 1, 9, null, 1, .1f, 1),
+      [("Iron", 16), ("RoundLog", 12), ("IronNails", 10), ("LeatherScraps", 6)], HandheldAutomaticCrossbow.Capacity, 1, 9, null, 1, .1f, 1),
   ];
   /// <summary>
   /// Weapons are recognised by display name, which Build copies into m_shared.m_name; ToDictionary
@@ -263,11 +263,11 @@ internal static class HandheldArsenal {
   /// </summary>
   static void RegisterItems(ObjectDB __instance) {
     var crossbow = __instance.GetItemPrefab("CrossbowArbalest") ?? __instance.GetItemPrefab("Arbalest");
-    var cultivator = __instance.GetItemPrefab("Hammer");
-    if (!crossbow || !cultivator) return;
+    var hammer = __instance.GetItemPrefab("Hammer");
+    if (!crossbow || !hammer) return;
     var scene = ZNetScene.instance;
     if (scene) { EnsureBullet(scene); EnsureHolder(); HandheldTrollHunter.BuildProjectiles(__instance, host, scene, holder); }
-    var stations = cultivator.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
+    var stations = hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
     foreach (var weapon in Weapons) {
       if (!Prefabs.TryGetValue(weapon.Id, out var prefab)) Prefabs.Add(weapon.Id, prefab = Build(__instance, crossbow, weapon));
       if (!__instance.m_items.Contains(prefab)) __instance.m_items.Add(prefab);
@@ -321,11 +321,11 @@ internal static class HandheldArsenal {
   static void RegisterMagazine(ObjectDB db, List<GameObject> stations, GameObject template, string id, string name,
     (string Item, int Amount)[] cost, ItemDrop.ItemData.SharedData fireArrow = null, ElementalAmmo.Variant element = null) {
     if (!Prefabs.TryGetValue(id, out var magazine)) {
-      var bonus = fireArrow != null;
+      var fiery = fireArrow != null;
       magazine = ItemRegistration.CloneItem(template, id, out var shared);
       shared.m_name = name;
-      var damageText = bonus ? "burning arrows" : "bolts";
-      shared.m_description = $"Loads 100 {damageText} into a Drum Crossbow, {VolleyCapacity} into a Volley Crossbow, or {MagazineCapacity} into a Repeating Crossbow. Equip in the inventory to select it for the next reload.";
+      var payload = fiery ? "burning arrows" : "bolts";
+      shared.m_description = $"Loads 100 {payload} into a Drum Crossbow, {VolleyCapacity} into a Volley Crossbow, or {MagazineCapacity} into a Repeating Crossbow. Equip in the inventory to select it for the next reload.";
       shared.m_weight = .8f;
       // Stack size and ammo category are the same for every variant, so any magazine satisfies a
       // magazine-fed weapon.
@@ -333,10 +333,10 @@ internal static class HandheldArsenal {
       shared.m_itemType = ItemDrop.ItemData.ItemType.Ammo;
       shared.m_ammoType = Magazine;
       shared.m_icons = [element == null
-        ? Files.PrefabIcon(host, id, bonus ? fireArrow.m_icons[0] : Files.Icon(host, "flint-bolt-magazine"))
+        ? Files.PrefabIcon(host, id, fiery ? fireArrow.m_icons[0] : Files.Icon(host, "flint-bolt-magazine"))
         : ElementalAmmo.Icon(host, element)];
       shared.m_damages = element?.Damage() ?? new() { m_fire = fireArrow?.m_damages.m_fire ?? 0 };
-      if (bonus) {
+      if (fiery) {
         shared.m_description += " Volley Crossbows split the fire damage across their three bolts.";
         shared.m_blockable = fireArrow.m_blockable;
         shared.m_dodgeable = fireArrow.m_dodgeable;
@@ -352,16 +352,16 @@ internal static class HandheldArsenal {
         shared.m_description += $" Adds {element.Bonus:0} {element.Kind.ToString().ToLowerInvariant()} damage per shot or three-bolt volley.";
         shared.m_attack = new Attack();
       }
-      // Volley bolts each get a third of the bonus: the stack is a clone with its own copy of the
+      // Volley bolts each get a third of the bonus: each bolt's copy is a clone with its own copy of the
       // shared data, so scaling it leaves the magazine itself unchanged; 30 bonus fire damage
       // becomes 10 per bolt.
-      if (bonus || element != null) {
-        var stack = magazine.GetComponent<ItemDrop>().m_itemData.Clone();
-        stack.m_shared = ItemRegistration.CopyShared(shared);
-        stack.m_shared.m_damages.Modify(1f / BoltsPerVolley);
-        VolleyAmmo.Add(id, stack);
+      if (fiery || element != null) {
+        var perBolt = magazine.GetComponent<ItemDrop>().m_itemData.Clone();
+        perBolt.m_shared = ItemRegistration.CopyShared(shared);
+        perBolt.m_shared.m_damages.Modify(1f / BoltsPerVolley);
+        VolleyAmmo.Add(id, perBolt);
       }
-      HandheldArt.BuildMagazine(db, host, magazine, bonus, element);
+      HandheldArt.BuildMagazine(db, host, magazine, fiery, element);
       Prefabs.Add(id, magazine);
     }
     if (!db.m_items.Contains(magazine)) db.m_items.Add(magazine);

@@ -113,7 +113,7 @@ internal static class HandheldArt
                 "iron-flintlock" => new(0, 0.039f, 0.709f),
                 "iron-blunderbuss" => new(0, 0.036f, 0.483f),
                 "silver-breechloading-rifle" => new(0, 0.049f, 0.674f),
-                "surtling-flamethrower" => new(0, 0.067f, 0.622f),
+                "surtling-flamethrower" => new(0, 0.067f, HandheldFlamethrower.NozzleTip),
                 _ => new(0, 0.044f, 0.210f)
             };
             if (art == "surtling-flamethrower")
@@ -136,11 +136,11 @@ internal static class HandheldArt
         moving.transform.localPosition = repeater ? new(0, 0.075f, 0) : new(0, 0.027f, 0.104f);
         var collider = model.GetComponent<BoxCollider>();
         var bounds = new Bounds(collider.center, collider.size);
-        var mechanism = moving.GetComponent<MeshFilter>().sharedMesh.bounds;
+        var movingBounds = moving.GetComponent<MeshFilter>().sharedMesh.bounds;
         // The moving mesh's bounds are shifted by its local position into frame space before being
         // added, so the collider also covers the mechanism.
-        bounds.Encapsulate(mechanism.min + moving.transform.localPosition);
-        bounds.Encapsulate(mechanism.max + moving.transform.localPosition);
+        bounds.Encapsulate(movingBounds.min + moving.transform.localPosition);
+        bounds.Encapsulate(movingBounds.max + moving.transform.localPosition);
         collider.center = bounds.center;
         collider.size = bounds.size;
         var right = repeater

@@ -5,7 +5,7 @@ namespace Solrenia.FieldArtillery
 {
         internal sealed class HandheldAshSurface : MonoBehaviour
         {
-            private const int SamplesPerMeter = 5;
+            private const int TexelsPerCell = 5;
             private Mesh mesh;
             private Material material;
             private Texture2D texture;
@@ -80,7 +80,7 @@ namespace Solrenia.FieldArtillery
                 mesh.SetVertices(vertices); mesh.SetUVs(0, uvs); mesh.SetTriangles(triangles, 0); mesh.RecalculateNormals();
 
                 // Five texels per cell plus one. A 3-cell-wide patch gives 16 texels.
-                int maskWidth = w * SamplesPerMeter + 1, maskHeight = d * SamplesPerMeter + 1;
+                int maskWidth = w * TexelsPerCell + 1, maskHeight = d * TexelsPerCell + 1;
                 // Recreated only when the size changes. The old texture is destroyed so it does
                 // not leak.
                 if (!texture || texture.width != maskWidth || texture.height != maskHeight)
@@ -92,7 +92,7 @@ namespace Solrenia.FieldArtillery
                 var mask = new Color32[maskWidth * maskHeight];
                 for (int z = 0; z < maskHeight; z++) for (int x = 0; x < maskWidth; x++)
                 {
-                    float sampleX = low.x + x / (float)SamplesPerMeter, sampleZ = low.y + z / (float)SamplesPerMeter;
+                    float sampleX = low.x + x / (float)TexelsPerCell, sampleZ = low.y + z / (float)TexelsPerCell;
                     int cellX = Mathf.FloorToInt(sampleX), cellZ = Mathf.FloorToInt(sampleZ);
                     float fx = sampleX - cellX, fz = sampleZ - cellZ;
                     // Bilinear blend of the four surrounding cell marks, giving values from 0 to
@@ -100,7 +100,7 @@ namespace Solrenia.FieldArtillery
                     float alpha = Mathf.Lerp(Mathf.Lerp(Mark(cellX, cellZ), Mark(cellX + 1, cellZ), fx), Mathf.Lerp(Mark(cellX, cellZ + 1), Mark(cellX + 1, cellZ + 1), fx), fz);
                     // Hashes absolute sample coordinates, so the grain stays put when the bounds
                     // move.
-                    uint noise = (uint)((x + low.x * SamplesPerMeter) * 18397u ^ (z + low.y * SamplesPerMeter) * 40903u);
+                    uint noise = (uint)((x + low.x * TexelsPerCell) * 18397u ^ (z + low.y * TexelsPerCell) * 40903u);
                     noise = (noise ^ (noise >> 13)) * 1274126177u;
                     // noise >> 27 is 0 to 31, halved gives 0 to 15, so brightness is 48 to 63. G
                     // and B are 2 and 4 lower.

@@ -17,7 +17,7 @@ internal sealed class HandheldAshSurface : MonoBehaviour
     /// <summary>
     /// Texels per heightmap cell along each axis; a span of n cells gets n * 5 + 1 texels.
     /// </summary>
-    private const int SamplesPerMeter = 5;
+    private const int TexelsPerCell = 5;
 
     private Mesh mesh;
     private Material material;
@@ -26,7 +26,7 @@ internal sealed class HandheldAshSurface : MonoBehaviour
     internal static void Refresh(Heightmap __instance)
     {
         // Distant LOD heightmaps and runs with no graphics device get no overlay.
-        if (__instance.IsDistantLod || SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null)
+        if (__instance.IsDistantLod || SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null)
             return;
         var surface = __instance.GetComponentInChildren<HandheldAshSurface>(true);
         if (!TerrainComp.FindTerrainCompiler(__instance.transform.position) || !__instance.GetPaintMask())
@@ -119,7 +119,7 @@ internal sealed class HandheldAshSurface : MonoBehaviour
         mesh.Clear(); mesh.SetVertices(vertices); mesh.SetUVs(0, uvs);
         mesh.SetTriangles(triangles, 0); mesh.RecalculateNormals();
 
-        int width = meshWidth * SamplesPerMeter + 1, height = meshDepth * SamplesPerMeter + 1;
+        int width = meshWidth * TexelsPerCell + 1, height = meshDepth * TexelsPerCell + 1;
         // The texture is rebuilt only when the box size changes; the old one is destroyed first.
         if (!texture || texture.width != width || texture.height != height)
         {
@@ -138,14 +138,14 @@ internal sealed class HandheldAshSurface : MonoBehaviour
             {
                 // Texel x maps to sample low.x + x / 5, the vertex it lies on, so texel 0 lies on the
                 // first sample, and fade blends the four surrounding marks.
-                float sourceX = low.x + x / (float)SamplesPerMeter;
-                float sourceZ = low.y + z / (float)SamplesPerMeter;
+                float sourceX = low.x + x / (float)TexelsPerCell;
+                float sourceZ = low.y + z / (float)TexelsPerCell;
                 int cellX = Mathf.FloorToInt(sourceX), cellZ = Mathf.FloorToInt(sourceZ);
                 float fade = Mathf.Lerp(Mathf.Lerp(Mark(cellX, cellZ), Mark(cellX + 1, cellZ), sourceX - cellX),
                     Mathf.Lerp(Mark(cellX, cellZ + 1), Mark(cellX + 1, cellZ + 1), sourceX - cellX), sourceZ - cellZ);
                 // The hash uses absolute texel coordinates, so the grain stays put when the box
                 // moves; its top five bits halved give grey values 48 to 63.
-                uint noise = (uint)((x + low.x * SamplesPerMeter) * 18397 ^ (z + low.y * SamplesPerMeter) * 40903);
+                uint noise = (uint)((x + low.x * TexelsPerCell) * 18397 ^ (z + low.y * TexelsPerCell) * 40903);
                 noise = (noise ^ noise >> 13) * 1274126177u;
                 byte grey = (byte)(48 + (noise >> 27) / 2);
                 // Fade at or below 0.1 is fully clear, at or above 0.72 fully opaque, with a

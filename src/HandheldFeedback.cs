@@ -176,16 +176,16 @@ internal static class HandheldFeedback
         obj.GetComponent<ParticleSystemRenderer>().sharedMaterial = material;
     }
 
-    private static void AddSound(GameObject effect, GameObject reference, float pitch, float volume, float spread,
+    private static void AddSound(GameObject effect, GameObject reference, float pitch, float volume, float range,
         int maxConcurrent = 0)
     {
-        ZSFX parent = reference?.GetComponentInChildren<ZSFX>(true);
-        AudioSource parentSource = parent?.GetComponent<AudioSource>() ?? reference?.GetComponentInChildren<AudioSource>(true);
+        ZSFX referenceSfx = reference?.GetComponentInChildren<ZSFX>(true);
+        AudioSource referenceSource = referenceSfx?.GetComponent<AudioSource>() ?? reference?.GetComponentInChildren<AudioSource>(true);
         // Prefer the ZSFX clip list, and otherwise use the single AudioSource clip. With no clips
         // at all, no sound child is made.
-        AudioClip[] clips = parent?.m_audioClips?.Where(static clip => clip != null).ToArray();
+        AudioClip[] clips = referenceSfx?.m_audioClips?.Where(static clip => clip != null).ToArray();
         if (clips == null || clips.Length == 0)
-            clips = parentSource?.clip != null ? [parentSource.clip] : null;
+            clips = referenceSource?.clip != null ? [referenceSource.clip] : null;
         if (clips == null) return;
 
         // Non-null clips mean reference was found, so reading its name is valid here.
@@ -193,13 +193,13 @@ internal static class HandheldFeedback
         obj.transform.SetParent(effect.transform, false);
         AudioSource source = obj.AddComponent<AudioSource>();
         source.playOnAwake = false;
-        source.outputAudioMixerGroup = parentSource?.outputAudioMixerGroup;
+        source.outputAudioMixerGroup = referenceSource?.outputAudioMixerGroup;
         source.spatialBlend = 1f;
         source.rolloffMode = AudioRolloffMode.Logarithmic;
-        // Shot reports (spread 54) get a wider full-volume radius than reloads and impacts (17 to
+        // Shot reports (range 54) get a wider full-volume radius than reloads and impacts (17 to
         // 25).
-        source.minDistance = spread >= 50f ? 3.4f : 1.4f;
-        source.maxDistance = spread;
+        source.minDistance = range >= 50f ? 3.4f : 1.4f;
+        source.maxDistance = range;
         source.dopplerLevel = 0f;
         source.reverbZoneMix = .85f;
 

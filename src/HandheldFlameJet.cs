@@ -178,17 +178,17 @@ public sealed class HandheldFlameJet : MonoBehaviour
         // A full lifetime loss kills a particle on its first hit, so flame does not pass through
         // walls.
         collision.lifetimeLoss = 1f;
-        ParticleSystem.SizeOverLifetimeModule size_over_life = particles.sizeOverLifetime;
-        size_over_life.enabled = true;
+        ParticleSystem.SizeOverLifetimeModule sizeOverLife = particles.sizeOverLifetime;
+        sizeOverLife.enabled = true;
         // Particles grow from .624 to 2.6 times their start size; a .49 flame particle ends near
         // 1.27.
-        size_over_life.size = new ParticleSystem.MinMaxCurve(2.6f, AnimationCurve.Linear(0f, .24f, 1f, 1f));
-        ParticleSystem.ColorOverLifetimeModule color_over_life = particles.colorOverLifetime;
-        color_over_life.enabled = true;
-        Gradient color_fade = new Gradient();
-        color_fade.colorKeys = new[] { new GradientColorKey(ignition, 0f), new GradientColorKey(fade, .78f) };
-        color_fade.alphaKeys = new[] { new GradientAlphaKey(ignition.a, 0f), new GradientAlphaKey(fade.a, .66f), new GradientAlphaKey(0f, 1f) };
-        color_over_life.color = new ParticleSystem.MinMaxGradient(color_fade);
+        sizeOverLife.size = new ParticleSystem.MinMaxCurve(2.6f, AnimationCurve.Linear(0f, .24f, 1f, 1f));
+        ParticleSystem.ColorOverLifetimeModule colorOverLife = particles.colorOverLifetime;
+        colorOverLife.enabled = true;
+        Gradient colorFade = new Gradient();
+        colorFade.colorKeys = new[] { new GradientColorKey(ignition, 0f), new GradientColorKey(fade, .78f) };
+        colorFade.alphaKeys = new[] { new GradientAlphaKey(ignition.a, 0f), new GradientAlphaKey(fade.a, .66f), new GradientAlphaKey(0f, 1f) };
+        colorOverLife.color = new ParticleSystem.MinMaxGradient(colorFade);
         particles.GetComponent<ParticleSystemRenderer>().sharedMaterial = material;
     }
 }

@@ -89,13 +89,13 @@ internal static class HandheldFlamethrower
             var equipped = AccessTools.Method(packType, "Equipped");
             var contents = AccessTools.Method(packType, "Contents");
             var fuel = AccessTools.Method(packType, "Fuel");
-            var store = AccessTools.Method(packType, "SetFuel");
-            if (equipped != null && contents != null && fuel != null && store != null)
+            var setFuel = AccessTools.Method(packType, "SetFuel");
+            if (equipped != null && contents != null && fuel != null && setFuel != null)
             {
                 equippedPack = AccessTools.MethodDelegate<System.Func<Player, ItemDrop.ItemData>>(equipped);
                 packCargo = AccessTools.MethodDelegate<System.Func<ItemDrop.ItemData, Inventory>>(contents);
                 packFuel = AccessTools.MethodDelegate<System.Func<ItemDrop.ItemData, int, int>>(fuel);
-                setPackFuel = AccessTools.MethodDelegate<System.Action<ItemDrop.ItemData, int>>(store);
+                setPackFuel = AccessTools.MethodDelegate<System.Action<ItemDrop.ItemData, int>>(setFuel);
                 var engineType = asm.GetType("Solrenia.FieldArtillery.SurtlingPackEngine");
                 if (engineType != null)
                 {
@@ -123,14 +123,14 @@ internal static class HandheldFlamethrower
     /// </summary>
     private static void Register(ObjectDB __instance)
     {
-        var pistol = __instance.GetItemPrefab("CrossbowArbalest");
+        var crossbow = __instance.GetItemPrefab("CrossbowArbalest");
         var hammer = __instance.GetItemPrefab("Hammer");
         // Without the arbalest to clone or the hammer's build pieces for the recipe, nothing is
         // registered.
-        if (!pistol || !hammer) return;
+        if (!crossbow || !hammer) return;
         if (!prefab)
         {
-            prefab = ItemRegistration.CloneItem(pistol, Id, out var shared);
+            prefab = ItemRegistration.CloneItem(crossbow, Id, out var shared);
             shared.m_name = "Surtling Flamethrower";
             shared.m_description =
                 "Wear the Surtling Engine Pack and load Coal into its top-left fuel slot. Click primary attack for a short burst or hold it for a wide cone of fire. One Coal gives eight seconds of flame. Clear brush in any biome. " +
