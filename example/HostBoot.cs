@@ -98,10 +98,10 @@ namespace FieldArtillery.Example
             return mesh;
         }
 
-        private static void Look(GameObject prefab, string surface)
+        private static void AddBoxModel(GameObject target, string surface)
         {
-            prefab.AddComponent<MeshFilter>().sharedMesh = Box(0.5f);
-            prefab.AddComponent<MeshRenderer>().sharedMaterial = Surface(surface);
+            target.AddComponent<MeshFilter>().sharedMesh = Box(0.5f);
+            target.AddComponent<MeshRenderer>().sharedMaterial = Surface(surface);
         }
 
         private static IEnumerable<GameObject> StockPrefabs()
@@ -124,7 +124,7 @@ namespace FieldArtillery.Example
             }
 
             var cart = Prefab("Cart", typeof(ZNetView), typeof(Rigidbody), typeof(Piece), typeof(WearNTear));
-            Look(cart, "Planks5c_low");
+            AddBoxModel(cart, "Planks5c_low");
             cart.GetComponent<MeshRenderer>().sharedMaterial.mainTexture.name = "Planks5c_low";
             var wheels = new List<Rigidbody>();
             foreach (float side in new[] { -1f, 1f })
@@ -138,7 +138,7 @@ namespace FieldArtillery.Example
                 contact.AddComponent<MeshCollider>().sharedMesh = Box(1.02f);
                 var visual = new GameObject("wheel mesh");
                 visual.transform.SetParent(wheel.transform, false);
-                Look(visual, "wheel_d");
+                AddBoxModel(visual, "wheel_d");
                 wheels.Add(wheel.GetComponent<Rigidbody>());
             }
             var storage = new GameObject("Container", typeof(Container));
@@ -158,12 +158,12 @@ namespace FieldArtillery.Example
             {
                 var station = Prefab(name, typeof(ZNetView), typeof(Piece), typeof(WearNTear), typeof(CraftingStation));
                 station.GetComponent<CraftingStation>().m_name = "$piece_" + name;
-                Look(station, "stone");
+                AddBoxModel(station, "stone");
                 yield return station;
             }
             var smelter = Prefab("smelter", typeof(ZNetView), typeof(Smelter));
-            var kilnSmoke = new GameObject("smoke").AddComponent<ParticleSystem>();
-            kilnSmoke.transform.SetParent(smelter.transform, false);
+            var smelterSmoke = new GameObject("smoke").AddComponent<ParticleSystem>();
+            smelterSmoke.transform.SetParent(smelter.transform, false);
             yield return smelter;
             yield return Prefab("charcoal_kiln", typeof(ZNetView), typeof(Smelter));
 
@@ -177,20 +177,20 @@ namespace FieldArtillery.Example
             var bolt = Prefab("arbalest_projectile_blackmetal", typeof(ZNetView), typeof(Projectile));
             var trail = new GameObject("trail").AddComponent<ParticleSystem>();
             trail.transform.SetParent(bolt.transform, false);
-            Look(bolt, "bolts_d");
+            AddBoxModel(bolt, "bolts_d");
             yield return bolt;
         }
 
-        private static GameObject Item(string name, ItemDrop.ItemData.ItemType type, int stack = 50, float weight = 1f, string ammoType = "", string surface = "iron")
+        private static GameObject Item(string name, ItemDrop.ItemData.ItemType type, int maxStack = 50, float weight = 1f, string ammoType = "", string surface = "iron")
         {
             var item = Prefab(name, typeof(ZNetView), typeof(Rigidbody), typeof(ItemDrop));
             var shared = item.GetComponent<ItemDrop>().m_itemData.m_shared;
             shared.m_name = "$item_" + name.ToLowerInvariant();
-            shared.m_itemType = type; shared.m_maxStackSize = stack; shared.m_weight = weight; shared.m_ammoType = ammoType;
+            shared.m_itemType = type; shared.m_maxStackSize = maxStack; shared.m_weight = weight; shared.m_ammoType = ammoType;
             var icon = new Texture2D(64, 64) { name = name };
             shared.m_icons = new[] { Sprite.Create(icon, new Rect(0, 0, 64, 64), Vector2.one * 0.5f) };
             item.GetComponent<ItemDrop>().m_itemData.m_dropPrefab = item;
-            Look(item, surface);
+            AddBoxModel(item, surface);
             item.AddComponent<BoxCollider>();
             return item;
         }
@@ -216,10 +216,10 @@ namespace FieldArtillery.Example
                 attach.transform.SetParent(crossbow.transform, false);
                 var model = new GameObject("model");
                 model.transform.SetParent(attach.transform, false);
-                Look(model, "bolts");
+                AddBoxModel(model, "bolts");
                 var loaded = new GameObject("loaded bolt");
                 loaded.transform.SetParent(attach.transform, false);
-                Look(loaded, "bolts_d");
+                AddBoxModel(loaded, "bolts_d");
                 attach.GetComponent<WeaponLoadState>().m_loaded = loaded;
                 attach.GetComponent<WeaponLoadState>().m_unloaded = model;
                 var shared = crossbow.GetComponent<ItemDrop>().m_itemData.m_shared;

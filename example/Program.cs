@@ -6,7 +6,6 @@ using UnityEngine;
 
 HostBoot.Start();
 StandInLoop.Run(50);
-var stockItems = new[] { "Hammer" };
 System.Console.WriteLine("Prefabs the mod added to the scene:");
 foreach (var prefab in HostBoot.Scene.m_prefabs.Where(p => p.name.StartsWith("solrenia_") || p.name.StartsWith("bf_") || p.name.Contains("surtling", StringComparison.OrdinalIgnoreCase)))
     System.Console.WriteLine("  " + prefab.name);

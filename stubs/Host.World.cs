@@ -113,7 +113,7 @@ public class TreeBase : MonoBehaviour, IDestructible
     public void Damage(HitData hit) { if (m_nview != null) m_nview.InvokeRPC("RPC_Damage", hit); else RPC_Damage(0L, hit); }
     private void RPC_Damage(long sender, HitData hit)
     {
-        m_health -= hit.m_damage.m_chop + hit.GetTotalDamage() * 0f;
+        m_health -= hit.m_damage.m_chop;
         if (m_health > 0f) return;
         SpawnLog(hit.m_dir);
         foreach (var drop in m_dropWhenDestroyed.m_drops) if (drop.m_item != null) Instantiate(drop.m_item, transform.position + Vector3.up, Quaternion.identity);

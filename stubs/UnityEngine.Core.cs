@@ -140,7 +140,7 @@ namespace UnityEngine
         public static void Destroy(Object obj, float t)
         {
             if (t <= 0f) { DestroyImmediate(obj); return; }
-            StandInLoop.Delayed.Add((Time.time + t, (object)obj));
+            StandInLoop.Delayed.Add((Time.time + t, obj));
         }
         public static void DestroyImmediate(Object obj) { if (IsAlive(obj)) obj.DestroySelf(); }
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyImmediate(obj);

@@ -141,17 +141,17 @@ namespace FieldArtillery.Tests
             var before = Object.FindObjectsOfType<Projectile>();
             Trigger(player);
             var pellets = Object.FindObjectsOfType<Projectile>().Except(before).ToArray();
-            Assert.Equal(5, pellets.Length);
+            Assert.Equal(HandheldDuckfoot.BarrelCount, pellets.Length);
             Assert.All(pellets, p => Assert.Equal("solrenia_handheld_pellet_projectile(Clone)", p.name));
             var muzzle = Utils.FindChild(player.GetVisual().transform, "Field Artillery muzzle");
-            var barrels = Enumerable.Range(0, 5).Select(i => Utils.FindChild(player.GetVisual().transform, "Duckfoot barrel " + i).position).ToArray();
+            var barrels = Enumerable.Range(0, HandheldDuckfoot.BarrelCount).Select(i => Utils.FindChild(player.GetVisual().transform, "Duckfoot barrel " + i).position).ToArray();
             Assert.All(pellets, p => Assert.Single(barrels, b => LeftFrom(p, b)));
             Assert.Contains(Object.FindObjectsOfType<TimedDestruction>(), t => t.name == HandheldDuckfoot.Id + "_report(Clone)" && t.transform.position == muzzle.position);
             var angles = pellets.Select(p => Mathf.RoundToInt(Mathf.Atan2(p.GetVelocity().x, p.GetVelocity().z) * Mathf.Rad2Deg)).OrderBy(a => a);
             Assert.Equal(new[] { -36, -18, 0, 18, 36 }, angles);
             float bonus = ElementalAmmo.Find("solrenia_fire_heavy_shot").Damage().m_fire;
             Assert.True(bonus > 0f);
-            Assert.All(pellets, p => Assert.Equal(bonus / 5f, p.m_damage.m_fire, 3));
+            Assert.All(pellets, p => Assert.Equal(bonus / HandheldDuckfoot.BarrelCount, p.m_damage.m_fire, 3));
         }
 
         [Fact]

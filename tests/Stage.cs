@@ -1,4 +1,5 @@
 // Shared test setup: the plug-in started once through the example's host boot, and plain scene props.
+using System.Collections.Generic;
 using System.Linq;
 using FieldArtillery.Example;
 using Solrenia.FieldArtillery;
@@ -67,10 +68,10 @@ namespace FieldArtillery.Tests
         // What the HUD's status list shows for the engine pack's fuel, built as the host builds it each frame.
         internal static string FuelShown()
         {
-            var list = new System.Collections.Generic.List<StatusEffect>();
+            var list = new List<StatusEffect>();
             typeof(Hud).GetMethod("UpdateStatusEffects", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
                 .Invoke(Hud.instance ??= new GameObject("hud").AddComponent<Hud>(), new object[] { list });
-            return list.OfType<Solrenia.FieldArtillery.EngineFuelStatus>().SingleOrDefault()?.GetIconText();
+            return list.OfType<EngineFuelStatus>().SingleOrDefault()?.GetIconText();
         }
 
         // A wild creature with a network view and a body on the character layer.

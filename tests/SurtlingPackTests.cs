@@ -91,7 +91,7 @@ namespace FieldArtillery.Tests
         // The host's inventory screen on a 1920x1080 canvas: the player panel at the top left, no chest open.
         static InventoryGui Screen()
         {
-            RectTransform Rect(string name, Transform parent, Vector2 at, Vector2 size)
+            RectTransform Panel(string name, Transform parent, Vector2 at, Vector2 size)
             {
                 var rect = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
                 rect.SetParent(parent, false);
@@ -101,26 +101,26 @@ namespace FieldArtillery.Tests
             }
             var canvas = new GameObject("GUI", typeof(RectTransform), typeof(Canvas));
             ((RectTransform)canvas.transform).sizeDelta = new Vector2(1920f, 1080f);
-            var holder = Rect("InventoryGui", canvas.transform, Vector2.zero, new Vector2(1920f, 1080f));
+            var holder = Panel("InventoryGui", canvas.transform, Vector2.zero, new Vector2(1920f, 1080f));
             holder.gameObject.SetActive(false);
             var gui = holder.gameObject.AddComponent<InventoryGui>();
-            gui.m_inventoryRoot = Rect("root", holder, Vector2.zero, new Vector2(1920f, 1080f));
-            gui.m_player = Rect("Player", gui.m_inventoryRoot, new Vector2(-500f, 300f), new Vector2(600f, 300f));
+            gui.m_inventoryRoot = Panel("root", holder, Vector2.zero, new Vector2(1920f, 1080f));
+            gui.m_player = Panel("Player", gui.m_inventoryRoot, new Vector2(-500f, 300f), new Vector2(600f, 300f));
             gui.m_playerGrid = gui.m_player.gameObject.AddComponent<InventoryGrid>();
             gui.m_playerGrid.m_uiGroup = gui.m_player.gameObject.AddComponent<UIGroupHandler>();
             gui.m_uiGroups = new[] { gui.m_playerGrid.m_uiGroup };
-            gui.m_container = Rect("Container", gui.m_inventoryRoot, new Vector2(-500f, -100f), new Vector2(600f, 300f));
+            gui.m_container = Panel("Container", gui.m_inventoryRoot, new Vector2(-500f, -100f), new Vector2(600f, 300f));
             gui.m_container.gameObject.SetActive(false);
             gui.m_containerGrid = gui.m_container.gameObject.AddComponent<InventoryGrid>();
             var slot = new GameObject("slot", typeof(RectTransform));
             slot.AddComponent<InventoryElement>();
-            Rect("binding", slot.transform, Vector2.zero, new Vector2(60f, 16f)).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+            Panel("binding", slot.transform, Vector2.zero, new Vector2(60f, 16f)).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
             gui.m_containerGrid.m_elementPrefab = slot;
-            gui.m_containerName = Rect("name", gui.m_container, Vector2.zero, new Vector2(300f, 30f)).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
-            gui.m_takeAllButton = Rect("take all", gui.m_container, Vector2.zero, new Vector2(150f, 30f)).gameObject.AddComponent<UnityEngine.UI.Button>();
-            gui.m_stackAllButton = Rect("stack all", gui.m_container, Vector2.zero, new Vector2(150f, 30f)).gameObject.AddComponent<UnityEngine.UI.Button>();
-            gui.m_crafting = Rect("Crafting", gui.m_inventoryRoot, new Vector2(400f, 100f), new Vector2(700f, 600f));
-            gui.m_info = Rect("Info", gui.m_inventoryRoot, new Vector2(400f, -400f), new Vector2(700f, 100f));
+            gui.m_containerName = Panel("name", gui.m_container, Vector2.zero, new Vector2(300f, 30f)).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+            gui.m_takeAllButton = Panel("take all", gui.m_container, Vector2.zero, new Vector2(150f, 30f)).gameObject.AddComponent<UnityEngine.UI.Button>();
+            gui.m_stackAllButton = Panel("stack all", gui.m_container, Vector2.zero, new Vector2(150f, 30f)).gameObject.AddComponent<UnityEngine.UI.Button>();
+            gui.m_crafting = Panel("Crafting", gui.m_inventoryRoot, new Vector2(400f, 100f), new Vector2(700f, 600f));
+            gui.m_info = Panel("Info", gui.m_inventoryRoot, new Vector2(400f, -400f), new Vector2(700f, 100f));
             holder.gameObject.SetActive(true);
             return gui;
         }
