@@ -1,5 +1,5 @@
 // Stand-in for the BepInEx plug-in loader, written from this mod's callers: the plug-in base class,
-// its attribute, the config folder, a .cfg file of bound entries and a log that writes to the console.
+// its attribute, the config folder, a .cfg file of bound entries and the log source the plug-in hands on.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -53,14 +53,7 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
-        public void LogInfo(object data) => Write("Info", data);
-        public void LogMessage(object data) => Write("Message", data);
-        public void LogDebug(object data) => Write("Debug", data);
-        public void LogWarning(object data) => Write("Warning", data);
-        public void LogError(object data) => Write("Error", data);
-        private void Write(string level, object data) => System.Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
+        public ManualLogSource(string sourceName) { }
     }
 }
 

@@ -44,7 +44,6 @@ public class HitData
     public string m_statusEffect;
     public int m_statusEffectHash;
     public void SetAttacker(Character attacker) => m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;
-    public Character GetAttacker() => Character.s_characters.FirstOrDefault(c => c.GetZDOID() == m_attacker);
     public float GetTotalDamage() => m_damage.GetTotalDamage();
 }
 
@@ -65,9 +64,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         s_characters.Add(this);
     }
     protected virtual void OnDestroy() => s_characters.Remove(this);
-    public static List<Character> GetAllCharacters() => s_characters;
 
-    public ZNetView GetZNetView() => m_nview;
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     public ZDO GetZDO() => m_nview?.GetZDO();
     public bool IsValid() => m_nview != null && m_nview.IsValid();
@@ -75,12 +72,9 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public virtual bool IsPlayer() => false;
     public bool IsTamed() => m_tamed;
     public bool IsDead() => m_health <= 0f;
-    public float GetHealth() => m_health;
     public float GetHeight() => 1.8f;
-    public float GetRadius() => 0.5f;
     public Vector3 GetCenterPoint() => transform.position + Vector3.up * GetHeight() * 0.5f;
     public Vector3 GetEyePoint() => transform.position + Vector3.up * 1.6f;
-    public Vector3 GetLookDir() => transform.forward;
     public virtual Vector3 GetAimDir(Vector3 fromPoint) => transform.forward;
     public GameObject GetVisual() => gameObject;
     public bool CanMove() => !IsDead();
@@ -217,14 +211,11 @@ public class Player : Humanoid
     }
     protected override void OnDestroy() { base.OnDestroy(); s_players.Remove(this); if (m_localPlayer == this) m_localPlayer = null; }
     public static Player GetPlayer(long playerID) => s_players.FirstOrDefault(p => p.GetPlayerID() == playerID);
-    public static List<Player> GetAllPlayers() => s_players;
     public override bool IsPlayer() => true;
     public long GetPlayerID() => m_playerID;
-    public string GetPlayerName() => m_name;
     public float GetMaxCarryWeight() => 300f;
     public bool InCutscene() => false;
     public bool InIntro() => false;
-    public bool InPlaceMode() => false;
     public bool IsWeaponLoaded() => m_weaponLoaded != null && m_weaponLoaded == GetCurrentWeapon();
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) => m_messages.Add(msg);
 

@@ -23,7 +23,6 @@ public class Attack
     private int m_projectileBurstsFired;
 
     public Attack Clone() => (Attack)MemberwiseClone();
-    public ItemDrop.ItemData GetWeapon() => m_weapon;
 
     public bool Start(Humanoid character, ItemDrop.ItemData weapon)
     {

@@ -15,7 +15,6 @@ public class UIGroupHandler : MonoBehaviour
 
 public class InventoryElement : MonoBehaviour
 {
-    public GameObject m_go;
     public Vector2i m_pos;
     public Image m_icon;
     public TMPro.TMP_Text m_amount;

@@ -35,7 +35,6 @@ public class ItemDrop : MonoBehaviour
         public int m_quality = 1;
         public int m_variant;
         public int m_worldLevel;
-        public float m_durability = 100f;
         public bool m_equipped;
         public Vector2i m_gridPos;
         public GameObject m_dropPrefab;
@@ -50,9 +49,6 @@ public class ItemDrop : MonoBehaviour
         }
         public float GetWeight(int worldLevel = -1) => m_shared.m_weight * m_stack;
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
-        public float GetNonStackedWeight() => m_shared.m_weight;
-        public bool IsWeapon() => m_shared.m_itemType is ItemType.OneHandedWeapon or ItemType.Bow or ItemType.TwoHandedWeapon or ItemType.TwoHandedWeaponLeft or ItemType.Torch;
-        public bool IsEquipable() => IsWeapon() || m_shared.m_itemType is ItemType.Shield or ItemType.Utility or ItemType.Tool or ItemType.Ammo or ItemType.Shoulder;
         public HitData.DamageTypes GetDamage() => m_shared.m_damages;
         public string GetTooltip(int stackOverride = -1) => GetTooltip(this, m_quality, false, m_worldLevel, stackOverride, false);
         public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride, bool appending)
@@ -95,18 +91,15 @@ public struct Vector2i
 public class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
-    private readonly string m_name;
     private readonly int m_width, m_height;
     private float m_totalWeight;
     public Action m_onChanged;
 
-    public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_width = w; m_height = h; }
+    public Inventory(string name, Sprite bkg, int w, int h) { m_width = w; m_height = h; }
 
-    public string GetName() => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-    public int NrOfItems() => m_inventory.Count;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     public float GetTotalWeight() => m_totalWeight;
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
@@ -355,7 +348,6 @@ public class StatusEffect : ScriptableObject
 {
     public string m_name = "", m_tooltip = "";
     public Sprite m_icon;
-    public int NameHash() => name.GetStableHashCode();
     public virtual string GetIconText() => "";
 }
 
@@ -370,7 +362,6 @@ public class EffectList
         public int m_variant = -1;
     }
     public EffectData[] m_effectPrefabs = new EffectData[0];
-    public bool HasEffects() => m_effectPrefabs.Any(e => e.m_enabled && e.m_prefab != null);
     // Spawns each enabled effect prefab at the point, attached to parent when asked.
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
     {

@@ -46,7 +46,6 @@ public class ZDO
     public int GetPrefab() => prefab;
     public Vector3 GetPosition() => position;
     public void SetPosition(Vector3 pos) => position = pos;
-    public Quaternion GetRotation() => rotation;
     public void SetRotation(Quaternion rot) => rotation = rot;
 
     private T Get<T>(int hash, T fallback) => values.TryGetValue(hash, out object v) && v is T t ? t : fallback;
@@ -79,9 +78,7 @@ public class ZDO
     public string GetString(int hash, string fallback = "") => Get(hash, fallback);
     public Vector3 GetVec3(string name, Vector3 fallback) => Get(name.GetStableHashCode(), fallback);
     public Vector3 GetVec3(int hash, Vector3 fallback) => Get(hash, fallback);
-    public Quaternion GetQuaternion(string name, Quaternion fallback) => Get(name.GetStableHashCode(), fallback);
     public ZDOID GetZDOID(string name) => Get(name.GetStableHashCode(), ZDOID.None);
-    public byte[] GetByteArray(string name, byte[] fallback = null) => Get(name.GetStableHashCode(), fallback);
 }
 
 public class ZDOMan
@@ -105,15 +102,9 @@ public class ZDOMan
 public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
-    private double time;
     private void Awake() => instance = this;
-    public double GetTimeSeconds() => Time.timeAsDouble + time;
-    public DateTime GetTime() => new DateTime(2000, 1, 1).AddSeconds(GetTimeSeconds());
-    public bool IsServer() => true;
-    public long GetUID() => ZDOMan.GetSessionID();
+    public double GetTimeSeconds() => Time.timeAsDouble;
     public long GetWorldUID() => 1L;
-    // Moves the network clock on, for waits that outlast the frame loop.
-    public void Advance(double seconds) => time += seconds;
 }
 
 public class ZNetView : MonoBehaviour
@@ -140,7 +131,6 @@ public class ZNetView : MonoBehaviour
     public void Register<T>(string name, Action<long, T> f) => handlers[name.GetStableHashCode()] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => handlers[name.GetStableHashCode()] = f;
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => handlers[name.GetStableHashCode()] = f;
-    public void Unregister(string name) => handlers.Remove(name.GetStableHashCode());
     // To the owner, who is this process.
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(m_zdo?.GetOwner() ?? Everybody, method, parameters);
     // One process holds every peer's view, so the handler runs here, with this peer as sender.
@@ -164,7 +154,6 @@ public class ZPackage
     public int Size() => (int)stream.Length;
     public byte[] GetArray() => stream.ToArray();
     public string GetBase64() => Convert.ToBase64String(GetArray());
-    public void SetPos(int pos) => stream.Position = pos;
     public int GetPos() => (int)stream.Position;
     public void Write(int v) => writer.Write(v);
     public void Write(uint v) => writer.Write(v);
@@ -178,16 +167,12 @@ public class ZPackage
     public void Write(ZDOID v) { writer.Write(v.UserID); writer.Write(v.ID); }
     public void Write(ZPackage p) => Write(p.GetArray());
     public int ReadInt() => reader.ReadInt32();
-    public uint ReadUInt() => reader.ReadUInt32();
     public long ReadLong() => reader.ReadInt64();
     public float ReadSingle() => reader.ReadSingle();
     public double ReadDouble() => reader.ReadDouble();
-    public bool ReadBool() => reader.ReadBoolean();
     public string ReadString() => reader.ReadString();
-    public byte[] ReadByteArray() => reader.ReadBytes(reader.ReadInt32());
     public Vector3 ReadVector3() => new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
     public ZDOID ReadZDOID() => new ZDOID(reader.ReadInt64(), reader.ReadUInt32());
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
 }
 
 public class ZSyncTransform : MonoBehaviour
@@ -242,8 +227,6 @@ public class MessageHud : MonoBehaviour
     public enum MessageType { TopLeft = 1, Center }
     public static MessageHud instance;
     private void Awake() => instance = this;
-    public readonly List<string> m_shown = new List<string>();
-    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null) => m_shown.Add(text);
 }
 
 public class Localization

@@ -78,8 +78,6 @@ public class DropTable
     public class DropData { public GameObject m_item; public int m_stackMin = 1, m_stackMax = 1; public float m_weight = 1f; }
     public List<DropData> m_drops = new List<DropData>();
     public int m_dropMin = 1, m_dropMax = 1;
-    public float m_dropChance = 1f;
-    public bool m_oneOfEach;
 }
 
 public enum DestructibleType { None, Default, Tree, Character }

@@ -18,7 +18,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute { public readonly Type m_Type0; public RequireComponent(Type t) => m_Type0 = t; }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
 
     public class Object
     {
@@ -33,7 +32,6 @@ namespace UnityEngine
 
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => instanceId;
         public override string ToString() => name + " (" + GetType().FullName + ")";
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
         public override int GetHashCode() => instanceId;
@@ -202,7 +200,6 @@ namespace UnityEngine
                     StandInLoop.Invoke(this, value ? "OnEnable" : "OnDisable");
             }
         }
-        public bool isActiveAndEnabled => enabledFlag && owner != null && owner.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -217,10 +214,8 @@ namespace UnityEngine
             c.Step();
             return c;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) { routine.done = true; routines.Remove(routine); } }
         public void StopAllCoroutines() { foreach (var c in routines) c.done = true; routines.Clear(); }
         public void Invoke(string methodName, float time) => StandInLoop.Delayed.Add((Time.time + time, new DelayedCall(this, methodName)));
-        public void CancelInvoke() => StandInLoop.Delayed.RemoveAll(d => d.target is DelayedCall dc && (object)dc.owner == this);
     }
 
     internal sealed class DelayedCall
@@ -231,7 +226,6 @@ namespace UnityEngine
 
     public class YieldInstruction { }
     public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction { internal readonly float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
 
     public sealed class Coroutine : YieldInstruction
@@ -512,14 +506,12 @@ namespace UnityEngine
             Vector3 local = parentT == null ? v : parentT.InverseTransformVector(v);
             return InvScale(Quaternion.Inverse(localRot) * local);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         private Vector3 InvScale(Vector3 v) => new Vector3(Div(v.x, localScl.x), Div(v.y, localScl.y), Div(v.z, localScl.z));
 
         public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
         public void LookAt(Transform target) => LookAt(target.position);
         public void Rotate(Vector3 eulers) => localRotation = localRot * Quaternion.Euler(eulers);
-        public void Translate(Vector3 t) => position += TransformDirection(t);
     }
 
     public static class Time
@@ -528,12 +520,7 @@ namespace UnityEngine
         public static double timeAsDouble => time;
         public static float deltaTime { get; internal set; } = 0.02f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => time;
-        public static float unscaledDeltaTime => deltaTime;
-        public static float unscaledTime => time;
         public static double unscaledTimeAsDouble => time;
-        public static float realtimeSinceStartup => time;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
     }
 
@@ -595,14 +582,6 @@ namespace UnityEngine
                     else Object.DestroyImmediate((Object)d.target);
                 }
             }
-        }
-
-        public static void Reset()
-        {
-            Delayed.Clear();
-            foreach (Object o in Object.Live.ToList())
-                if (o is GameObject g && g.transform.parent == null) Object.DestroyImmediate(g);
-            foreach (Object o in Object.Live.ToList()) Object.DestroyImmediate(o);
         }
     }
 }

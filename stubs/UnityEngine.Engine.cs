@@ -8,9 +8,6 @@ namespace UnityEngine
 {
     public static class Debug
     {
-        public static void Log(object message) => System.Console.WriteLine(message);
-        public static void LogWarning(object message) => System.Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => System.Console.Error.WriteLine("Error: " + message);
         public static void LogException(Exception e) => System.Console.Error.WriteLine(e);
     }
 
@@ -45,10 +42,6 @@ namespace UnityEngine
         public static void Blit(Texture source, RenderTexture dest) => dest.source = source;
         public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) => dest.source = source;
     }
-    public static class Application
-    {
-        public static bool isBatchMode => true;
-    }
 
     // ---------- meshes and rendering ----------
     public sealed class Mesh : Object
@@ -69,10 +62,8 @@ namespace UnityEngine
         }
 
         public Bounds bounds { get; set; }
-        public int vertexCount => verts.Length;
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set { verts = (Vector3[])value.Clone(); RecalculateBounds(); } }
         public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = (Vector3[])value.Clone(); }
-        public Vector4[] tangents { get => (Vector4[])tangs.Clone(); set => tangs = (Vector4[])value.Clone(); }
         public Vector2[] uv { get => (Vector2[])uvs.Clone(); set => uvs = (Vector2[])value.Clone(); }
         public Color[] colors { get => (Color[])cols.Clone(); set => cols = (Color[])value.Clone(); }
         public int[] triangles { get => subMeshes.SelectMany(s => s).ToArray(); set { subMeshes = new List<int[]> { (int[])value.Clone() }; } }
@@ -84,10 +75,8 @@ namespace UnityEngine
 
         public void SetVertices(List<Vector3> v) { vertices = v.ToArray(); }
         public void SetVertices(Vector3[] v) { vertices = v; }
-        public void SetNormals(List<Vector3> n) { normals = n.ToArray(); }
         public void SetUVs(int channel, List<Vector2> u) { uvs = u.ToArray(); }
         public void SetUVs(int channel, Vector2[] u) { uvs = (Vector2[])u.Clone(); }
-        public void SetColors(List<Color> c) { cols = c.ToArray(); }
         public void SetTriangles(List<int> t, int submesh) => SetTriangles(t.ToArray(), submesh);
         public void SetTriangles(int[] t, int submesh)
         {
@@ -134,8 +123,6 @@ namespace UnityEngine
         public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
         // World bounds of the mesh under this renderer, or a point at the object.
         public Bounds bounds
         {
@@ -152,7 +139,6 @@ namespace UnityEngine
         }
     }
     public sealed class MeshRenderer : Renderer { }
-    public sealed class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } }
     public sealed class ParticleSystemRenderer : Renderer { public Mesh mesh { get; set; } }
 
     public sealed class LineRenderer : Renderer
@@ -161,25 +147,21 @@ namespace UnityEngine
         public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public bool useWorldSpace { get; set; } = true;
         public void SetPosition(int index, Vector3 position) => points[index] = position;
         public Vector3 GetPosition(int index) => points[index];
-        public void SetPositions(Vector3[] positions) { points = (Vector3[])positions.Clone(); }
     }
 
     public sealed class Shader : Object
     {
         private static readonly Dictionary<string, Shader> Known = new Dictionary<string, Shader>();
-        private static readonly Dictionary<string, int> Ids = new Dictionary<string, int>();
         // Any shader name resolves to one shared object per name.
         public static Shader Find(string name)
         {
             lock (Known) { if (!Known.TryGetValue(name, out Shader s)) Known[name] = s = new Shader { name = name }; return s; }
         }
-        public static int PropertyToID(string name) { lock (Ids) { if (!Ids.TryGetValue(name, out int id)) Ids[name] = id = Ids.Count + 1; return id; } }
     }
 
     public class Material : Object
@@ -200,7 +182,6 @@ namespace UnityEngine
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Vector2 mainTextureScale { get => props.TryGetValue("_MainTex_ST_scale", out object v) ? (Vector2)v : Vector2.one; set => props["_MainTex_ST_scale"] = value; }
         public Vector2 mainTextureOffset { get => props.TryGetValue("_MainTex_ST_offset", out object v) ? (Vector2)v : Vector2.zero; set => props["_MainTex_ST_offset"] = value; }
-        public string[] shaderKeywords => keywords.ToArray();
 
         // Every property a caller sets or the stock shaders carry counts as present.
         public bool HasProperty(string name) => props.ContainsKey(name) || name == "_Color" || name == "_MainTex" || name == "_BumpMap" || name == "_Metallic" || name == "_Glossiness";
@@ -213,14 +194,12 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => props[name] = value;
         public void SetColor(int id, Color value) => props["#" + id] = value;
         public Color GetColor(string name) => props.TryGetValue(name, out object v) && v is Color c ? c : Color.white;
-        public void SetVector(string name, Vector4 value) => props[name] = value;
         public void SetTexture(string name, Texture value) => props[name] = value;
         public void SetTexture(int id, Texture value) => props["#" + id] = value;
         public Texture GetTexture(string name) => props.TryGetValue(name, out object v) ? v as Texture : null;
         public void SetOverrideTag(string tag, string value) => props["tag:" + tag] = value;
         public void EnableKeyword(string k) => keywords.Add(k);
         public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
     }
 
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
@@ -233,7 +212,6 @@ namespace UnityEngine
         public virtual int height { get; protected set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public int anisoLevel { get; set; }
     }
 
     public sealed class Texture2D : Texture
@@ -319,14 +297,6 @@ namespace UnityEngine
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
         public Keyframe[] keys;
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
-        public float Evaluate(float t)
-        {
-            if (keys.Length == 0) return 0f;
-            if (t <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Length; i++)
-                if (t <= keys[i].time) return Mathf.Lerp(keys[i - 1].value, keys[i].value, Mathf.InverseLerp(keys[i - 1].time, keys[i].time, t));
-            return keys[keys.Length - 1].value;
-        }
     }
 
     // ---------- particles ----------
@@ -456,11 +426,6 @@ namespace UnityEngine
         public bool SetData(float[] values, int offsetSamples)
         {
             Array.Copy(values, 0, data, offsetSamples * channels, Math.Min(values.Length, data.Length - offsetSamples * channels));
-            return true;
-        }
-        public bool GetData(float[] values, int offsetSamples)
-        {
-            Array.Copy(data, offsetSamples * channels, values, 0, Math.Min(values.Length, data.Length - offsetSamples * channels));
             return true;
         }
     }

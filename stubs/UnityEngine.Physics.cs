@@ -31,7 +31,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
         public static int NameToLayer(string name) => Array.IndexOf(Names, name);
-        public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
         public static int GetMask(params string[] names) => names.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | 1 << l);
     }
 
@@ -112,19 +111,14 @@ namespace UnityEngine
         public bool useGravity { get; set; } = true;
         public Vector3 linearVelocity { get; set; }
         public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
-        public Vector3 angularVelocity { get; set; }
         public Vector3 centerOfMass { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
         public RigidbodyConstraints constraints { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-        public void AddForce(Vector3 force) { if (!isKinematic && mass > 0f) linearVelocity += force * Time.fixedDeltaTime / mass; }
-        public void MovePosition(Vector3 p) => position = p;
-        public void MoveRotation(Quaternion r) => rotation = r;
     }
 
-    public struct JointDrive { public float positionSpring, positionDamper, maximumForce; }
+    public struct JointDrive { public float positionDamper, maximumForce; }
     public class Joint : Component
     {
         public Rigidbody connectedBody { get; set; }
@@ -132,7 +126,6 @@ namespace UnityEngine
         public Vector3 connectedAnchor { get; set; }
         public bool autoConfigureConnectedAnchor { get; set; } = true;
         public Vector3 axis { get; set; } = Vector3.right;
-        public float breakForce { get; set; } = float.PositiveInfinity;
     }
     public sealed class ConfigurableJoint : Joint
     {
