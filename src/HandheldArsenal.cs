@@ -352,7 +352,7 @@ internal static class HandheldArsenal {
         shared.m_description += $" Adds {element.Bonus:0} {element.Kind.ToString().ToLowerInvariant()} damage per shot or three-bolt volley.";
         shared.m_attack = new Attack();
       }
-      // Volley bolts each get a third of the bonus: each bolt's copy is a clone with its own copy of the
+      // Volley bolts each get a third of the bonus: the per-bolt item is a clone with its own copy of the
       // shared data, so scaling it leaves the magazine itself unchanged; 30 bonus fire damage
       // becomes 10 per bolt.
       if (fiery || element != null) {

@@ -15,7 +15,7 @@ namespace Solrenia.FieldArtillery
         private static readonly int PlayerHash = "Player".GetStableHashCode();
         private static readonly int NozzleHash =
             "solrenia_surtling_flamethrower".GetStableHashCode();
-        private static readonly float ConeDot = Mathf.Cos(HandheldFlamethrower.HalfAngle * Mathf.Deg2Rad);
+        private static readonly float ConeDot = HandheldFlamethrower.ConeDot;
         private static readonly Color32 Ash =
             new Color32(248, 2, 2, 255);
         private static readonly List<Heightmap> NearbyMaps =

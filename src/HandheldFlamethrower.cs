@@ -51,7 +51,7 @@ internal static class HandheldFlamethrower
     /// cos 25° ≈ 0.906; a direction whose dot product with the aim falls below this lies outside
     /// the cone.
     /// </summary>
-    private static readonly float ConeDot = Mathf.Cos(HalfAngle * Mathf.Deg2Rad);
+    internal static readonly float ConeDot = Mathf.Cos(HalfAngle * Mathf.Deg2Rad);
     /// <summary>
     /// A weak table, so each player's spray state goes away with the player object.
     /// </summary>
